@@ -199,14 +199,14 @@ namespace GarnoVik.Core.Domain
             return v.Length > 0 ? v : def;
         }
 
-        public static long L(ApiRequest req, string key, long def) { return req.BodyLong(key, def); }
+        public static long L(ApiRequest req, string key, long def = 0) { return req.BodyLong(key, def); }
 
-        public static double D(ApiRequest req, string key, double def) { return req.BodyDouble(key, def); }
+        public static double D(ApiRequest req, string key, double def = 0) { return req.BodyDouble(key, def); }
 
-        public static bool B(ApiRequest req, string key, bool def) { return req.BodyBool(key, def); }
+        public static bool B(ApiRequest req, string key, bool def = false) { return req.BodyBool(key, def); }
 
         /// <summary>URL 查询参数解析为 long，非数字或缺失返回默认值。</summary>
-        public static long QLong(ApiRequest req, string key, long def)
+        public static long QLong(ApiRequest req, string key, long def = 0)
         {
             long v;
             return long.TryParse(req.QueryParam(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : def;
@@ -214,7 +214,7 @@ namespace GarnoVik.Core.Domain
 
         // ---------------------------------------------------------------- 请求体解析
         /// <summary>字符串字段：缺失、null、空白都返回 def。</summary>
-        public static string JStr(JToken o, string key, string def)
+        public static string JStr(JToken o, string key, string def = "")
         {
             if (o == null) return def;
             JToken t = o[key];
@@ -238,7 +238,7 @@ namespace GarnoVik.Core.Domain
         }
 
         /// <summary>数值字段：数值 JSON 或数字字符串都认；缺失或无法解析返回 def。</summary>
-        public static double JNum(JToken o, string key, double def)
+        public static double JNum(JToken o, string key, double def = 0)
         {
             if (o == null) return def;
             JToken t = o[key];
@@ -247,7 +247,7 @@ namespace GarnoVik.Core.Domain
             return ParseDouble(t.ToString(), def);
         }
 
-        public static long JLong(JToken o, string key, long def)
+        public static long JLong(JToken o, string key, long def = 0)
         {
             if (o == null) return def;
             JToken t = o[key];
