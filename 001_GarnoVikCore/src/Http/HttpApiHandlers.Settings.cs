@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
-using GarnoVik.Core.Auth;
 using GarnoVik.Core.Db;
 using GarnoVik.Core.Domain;
 

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using GarnoVik.Core.Auth;
 using GarnoVik.Core.Domain;
 
 namespace GarnoVik.Core.Http
