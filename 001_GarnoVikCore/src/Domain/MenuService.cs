@@ -89,7 +89,7 @@ namespace GarnoVik.Core.Domain
             if (!"1".Equals(req.QueryParam("includeDisabled"))) sql.Append(" AND d.disabled = 0");
             // The sold-out filter uses the shared rule, so expired limits and manual flags are
             // judged the same way as on the menu.
-            if ("1".Equals(req.QueryParam("soldOut"))) sql.Append(" AND d." + SoldOutRule.SoldOutActiveSql());
+            if ("1".Equals(req.QueryParam("soldOut"))) sql.Append(" AND " + SoldOutRule.SoldOutActiveSql());
             sql.Append(" ORDER BY d.sort_no, d.id");
             return Biz.Array(ctx.Db.Db().Query(sql.ToString(), args.ToArray()));
         }
