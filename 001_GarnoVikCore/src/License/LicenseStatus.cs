@@ -875,7 +875,7 @@ namespace GarnoVik.Core.License
             bool ok;
             try
             {
-                using (var rsa = new System.Security.Cryptography.RSACng())
+                using (var rsa = System.Security.Cryptography.RSA.Create())
                 {
                     rsa.ImportParameters(param);
                     // The signature covers the decoded payload bytes, not the base64 text. It is
