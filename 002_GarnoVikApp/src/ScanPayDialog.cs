@@ -173,7 +173,7 @@ namespace GarnoVik.App
                     if (channel.Length == 0) channel = Str(data, "accountType");
                     switch (ScanPayKit.Verdict(status))
                     {
-                        case ScanVerdict.Success:
+                        case ScanVerdict.Paid:
                             Done(provider, channel, orderId);
                             return;
                         case ScanVerdict.Failed:
@@ -239,7 +239,7 @@ namespace GarnoVik.App
                     if (!q.Ok || !(q.Data is JObject qd)) continue;
                     string status = Str(qd, "status");
                     ScanVerdict v = ScanPayKit.Verdict(status);
-                    if (v == ScanVerdict.Success)
+                    if (v == ScanVerdict.Paid)
                     {
                         Done(provider, channel, orderId);
                         return null;

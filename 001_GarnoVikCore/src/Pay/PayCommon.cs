@@ -167,10 +167,10 @@ namespace GarnoVik.Core.Pay
             return isPkcs1 ? ParsePkcs1(der) : ParsePkcs1(UnwrapPkcs8(der));
         }
 
-        /// <summary>RSA2 SHA256withRSA 签名（RSACng，PKCS#1 v1.5 填充）。</summary>
+        /// <summary>RSA2 SHA256withRSA 签名（PKCS#1 v1.5 填充）。</summary>
         public static byte[] Sha256RsaSign(System.Security.Cryptography.RSAParameters key, byte[] data)
         {
-            using (var alg = new System.Security.Cryptography.RSACng())
+            using (var alg = System.Security.Cryptography.RSA.Create())
             {
                 alg.ImportParameters(key);
                 return alg.SignData(data, System.Security.Cryptography.HashAlgorithmName.SHA256,

@@ -96,7 +96,7 @@ namespace GarnoVik.Core.Pay
             // Any change here breaks signature verification.
             string canonicalRequest = authString + "\n" + m + "\n" + CanonicalUri(path) + "\n" + canonicalQuery + "\n" + canonicalHeader;
 
-            byte[] priv = PayKeys.ParsePrivateKey(privateKeyPem);
+            RSAParameters priv = PayKeys.ParsePrivateKey(privateKeyPem);
             // "$SHA256" is appended after the unpadded URL-safe Base64 signature.
             string sig = UrlSafeBase64NoPad(PayKeys.Sha256RsaSign(priv, Encoding.UTF8.GetBytes(canonicalRequest))) + "$SHA256";
 
