@@ -23,10 +23,10 @@ namespace GarnoVik.App
                 if (!Ok) return Message;
                 if (!Checked) return "暂时查不到升级信息（网络不通或服务商尚未发布），请稍后再试。" + via;
                 if (NeedUpdate)
-                    return "发现新版本：v" + LatestName + "（当前 v" + WinVersion.Text + "）"
+                    return "发现新版本：v" + LatestName + "（当前 v" + WinVersion.Name + "）"
                            + (Force ? "\u3000【强制升级】" : "")
                            + (Changelog.Length > 0 ? "\r\n更新内容：" + Changelog : "") + via;
-                return "当前已是最新版本（v" + WinVersion.Text + "）。" + via;
+                return "当前已是最新版本（v" + WinVersion.Name + "）。" + via;
             }
         }
 
@@ -138,7 +138,7 @@ namespace GarnoVik.App
             CheckResult r = Check(api, false);
             // A prompt appears only for a successful, checked result that needs updating.
             if (!r.Ok || !r.Checked || !r.NeedUpdate) return r;
-            if (UiKit.ConfirmUpgrade(owner, r.LatestName, WinVersion.Text, r.Changelog, r.Force))
+            if (UiKit.ConfirmUpgrade(owner, r.LatestName, WinVersion.Name, r.Changelog, r.Force))
                 RunUpgrade(owner, r.DownloadUrl, r.LatestName);
             return r;
         }
