@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using GarnoVik.Core.App;
+using GarnoVik.Core.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GarnoVik.Tests
+{
+    /// <summary>The program's own start serves the API on 127.0.0.1, driven through ApiClient as the app does.</summary>
+    public class ApiServerTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_api_" + Guid.NewGuid().ToString("N"));
+        private readonly AppHost _host;
+        private readonly ApiClient _api;
+
+        public ApiServerTests()
+        {
+            _host = AppHost.Start(new AppHostOptions
+            {
+                DataDir = _dir, Port = FreePort(), CloudEnabled = false,
+                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
+            });
+            _api = new ApiClient(_host.BaseUrl);
+        }
+
+        public void Dispose()
+        {
+            _api.Dispose();
+            _host.Dispose();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        internal static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void SeededAccountSignsInAndItsTokenOpensTheMenu()
+        {
+            Assert.Equal(401, _api.Get("/api/menu/categories").HttpStatus);
+
+            ApiResult login = _api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" });
+            Assert.True(login.Ok, login.Message);
+            _api.Token = (string)login.Data["token"];
+
+            ApiResult cats = _api.Get("/api/menu/categories");
+            Assert.True(cats.Ok, cats.Message);
+            Assert.IsType<JArray>(cats.Data);
+        }
+
+        [Fact]
+        public void WrongPasswordUnknownPathAndWrongMethodGetTheErrorEnvelope()
+        {
+            ApiResult bad = _api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "nope" });
+            Assert.Equal(401, bad.HttpStatus);
+            Assert.Equal("UNAUTHORIZED", bad.Code);
+            Assert.Equal("用户名或密码错误", bad.Message);
+
+            Assert.Equal(404, _api.Get("/api/no/such").HttpStatus);
+            ApiResult wrongMethod = _api.Get("/api/auth/login");
+            Assert.Equal(405, wrongMethod.HttpStatus);
+            Assert.Equal("METHOD_NOT_ALLOWED", wrongMethod.Code);
+        }
+
+        [Fact]
+        public void RelayedRequestsNeedAValidSignatureAndAnAllowedPath()
+        {
+            using (var http = new HttpClient())
+            {
+                Func<string, string, string, HttpStatusCode> send = (path, body, sign) =>
+                {
+                    var m = new HttpRequestMessage(HttpMethod.Post, _host.BaseUrl + path) { Content = new StringContent(body) };
+                    string ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+                    m.Headers.Add(ApiServer.RelayTimestampHeader, ts);
+                    m.Headers.Add(ApiServer.RelaySignatureHeader, sign ?? RelayInternalAuth.Sign("POST", path, ts, body));
+                    return http.SendAsync(m).Result.StatusCode;
+                };
+                string login = "{\"username\":\"admin\",\"password\":\"123456\"}";
+                Assert.Equal(HttpStatusCode.OK, send("/api/auth/login", login, null));
+                Assert.Equal(HttpStatusCode.Forbidden, send("/api/auth/login", login, "00"));
+                Assert.Equal(HttpStatusCode.Forbidden, send("/api/backup/import", "{}", null));
+            }
+        }
+
+        [Fact]
+        public void ATakenPortMovesTheServerToTheNextOne()
+        {
+            var db = GarnoVik.Core.Db.SqliteDatabase.Open(Path.Combine(_dir, "second.db"));
+            var m = new GarnoVik.Core.Db.DbManager(db);
+            m.Init();
+            using (var second = new ApiServer(new GarnoVik.Core.Db.RunConfig(db), m, new TokenStore(null, null)))
+            {
+                int bound = PortGuard.StartWithFallback((ip, p) => second.Start(ip, p), "127.0.0.1", _host.Port, 5);
+                Assert.Equal(_host.Port + 1, bound);
+            }
+            m.Dispose();
+        }
+    }
+}
