@@ -8,15 +8,23 @@ show as is. Point the program's `license_server` setting at it (see README, "Sta
 
     python3 stubs/license_server.py [PORT]      (default 18080; 0 = any free port)
 
-It prints "listening on http://127.0.0.1:PORT" once it is ready. More paths (e.g. upgrade
-serving) are added as entries in ROUTES.
+It prints "listening on http://127.0.0.1:PORT" once it is ready.
+
+The same address is the program's update server (OpsHandlers reads `server + "/upgrade/..."`
+from `license_server`): GET /upgrade/<dir>/<file> hands out the file as it lies in the folder
+UPGRADE_DIR (environment; default stubs/upgrade), <dir> being `prod` or `test`
+(UpgradeManifest.HostedDir), e.g. prod/version.json and prod/setup.exe; a missing file is 404.
 """
 import json
+import os
+import shutil
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 NOTE = "本注册机为本地替身，不签发授权码或重置码"
+UPGRADE_DIR = os.path.realpath(os.environ.get("UPGRADE_DIR")
+                               or os.path.join(os.path.dirname(os.path.abspath(__file__)), "upgrade"))
 
 
 def refuse(what):
@@ -51,6 +59,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def route(self, method):
         url = urlsplit(self.path)
+        if method == "GET" and url.path.startswith("/upgrade/"):
+            return self.send_file(url.path)
         params = {k: v[0] for k, v in parse_qs(url.query).items()}
         length = int(self.headers.get("Content-Length") or 0)
         if length:
@@ -64,6 +74,18 @@ class Handler(BaseHTTPRequestHandler):
         if handler is None:
             return self.send(404, "NOT_FOUND", "接口不存在: " + url.path, None)
         self.send(*handler(params))
+
+    def send_file(self, path):
+        full = os.path.realpath(os.path.join(UPGRADE_DIR, path[len("/upgrade/"):]))
+        if not full.startswith(UPGRADE_DIR + os.sep) or not os.path.isfile(full):
+            return self.send(404, "NOT_FOUND", "没有这个升级文件: " + path, None)
+        self.send_response(200)
+        self.send_header("Content-Type", "application/json; charset=utf-8" if full.endswith(".json")
+                         else "application/octet-stream")
+        self.send_header("Content-Length", str(os.path.getsize(full)))
+        self.end_headers()
+        with open(full, "rb") as f:
+            shutil.copyfileobj(f, self.wfile)
 
     def send(self, status, code, message, data):
         raw = json.dumps({"code": code, "message": message, "data": data}, ensure_ascii=False).encode("utf-8")
