@@ -85,7 +85,9 @@ namespace GarnoVik.Tests
                     string setup = Path.Combine(dir, "setup.exe");
                     using (var wc = new WebClient()) wc.DownloadFile((string)r["downloadUrl"], setup);
                     Assert.Equal(4, new FileInfo(setup).Length);
-                    Assert.Contains("set \"SETUP=" + setup + "\"", File.ReadAllText(UpgradeInstaller.WriteFinisherScript(setup, "GarnoVik.exe", false)));
+                    string script = UpgradeInstaller.WriteFinisherScript(setup, "GarnoVik.exe", false);
+                    Assert.Contains("set \"SETUP=" + setup + "\"", File.ReadAllText(script));
+                    File.Delete(script);
 
                     r = (JObject)api.Get("/api/upgrade/login-check?versionCode=20465").Data;
                     Assert.True((bool)r["checked"] && !(bool)r["needUpdate"]);
