@@ -43,8 +43,8 @@ namespace GarnoVik.Core.Domain
                 double qty = Biz.JNum(it, "qty", 1);
                 if (dishId <= 0 || qty <= 0) continue;
                 var q = MenuService.Quote(db, dishId, Biz.JStr(it, "specName", ""), AddonsOf(it), member);
-                // 收银台可人工定价（unitPrice），不传则按报价
-                double price = Biz.JNum(it, "unitPrice");
+                // 收银台可人工定价（unitPrice），不传则按报价；扫码点餐一律按报价
+                double price = "h5".Equals(source) ? 0 : Biz.JNum(it, "unitPrice");
                 lines.Add(Tuple.Create(it, q, qty, price > 0 ? Biz.R2(price) : Biz.JNum(q, "price")));
             }
             if (lines.Count == 0) throw ApiException.BadRequest("没有可下单的菜品");
