@@ -5,8 +5,9 @@ YeepayClient (through PayHandlers).
 Serves on 127.0.0.1 the paths the two clients call, answering in the shapes they parse, and keeps
 each trade by its order id. A trade stays unpaid (PROCESSING) until this stand-in's own control
 call marks it paid; closing an unpaid trade cancels it. Signatures are not checked.
+It prints "listening on http://127.0.0.1:PORT" once it is ready.
 
-    python3 stubs/paygate.py [port]                      (default port 18095)
+    python3 stubs/paygate.py [PORT]      (default 18095; 0 = any free port)
     curl -X POST 'http://127.0.0.1:18095/control/pay?orderId=POS...'     mark a trade paid
 
 Point the shop at it: lk_url (POST /api/settings/lakala, field "url") or yb_url
@@ -155,5 +156,6 @@ class Gate(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     server = ThreadingHTTPServer(("127.0.0.1", PORT), Gate)
-    print("paygate listening on http://127.0.0.1:%d" % PORT, flush=True)
+    PORT = server.server_address[1]
+    print("listening on http://127.0.0.1:%d" % PORT, flush=True)
     server.serve_forever()
