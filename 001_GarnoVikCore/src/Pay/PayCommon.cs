@@ -167,10 +167,11 @@ namespace GarnoVik.Core.Pay
             return isPkcs1 ? ParsePkcs1(der) : ParsePkcs1(UnwrapPkcs8(der));
         }
 
-        /// <summary>RSA2 SHA256withRSA 签名（PKCS#1 v1.5 填充）。</summary>
+        /// <summary>RSA2 SHA256withRSA 签名（Windows 上用 RSACng，其余平台 RSA.Create；PKCS#1 v1.5 填充）。</summary>
         public static byte[] Sha256RsaSign(System.Security.Cryptography.RSAParameters key, byte[] data)
         {
-            using (var alg = System.Security.Cryptography.RSA.Create())
+            using (var alg = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new System.Security.Cryptography.RSACng() : System.Security.Cryptography.RSA.Create())
             {
                 alg.ImportParameters(key);
                 return alg.SignData(data, System.Security.Cryptography.HashAlgorithmName.SHA256,
