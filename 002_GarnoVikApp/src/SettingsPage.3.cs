@@ -603,12 +603,12 @@ namespace GarnoVik.App
                 if (ybM.Length > 0)
                 {
                     var o = Saved(_api.Post("/api/settings/pay", new JObject { ["mchNo"] = ybM }));
-                    if (o.Code != SettingsSaveSweep.OutcomeCode.Saved) return o;
+                    if (o.Code != SettingsSaveSweep.Code.Saved) return o;
                 }
                 if (lkM.Length > 0)
                 {
                     var o = Saved(_api.Post("/api/settings/lakala", new JObject { ["mchNo"] = lkM, ["termNo"] = lkT }));
-                    if (o.Code != SettingsSaveSweep.OutcomeCode.Saved) return o;
+                    if (o.Code != SettingsSaveSweep.Code.Saved) return o;
                 }
                 return Saved(_api.Post("/api/settings/pay-channel", new JObject { ["channel"] = ch }));
             }

@@ -578,7 +578,7 @@ namespace GarnoVik.App
             SettingsSaveSweep.Outcome printerSaved = PostPrinterSection(_labelId, "条码打印机", "label",
                 SelectedCode(_labelChannel, PortCodes), target, 40, 1);
             // The protocol and cup settings are sent only after the printer itself saved.
-            if (printerSaved.Code != SettingsSaveSweep.OutcomeCode.Saved) return printerSaved;
+            if (printerSaved.Code != SettingsSaveSweep.Code.Saved) return printerSaved;
             try
             {
                 _api.Post("/api/device/print-config", new JObject { ["label_protocol"] = SelectedCode(_labelProto, ProtoCodes) });

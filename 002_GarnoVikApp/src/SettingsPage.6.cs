@@ -7,7 +7,6 @@ using GarnoVik.App.Forms;
 using GarnoVik.Core;
 using GarnoVik.Core.App;
 using GarnoVik.Core.Print;
-using GarnoVik.Core.Tools;
 
 namespace GarnoVik.App {
   /// <summary>基础设置页（后台）：员工与角色权限、小票格式等。</summary>

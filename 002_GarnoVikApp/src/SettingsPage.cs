@@ -155,10 +155,6 @@ namespace GarnoVik.App
 
         public event Action<string> BusinessModeSaved;
 
-        private static readonly string[] ModeTexts = { "通用", "快餐/小吃", "火锅", "奶茶甜品", "便利超市" };
-        private static readonly string[] RoundTexts = { "不抹零", "分角抹零", "角为单位抹零" };
-        private static readonly string[] ChannelTexts = { "公网备用线（commom）", "测试通道（demo）" };
-
         public SettingsPage(AppHost host, ApiClient api, Session session) : base(host, api, session)
         {
             BuildBar();

@@ -191,7 +191,7 @@ namespace GarnoVik.App.Forms
         internal bool AutoCodeForTest { get { return _autoCode.Checked; } }
         internal void SetAutoCodeForTest(bool on) { _autoCode.Checked = on; }
 
-        internal static JObject Show(IWin32Window owner, JObject material)
+        internal static JObject Show(IWin32Window owner, JObject material = null)
         {
             using (MaterialEditForm f = new MaterialEditForm(material))
                 return f.ShowDialog(owner) == DialogResult.OK ? f.BuildBody() : null;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using GarnoVik.Core.Domain;
-using P = GarnoVik.App.PageKit;
+using P = GarnoVik.App.Forms.PageKit;
 
 namespace GarnoVik.App.Forms
 {

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using GarnoVik.App.UI;
 
 namespace GarnoVik.App.Forms {
     /// <summary>

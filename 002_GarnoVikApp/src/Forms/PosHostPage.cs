@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using GarnoVik.App.UI;
 using GarnoVik.Core.App;
 
 namespace GarnoVik.App.Forms {

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using GarnoVik.App.UI;
 using GarnoVik.Core.App;
 
 namespace GarnoVik.App.Forms {
