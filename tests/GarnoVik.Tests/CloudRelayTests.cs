@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using GarnoVik.Core.App;
+using GarnoVik.Core.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GarnoVik.Tests
+{
+    /// <summary>远程协助：AppHost 起的 RelayClient 向 stubs/cloud_relay.py 注册、上报心跳，并把中转来的请求交给本机 API。</summary>
+    public class CloudRelayTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_cloud_" + Guid.NewGuid().ToString("N"));
+        private readonly Process _relay;
+        private readonly int _relayPort;
+        private readonly string _saasUrl;
+
+        public CloudRelayTests()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "cloud_relay.py"))) dir = Path.GetDirectoryName(dir);
+            _relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "cloud_relay.py") + "\" 0 0")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            _relayPort = int.Parse(_relay.StandardOutput.ReadLine().Substring("relay listening on 127.0.0.1:".Length));
+            _saasUrl = _relay.StandardOutput.ReadLine().Substring("saas listening on ".Length);
+        }
+
+        public void Dispose()
+        {
+            try { _relay.Kill(); } catch (InvalidOperationException) { }
+            _relay.Dispose();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private AppHostOptions Options(bool cloud)
+        {
+            return new AppHostOptions
+            {
+                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = cloud,
+                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
+            };
+        }
+
+        private JObject Relay(HttpClient http, string method, string path, string body)
+        {
+            var call = new JObject { ["method"] = method, ["path"] = path, ["body"] = body };
+            var content = new StringContent(call.ToString(), Encoding.UTF8, "application/json");
+            return JObject.Parse(http.PostAsync(_saasUrl + "/control/request", content).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void TheShopRegistersBeatsAndAnswersRelayedRequestsWithItsLocalAnswers()
+        {
+            // The cloud settings are saved through the API, as the settings page saves them.
+            using (AppHost first = AppHost.Start(Options(false)))
+            using (var api = new ApiClient(first.BaseUrl))
+            {
+                api.Token = (string)api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
+                ApiResult saved = api.Post("/api/settings/cloud", new JObject { ["saasUrl"] = _saasUrl, ["relayHost"] = "127.0.0.1", ["relayPort"] = _relayPort.ToString() });
+                Assert.True(saved.Ok, saved.Message);
+            }
+
+            using (AppHost host = AppHost.Start(Options(true)))
+            using (var http = new HttpClient())
+            {
+                JObject seen = null;
+                for (int i = 0; i < 100; i++)
+                {
+                    seen = JObject.Parse(http.GetStringAsync(_saasUrl + "/control/shops").Result);
+                    if (seen["shops"][host.MachineCode] != null && seen["heartbeats"][host.MachineCode] != null) break;
+                    Thread.Sleep(100);
+                }
+                Assert.NotNull(seen["shops"][host.MachineCode]);
+                Assert.StartsWith(host.MachineCode + "||", (string)seen["heartbeats"][host.MachineCode][0]["info"]);
+
+                JObject web = Relay(http, "GET", "/web/", "");
+                Assert.Equal(200, (int)web["statusCode"]);
+                Assert.StartsWith("text/html", (string)web["headers"]["Content-Type"]);
+                Assert.Equal(http.GetStringAsync(host.BaseUrl + "/web/").Result, (string)web["body"]);
+
+                JObject login = Relay(http, "POST", "/api/auth/login", "{\"username\":\"admin\",\"password\":\"123456\"}");
+                Assert.Equal(200, (int)login["statusCode"]);
+                Assert.Equal("admin", (string)JObject.Parse((string)login["body"])["data"]["username"]);
+
+                JObject denied = Relay(http, "POST", "/api/backup/import", "{}");
+                Assert.Equal(403, (int)denied["statusCode"]);
+                Assert.Equal("NO_PERMISSION", (string)JObject.Parse((string)denied["body"])["code"]);
+            }
+        }
+    }
+}
