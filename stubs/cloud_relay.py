@@ -5,10 +5,9 @@
 Relay, on 127.0.0.1 over TCP, one JSON object per line (RelayClient's protocol): the shop sends
 register {role: server, customerId, storeName, phone} first and is answered {type: registered};
 its pings get pongs, its profile-update frames are recorded. A request is sent to the shop as
-{type: request, requestId, method, path, body, headers}, the headers carrying x-relay-ts (epoch ms)
-and x-relay-sign (RelayInternalAuth's HMAC-SHA256 of method, path, ts and body), the relay's side
-of the internal auth the shop's ApiServer checks; the shop answers {type: response, requestId,
-statusCode, body, headers}.
+{type: request, requestId, method, path, body, headers} (the shop signs what it forwards to its own
+API itself, with RelayInternalAuth); the shop answers {type: response, requestId, statusCode, body,
+headers}.
 
 HTTP, on 127.0.0.1 (the SaaS address): POST /api/heartbeat records a heartbeat; and the control
 calls of this stand-in:
@@ -17,12 +16,9 @@ calls of this stand-in:
     POST /control/request    {"method", "path", "body", "headers", "customerId"} forwards one
                              request to the shop (customerId may be left out when one shop is
                              registered) and answers, and prints, the shop's response frame.
-                             Give the path percent-encoded, as the shop's server sees it.
 
     python3 stubs/cloud_relay.py [relay_port] [saas_port]        (defaults 9876 and 9801; 0 = any)
 """
-import hashlib
-import hmac
 import json
 import socketserver
 import sys
@@ -31,7 +27,6 @@ import time
 import uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-SECRET = b"YOUR_RELAY_INTERNAL_SECRET"  # RelayInternalAuth.Secret, shared by both ends
 RELAY_PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 9876
 SAAS_PORT = int(sys.argv[2]) if len(sys.argv) > 2 else 9801
 
@@ -39,11 +34,6 @@ shops = {}       # customerId -> {"conn": Shop handler, "profile": {"storeName",
 heartbeats = {}  # client_id -> list of heartbeat bodies
 pending = {}     # requestId -> {"done": Event, "frame": response frame}
 lock = threading.Lock()
-
-
-def sign(method, path, ts, body):
-    msg = "\n".join([method, path, ts, body]).encode("utf-8")
-    return hmac.new(SECRET, msg, hashlib.sha256).hexdigest()
 
 
 class Shop(socketserver.StreamRequestHandler):
@@ -110,11 +100,7 @@ def forward(req):
     body = req.get("body") or ""
     if not isinstance(body, str):
         body = json.dumps(body, ensure_ascii=False)
-    ts = str(int(time.time() * 1000))
     headers = dict(req.get("headers") or {})
-    headers["x-relay-ts"] = ts
-    # The shop forwards no body with GET/HEAD, so its server signs those with an empty body.
-    headers["x-relay-sign"] = sign(method, path, ts, "" if method in ("GET", "HEAD") else body)
     rid = uuid.uuid4().hex
     waiting = {"done": threading.Event(), "frame": None}
     with lock:

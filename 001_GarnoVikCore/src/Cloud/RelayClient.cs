@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using GarnoVik.Core.Http;
 
 namespace GarnoVik.Core.Cloud
 {
@@ -415,6 +416,14 @@ namespace GarnoVik.Core.Cloud
                         }
                     }
                 }
+
+                // 本机接口凭这两个头认出中转来的请求（见 ApiServer）：按 RelayInternalAuth 签名。
+                string ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                req.Headers.Remove(ApiServer.RelayTimestampHeader);
+                req.Headers.Remove(ApiServer.RelaySignatureHeader);
+                req.Headers.TryAddWithoutValidation(ApiServer.RelayTimestampHeader, ts);
+                req.Headers.TryAddWithoutValidation(ApiServer.RelaySignatureHeader,
+                    RelayInternalAuth.Sign(m, req.RequestUri.PathAndQuery, ts, req.Content == null ? "" : body ?? ""));
 
                 using (HttpResponseMessage resp = _localHttp.SendAsync(req).GetAwaiter().GetResult())
                 {
