@@ -4,18 +4,41 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Http;
 using GarnoVik.Core.License;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace GarnoVik.Tests
 {
-    public class LicenseTests
+    /// <summary>The trial, activation and the licence server, as LoginForm reaches them: HttpLicenseRepository over the API AppHost.Start serves.</summary>
+    public class LicenseTests : IDisposable
     {
-        private sealed class MemKv : IKvStore
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_lic_" + Guid.NewGuid().ToString("N"));
+        private AppHost _host;
+        private HttpLicenseRepository _repo;
+
+        public LicenseTests() { Start(); }
+
+        private void Start()
         {
-            private readonly Dictionary<string, string> _d = new Dictionary<string, string>();
-            public string Get(string key) { string v; return _d.TryGetValue(key, out v) ? v : null; }
-            public void Put(string key, string value) { _d[key] = value; }
+            _host = AppHost.Start(new AppHostOptions
+            {
+                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = false, InstalledPrinters = new List<string>()
+            });
+            _repo = new HttpLicenseRepository(new ApiClient(_host.BaseUrl));
+        }
+
+        private void Stop()
+        {
+            _repo.Dispose();
+            _host.Dispose();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
         private static string B64Url(byte[] b)
@@ -24,22 +47,25 @@ namespace GarnoVik.Tests
         }
 
         [Fact]
-        public void FreshStartIsTrialAndMadeUpCodeIsRefused()
+        public void FreshStartIsTrialAMadeUpCodeIsRefusedAndTheMachineCodeStays()
         {
-            var kv = new MemKv();
-            long now = 1700000000000L;
-            var svc = new LicenseService(kv, () => now);
-            svc.EnsureDeviceParts(WindowsFingerprint.Collect());
-            var s = svc.Status();
-            Assert.Equal(LicenseStatus.TRIAL, s.Status);
+            LicenseInfo s = _repo.Status();
+            Assert.Equal("TRIAL", s.Status);
             Assert.Equal(30, s.TrialDaysLeft);
             Assert.Equal(MachineCode.Of(new[] { WindowsFingerprint.Collect() }), s.MachineCode);
+            Assert.Equal(s.MachineCode, _host.MachineCode);
 
             string payload = "{\"t\":\"LICENSE\",\"mc\":\"" + s.MachineCode + "\",\"kind\":\"PERPETUAL\"}";
             string code = "QD1." + B64Url(Encoding.UTF8.GetBytes(payload)) + "." + B64Url(new byte[256]);
-            var ex = Assert.Throws<LicenseException>(() => svc.Activate(code));
+            var ex = Assert.Throws<LicenseException>(() => _repo.Activate(code));
             Assert.Equal("授权码校验失败（非本系统签发），请联系服务商", ex.Message);
-            Assert.Equal(LicenseStatus.TRIAL, svc.Status().Status);
+            Assert.Equal("授权码格式不正确，请核对后重新输入", Assert.Throws<LicenseException>(() => _repo.Activate("QD1-123")).Message);
+
+            Stop();
+            Start();
+            LicenseInfo again = _repo.Status();
+            Assert.Equal("TRIAL", again.Status);
+            Assert.Equal(s.MachineCode, again.MachineCode);
         }
 
         [Fact]
@@ -50,20 +76,43 @@ namespace GarnoVik.Tests
             var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "license_server.py") + "\" 0")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var stub = Process.Start(psi))
-            using (var repo = new HttpLicenseRepository(new ApiClient("http://127.0.0.1:9")))
             {
                 try
                 {
                     string url = stub.StandardOutput.ReadLine().Substring("listening on ".Length);
-                    var ex = Assert.Throws<LicenseException>(() => repo.Apply(url, "店", "13800000000", "AAAA-BBBB", "", "2.4.64"));
-                    Assert.StartsWith("注册申请未通过（机器码 AAAA-BBBB）", ex.Message);
-                    ex = Assert.Throws<LicenseException>(() => repo.ResetRequest(url, "店", "13800000000", "AAAA-BBBB"));
+                    LicenseInfo info = _repo.SetServerUrl(url);
+                    info = _repo.SaveShopInfo("测试店", "13800000000");
+                    Assert.True(info.Applied());
+                    var ex = Assert.Throws<LicenseException>(() => _repo.Apply(info.ServerUrl, "测试店", "13800000000", info.MachineCode, "", "2.4.64"));
+                    Assert.StartsWith("注册申请未通过（机器码 " + info.MachineCode + "）", ex.Message);
+                    ex = Assert.Throws<LicenseException>(() => _repo.ResetRequest(info.ServerUrl, "测试店", "13800000000", info.MachineCode));
                     Assert.StartsWith("密码重置申请未通过", ex.Message);
-                    var applied = new LicenseInfo { MachineCode = "AAAA-BBBB", AppliedAt = "2024-01-01T00:00:00", ServerUrl = url };
-                    Assert.False(LicenseSync.SyncOnce(repo, applied));
+                    Assert.False(LicenseSync.SyncOnce(_repo, info));
+                    Assert.Equal("TRIAL", _repo.Status().Status);
                 }
                 finally { stub.Kill(); }
             }
+        }
+
+        private sealed class MemKv : IKvStore
+        {
+            private readonly Dictionary<string, string> _d = new Dictionary<string, string>();
+            public string Get(string key) { string v; return _d.TryGetValue(key, out v) ? v : null; }
+            public void Put(string key, string value) { _d[key] = value; }
+        }
+
+        [Fact]
+        public void TrialEndsAfterThirtyDaysAndSettingTheClockBackDoesNotRestartIt()
+        {
+            long day = 86400000L, now = 1700000000000L;
+            var svc = new LicenseService(new MemKv(), () => now);
+            svc.EnsureDeviceParts("test-device");
+            now += 29 * day + day / 2;
+            Assert.Equal(1, svc.Status().TrialDaysLeft);
+            now += day / 2;
+            Assert.Equal(LicenseStatus.TRIAL_EXPIRED, svc.Status().Status);
+            now -= 20 * day;
+            Assert.Equal(LicenseStatus.TRIAL_EXPIRED, svc.Status().Status);
         }
 
         [Theory]
@@ -76,9 +125,17 @@ namespace GarnoVik.Tests
         public void SyncDecidesFromTheServerReply(string local, string localExp, string remote, string code, string exp, string expected)
         {
             var info = new LicenseInfo { Status = local, ExpireAt = localExp };
-            var r = RemoteLicenseInfo.From(new Newtonsoft.Json.Linq.JObject
-            { ["status"] = remote, ["licenseCode"] = code, ["kind"] = "DATED", ["expireAt"] = exp });
+            var r = RemoteLicenseInfo.From(new JObject { ["status"] = remote, ["licenseCode"] = code, ["kind"] = "DATED", ["expireAt"] = exp });
             Assert.Equal(expected, LicenseSync.Decide(info, r));
+        }
+
+        [Fact]
+        public void MasterDiscoveryMatchesMachineCodesLooselyButNotOtherMachines()
+        {
+            string mc = MachineCode.Of("test-device");
+            Assert.True(MasterClient.Acceptable(mc.ToLowerInvariant().Replace("-", ""), mc));
+            Assert.False(MasterClient.Acceptable(MachineCode.Of("other-device"), mc));
+            Assert.False(MasterClient.Acceptable(null, mc));
         }
     }
 }

@@ -875,7 +875,8 @@ namespace GarnoVik.Core.License
             bool ok;
             try
             {
-                using (var rsa = System.Security.Cryptography.RSA.Create())
+                using (var rsa = Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? new System.Security.Cryptography.RSACng() : System.Security.Cryptography.RSA.Create())
                 {
                     rsa.ImportParameters(param);
                     // The signature covers the decoded payload bytes, not the base64 text. It is
