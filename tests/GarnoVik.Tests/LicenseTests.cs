@@ -18,8 +18,6 @@ namespace GarnoVik.Tests
         private AppHost _host;
         private HttpLicenseRepository _repo;
 
-        public LicenseTests() { Start(); }
-
         private void Start()
         {
             _host = AppHost.Start(new AppHostOptions
@@ -31,8 +29,10 @@ namespace GarnoVik.Tests
 
         private void Stop()
         {
+            if (_host == null) return;
             _repo.Dispose();
             _host.Dispose();
+            _host = null;
         }
 
         public void Dispose()
@@ -49,6 +49,7 @@ namespace GarnoVik.Tests
         [Fact]
         public void FreshStartIsTrialAMadeUpCodeIsRefusedAndTheMachineCodeStays()
         {
+            Start();
             LicenseInfo s = _repo.Status();
             Assert.Equal("TRIAL", s.Status);
             Assert.Equal(30, s.TrialDaysLeft);
@@ -71,17 +72,18 @@ namespace GarnoVik.Tests
         [Fact]
         public void LicenceServerStandInRefusesApplyAndReset()
         {
+            Start();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "license_server.py"))) dir = Path.GetDirectoryName(dir);
             var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "license_server.py") + "\" 0")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            { UseShellExecute = false, RedirectStandardOutput = true };
             using (var stub = Process.Start(psi))
             {
                 try
                 {
                     string url = stub.StandardOutput.ReadLine().Substring("listening on ".Length);
-                    LicenseInfo info = _repo.SetServerUrl(url);
-                    info = _repo.SaveShopInfo("测试店", "13800000000");
+                    _repo.SetServerUrl(url);
+                    LicenseInfo info = _repo.SaveShopInfo("测试店", "13800000000");
                     Assert.True(info.Applied());
                     var ex = Assert.Throws<LicenseException>(() => _repo.Apply(info.ServerUrl, "测试店", "13800000000", info.MachineCode, "", "2.4.64"));
                     Assert.StartsWith("注册申请未通过（机器码 " + info.MachineCode + "）", ex.Message);
