@@ -123,6 +123,8 @@ def forward(req):
 
 
 class Saas(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive: the program's HttpClient reuses connections
+
     def do_GET(self):
         if self.path == "/control/shops":
             with lock:

@@ -51,6 +51,8 @@ ROUTES = {
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive: the program's HttpClient reuses connections
+
     def do_GET(self):
         self.route("GET")
 

@@ -107,6 +107,8 @@ def yeepay(path, p):
 
 
 class Gate(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive: the program's HttpClient reuses connections
+
     def do_GET(self):
         self.handle_any()
 

@@ -145,7 +145,7 @@ namespace GarnoVik.Tests
             Assert.EndsWith("/web/order.html?t=" + (string)qr["token"], url);
             byte[] png = Convert.FromBase64String(((string)qr["qrPng"]).Substring("data:image/png;base64,".Length));
             using (var bmp = new Bitmap(new MemoryStream(png)))
-                Assert.Equal(url, new BarcodeReader().Decode(bmp).Text);
+                Assert.Equal(url, new BarcodeReader { Options = { PureBarcode = true } }.Decode(bmp).Text);
         }
 
         [Fact]
