@@ -445,6 +445,7 @@ namespace GarnoVik.App
                 // The draft is reused as the local record with the returned id, so no reload of
                 // the material list is needed.
                 draft["id"] = newId;
+                draft["stock_qty"] = draft["stockQty"];
                 MergeMaterial(draft);
             }
             catch (ApiClientException ex)
@@ -477,6 +478,8 @@ namespace GarnoVik.App
             // 新选原料默认 1 份，省得录完还要再去补数量
             string qtyText = Convert.ToString(row.Cells[1].Value ?? "").Trim();
             if (qtyText.Length == 0 || qtyText == "0") row.Cells[1].Value = "1";
+            string typed = Convert.ToString(row.Cells[0].Value).Trim();
+            if (FindMaterialId(typed) <= 0) { HandleUnknownMaterial(e.RowIndex, typed); return; }
             UpdateMaterialCell(e.RowIndex);
         }
 

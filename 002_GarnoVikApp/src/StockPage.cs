@@ -43,7 +43,7 @@ namespace GarnoVik.App
             // current selection; clicks on the header row (index -1) are ignored.
             _grid.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e)
             {
-                if (e.RowIndex >= 0) { LoadFlow(); _tabs.SelectedIndex = 1; }
+                if (e.RowIndex >= 0) { LoadFlow(true); _tabs.SelectedIndex = 1; }
             };
         }
 
@@ -144,7 +144,7 @@ namespace GarnoVik.App
             btnQ.Click += delegate { LoadFlow(); };
             Button btnOne = UiKit.QuickButton("只看选中原料", UiKit.Dpi(118), UiKit.Dpi(28));
             btnOne.Location = new Point(UiKit.Dpi(380), UiKit.Dpi(8));
-            btnOne.Click += delegate { LoadFlow(); };
+            btnOne.Click += delegate { LoadFlow(true); };
             Label tip = new Label
             {
                 Text = "类型：in 入库 / out 出库 / count 盘点 / sale 销售扣减 / return 退菜回补 / init 期初",
@@ -220,16 +220,15 @@ namespace GarnoVik.App
             catch (ApiClientException ex) { UiKit.Error(this, ex.Message); }
         }
 
-        private void LoadFlow()
+        private void LoadFlow(bool onlySelected = false)
         {
             string from, to;
             if (!PageKit.TryDate(_from.Text, out from) || !PageKit.TryDate(_to.Text, out to))
             { UiKit.Error(this, "日期格式应为 2026-10-25"); return; }
             string path = "/api/stock/flow?from=" + from + "&to=" + to;
-            // There is always a current row after the list loads, so this filter applies to both
-            // the query button and the "只看选中原料" button; the two buttons differ only in label.
+            // Only "只看选中原料" and a double-click on a material narrow the flow to the current row.
             JToken sel = _grid.CurrentRow == null ? null : _grid.CurrentRow.Tag as JToken;
-            if (sel != null) path += "&materialId=" + PageKit.Lng(sel["id"]);
+            if (onlySelected && sel != null) path += "&materialId=" + PageKit.Lng(sel["id"]);
             try
             {
                 ApiResult res = _api.Get(path);

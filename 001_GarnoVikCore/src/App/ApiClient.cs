@@ -240,7 +240,7 @@ namespace GarnoVik.Core.App
             {
                 // An empty body parses as an empty object, giving Code "" and Data null instead of
                 // an error.
-                json = JObject.Parse(string.IsNullOrEmpty(text) ? "{}" : text);
+                json = JsonConvert.DeserializeObject<JObject>(string.IsNullOrEmpty(text) ? "{}" : text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             }
             catch (Exception e)
             {

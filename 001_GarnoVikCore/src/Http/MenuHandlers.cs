@@ -262,6 +262,7 @@ namespace GarnoVik.Core.Http
         {
             ApiServer.RequireLogin(req, ctx);
             long dishId = GarnoVik.Core.Domain.Biz.L(req, "dishId", 0);
+            if (dishId <= 0) dishId = GarnoVik.Core.Domain.Biz.QLong(req, "dishId");
             return ApiResponse.Ok(OptionService.DishGroups(ctx.Db.Db(), dishId));
         }
 
