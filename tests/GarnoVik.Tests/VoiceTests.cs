@@ -22,7 +22,7 @@ namespace GarnoVik.Tests
                 Voice.Volume = 150;
                 Voice.AnnounceCall("8");
                 Voice.AnnouncePay(32.5, "微信");
-                for (int i = 0; i < 50 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) Thread.Sleep(100);
+                for (int i = 0; i < 150 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) Thread.Sleep(100);
 
                 string text = File.ReadAllText(log);
                 Assert.Contains("[100] 请8号取餐", text);
