@@ -967,7 +967,7 @@ namespace GarnoVik.App
             // two-line block.
             e.PaintBackground(e.ClipBounds, true);
             bool sel = (e.State & DataGridViewElementStates.Selected) != 0;
-            DataGridViewCellStyle rowStyle = _bill.Rows[e.RowIndex].InheritedStyle;
+            DataGridViewCellStyle rowStyle = e.CellStyle;
             // When a row is selected, name and detail both take the selection fore colour so they
             // stay readable on the highlight. Otherwise the detail uses the muted sub-text colour.
             Color nameCol = sel ? rowStyle.SelectionForeColor : rowStyle.ForeColor;
@@ -1281,6 +1281,7 @@ namespace GarnoVik.App
             line.Qty = edited.Qty;
             line.Picks = edited.Picks;
             line.Temps = edited.Temps;
+            line.ComboPicks = edited.ComboPicks;
             RenderBill();
         }
 
@@ -1538,6 +1539,10 @@ namespace GarnoVik.App
                 foreach (CartLine.TempItem t in ln.Temps)
                     temps.Add(new JObject { ["name"] = t.Name ?? "", ["extra"] = t.Extra });
                 o["temps"] = temps;
+                JArray combo = new JArray();
+                foreach (CartLine.ComboPick c in ln.ComboPicks)
+                    combo.Add(new JObject { ["groupId"] = c.GroupId, ["dishId"] = c.DishId, ["name"] = c.Name ?? "" });
+                o["comboPicks"] = combo;
                 arr.Add(o);
             }
             return arr.ToString(Formatting.None);
@@ -1586,6 +1591,10 @@ namespace GarnoVik.App
                 if (temps != null)
                     foreach (JToken x in temps)
                         ln.Temps.Add(new CartLine.TempItem((string)x["name"] ?? "", (double)(x["extra"] ?? 0)));
+                JArray combo = t["comboPicks"] as JArray;
+                if (combo != null)
+                    foreach (JToken c in combo)
+                        ln.ComboPicks.Add(new CartLine.ComboPick((long)(c["groupId"] ?? 0), (long)(c["dishId"] ?? 0), (string)c["name"] ?? ""));
                 return ln;
             }
             catch (Exception) { return null; }

@@ -90,7 +90,9 @@ namespace GarnoVik.App.Forms
 
             Load += (s, e) =>
             {
-                SendMessage(_list.Handle, LVM_SETTEXTWRAP, IntPtr.Zero, IntPtr.Zero);
+                // user32 exists only on Windows; under Mono the list simply doesn't wrap.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    SendMessage(_list.Handle, LVM_SETTEXTWRAP, IntPtr.Zero, IntPtr.Zero);
                 Reload();
             };
         }
