@@ -239,8 +239,8 @@ namespace GarnoVik.Core.App
             try
             {
                 // An empty body parses as an empty object, giving Code "" and Data null instead of
-                // an error.
-                json = JObject.Parse(string.IsNullOrEmpty(text) ? "{}" : text);
+                // an error. Times stay the server's "yyyy-MM-ddTHH:mm:ss" strings.
+                json = JObject.Load(new JsonTextReader(new System.IO.StringReader(string.IsNullOrEmpty(text) ? "{}" : text)) { DateParseHandling = DateParseHandling.None });
             }
             catch (Exception e)
             {

@@ -131,7 +131,8 @@ namespace GarnoVik.Core.Http
             if (hr.HasEntityBody)
                 using (var r = new StreamReader(hr.InputStream, Encoding.UTF8)) text = r.ReadToEnd();
             JObject body;
-            try { body = text.Trim().Length == 0 ? new JObject() : JObject.Parse(text); }
+            // 时间字段保持原文（"yyyy-MM-ddTHH:mm:ss"），不让 Json.NET 转成 DateTime 再按区域格式写回。
+            try { body = text.Trim().Length == 0 ? new JObject() : JObject.Load(new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None }); }
             catch (JsonException) { throw ApiException.BadRequest("请求体不是合法的 JSON 对象"); }
 
             string remoteIp = hr.RemoteEndPoint == null ? "" : hr.RemoteEndPoint.Address.ToString();
@@ -187,12 +188,16 @@ namespace GarnoVik.Core.Http
             throw new ApiException(403, "NO_PERMISSION", "没有权限（" + string.Join("/", perms) + "）");
         }
 
-        /// <summary>敏感操作（备份导出、恢复、清库）：须登录，且只能在本机上做。</summary>
+        /// <summary>敏感操作（备份导出、恢复、清库）：须登录，只能在本机上做，并以当前账号的登录密码（currentPassword）复核。</summary>
         public static TokenStore.Session RequireSensitive(ApiRequest req, ApiContext ctx)
         {
             var s = RequireLogin(req, ctx);
             if (!IsLoopback(req.RemoteIp))
                 throw new ApiException(403, "NO_PERMISSION", "该操作只能在主机本机上进行");
+            string pwd = req.BodyString("currentPassword") ?? req.QueryParam("currentPassword");
+            var rows = ctx.Db.Db().Query("SELECT password FROM users WHERE username = ?", s.Username);
+            if (string.IsNullOrEmpty(pwd) || rows.IsEmpty() || !Seeder.Sha256(pwd).Equals(rows.First().GetString("password")))
+                throw ApiException.BadRequest("登录密码不正确");
             return s;
         }
 

@@ -68,6 +68,7 @@ namespace GarnoVik.App.Forms {
 
         protected override void OnHandleCreated(EventArgs e) {
             base.OnHandleCreated(e);
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;   // gdi32/user32 窗口区域只有 Windows 有
             // 关键：让无边框窗口自己圆角，而不是只靠 Pen.DrawPath 在容器内侧画一圈。
             IntPtr region = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, UiKit.Dpi(18), UiKit.Dpi(18));
             SetWindowRgn(Handle, region, true);

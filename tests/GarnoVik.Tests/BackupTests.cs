@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using GarnoVik.Core.App;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GarnoVik.Tests
+{
+    /// <summary>Demo data, clean-up and backup export/import through the API the settings page calls.</summary>
+    public class BackupTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_bak_" + Guid.NewGuid().ToString("N"));
+        private readonly AppHost _host;
+        private readonly ApiClient _api;
+
+        public BackupTests()
+        {
+            _host = AppHost.Start(new AppHostOptions
+            {
+                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = false,
+                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
+            });
+            _api = new ApiClient(_host.BaseUrl);
+            _api.Token = (string)_api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
+        }
+
+        public void Dispose()
+        {
+            _api.Dispose();
+            _host.Dispose();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private JArray Orders() { return (JArray)_api.Get("/api/order/list?date=" + DateTime.Now.ToString("yyyy-MM-dd")).Data; }
+
+        [Fact]
+        public void DataOperationsNeedTheLoginPassword()
+        {
+            ApiResult demo = _api.Post("/api/data/load-demo", new JObject { ["currentPassword"] = "123456" });
+            Assert.True(demo.Ok, demo.Message);
+            int orders = Orders().Count;
+            Assert.True(orders > 0);
+
+            ApiResult wrong = _api.Post("/api/data/clean-business", new JObject { ["currentPassword"] = "nope" });
+            Assert.False(wrong.Ok);
+            Assert.Equal(orders, Orders().Count);
+            Assert.False(_api.Post("/api/backup/snapshot", new JObject { ["kind"] = "manual" }).Ok);
+        }
+
+        [Fact]
+        public void AnExportImportedBackKeepsTheOrdersAndTheirTimes()
+        {
+            _api.Post("/api/data/load-demo", new JObject { ["currentPassword"] = "123456" });
+            JArray before = Orders();
+            string time = (string)before[0]["create_time"];
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d", time);
+
+            JObject export = (JObject)_api.Get("/api/backup/export?currentPassword=123456").Data;
+            Assert.True(_api.Post("/api/data/clean-business", new JObject { ["currentPassword"] = "123456" }).Ok);
+            Assert.Empty(Orders());
+
+            ApiResult import = _api.Post("/api/backup/import", new JObject { ["data"] = export["data"] });
+            Assert.True(import.Ok, import.Message);
+            JArray after = Orders();
+            Assert.Equal(before.Count, after.Count);
+            Assert.Equal(time, (string)after[0]["create_time"]);
+        }
+    }
+}
