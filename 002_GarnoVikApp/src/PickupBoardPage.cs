@@ -162,8 +162,8 @@ namespace GarnoVik.App
             _btnReady = UiKit.PrimaryButton("做好了，叫号", UiKit.Dpi(190), UiKit.Dpi(42), null);
             _btnReady.Font = UiKit.F(12f, FontStyle.Bold);
             // The action buttons are placed from ClientSize at construction time, into the
-            // 96-pixel bottom padding left by both panels. They are added after the panels, which
-            // keeps them above them.
+            // 96-pixel bottom padding left by both panels, and anchored to the bottom so they stay
+            // there. They are added after the panels and brought to the front, above them.
             _btnReady.Location = new Point(UiKit.Dpi(16), ClientSize.Height - UiKit.Dpi(80));
             _btnReady.Click += (s, e) => ReadyWhole();
 
@@ -179,10 +179,12 @@ namespace GarnoVik.App
             _btnBack.Location = new Point(UiKit.Dpi(486), ClientSize.Height - UiKit.Dpi(80));
             _btnBack.Click += (s, e) => Back();
 
-            Controls.Add(_btnReady);
-            Controls.Add(_btnItem);
-            Controls.Add(_btnRecall);
-            Controls.Add(_btnBack);
+            foreach (Button b in new[] { _btnReady, _btnItem, _btnRecall, _btnBack })
+            {
+                b.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
+                Controls.Add(b);
+                b.BringToFront();
+            }
         }
 
         public override void OnShowPage()

@@ -967,7 +967,7 @@ namespace GarnoVik.App
             // two-line block.
             e.PaintBackground(e.ClipBounds, true);
             bool sel = (e.State & DataGridViewElementStates.Selected) != 0;
-            DataGridViewCellStyle rowStyle = _bill.Rows[e.RowIndex].InheritedStyle;
+            DataGridViewCellStyle rowStyle = e.CellStyle;
             // When a row is selected, name and detail both take the selection fore colour so they
             // stay readable on the highlight. Otherwise the detail uses the muted sub-text colour.
             Color nameCol = sel ? rowStyle.SelectionForeColor : rowStyle.ForeColor;

@@ -479,6 +479,11 @@ namespace GarnoVik.App
             preset.Enabled = _session.HasPermission("BACK_SETTING_MODE");
             preset.Click += (s, e) => Preset();
             c.Controls.Add(preset);
+            Button qr = UiKit.Button("桌码出图", UiKit.Dpi(110), UiKit.Dpi(28), null);
+            qr.Location = new Point(UiKit.Dpi(222), UiKit.Dpi(146));
+            qr.Enabled = _session.HasPermission("BACK_TABLE");
+            qr.Click += (s, e) => PrintTableQr();
+            c.Controls.Add(qr);
             return c;
         }
 

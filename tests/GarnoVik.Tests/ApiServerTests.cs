@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -90,6 +91,18 @@ namespace GarnoVik.Tests
                 Assert.Equal(HttpStatusCode.Forbidden, send("/api/auth/login", login, "00"));
                 Assert.Equal(HttpStatusCode.Forbidden, send("/api/backup/import", "{}", null));
             }
+        }
+
+        [Fact]
+        public void ThePresetMenuReachesTheTableQrPageWithItsOptions()
+        {
+            _api.Token = (string)_api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
+            ApiResult preset = _api.Post("/api/settings/food/preset", new JObject { ["businessMode"] = "dinein" });
+            Assert.True(preset.Ok, preset.Message);
+            ApiResult menu = _api.Get("/api/customer/menu?t=A01");
+            Assert.True(menu.Ok, menu.Message);
+            JToken dish = menu.Data["categories"].SelectMany(c => c["dishes"]).First(d => (string)d["name"] == "宫保鸡丁");
+            Assert.Contains(dish["addons"], a => (string)a["name"] == "少油");
         }
 
         [Fact]

@@ -119,6 +119,15 @@ namespace GarnoVik.Tests
         }
 
         [Fact]
+        public void OrderListKeepsTimesAsTheServerWroteThem()
+        {
+            Order(new JObject { ["orderType"] = "takeout" }, Tea());
+            JToken time = Ok("/api/order/list", null)[0]["create_time"];
+            Assert.Equal(JTokenType.String, time.Type);
+            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd") + "T", (string)time);
+        }
+
+        [Fact]
         public void CancellingALineAndVoidingChangeTheTotals()
         {
             var o = Order(new JObject { ["orderType"] = "dinein", ["tableId"] = _table }, Noodle(), Tea());

@@ -239,8 +239,9 @@ namespace GarnoVik.Core.App
             try
             {
                 // An empty body parses as an empty object, giving Code "" and Data null instead of
-                // an error.
-                json = JObject.Parse(string.IsNullOrEmpty(text) ? "{}" : text);
+                // an error. Times stay the text the server sent (yyyy-MM-ddTHH:mm:ss.fff).
+                using (var reader = new JsonTextReader(new System.IO.StringReader(string.IsNullOrEmpty(text) ? "{}" : text)) { DateParseHandling = DateParseHandling.None })
+                    json = JObject.Load(reader);
             }
             catch (Exception e)
             {

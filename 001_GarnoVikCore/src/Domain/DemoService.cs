@@ -104,6 +104,8 @@ namespace GarnoVik.Core.Domain
                 catIds["小食"] = AddCategory(db, "小食", "bar", 50, n0);
                 catIds["套餐"] = AddCategory(db, "套餐", "kitchen", 60, n0);
 
+                // AddOptionsFor binds the built-in option groups by name, so they must exist first.
+                OptionService.SeedDefaults(db);
                 var dishIds = new Dictionary<string, long>();
                 foreach (var d in DishSeed)
                 {
@@ -420,6 +422,7 @@ namespace GarnoVik.Core.Domain
                 var now = Biz.Now();
                 tableCount = PresetTables(db, mode, now);
 
+                OptionService.SeedDefaults(db);
                 var dishIds = new Dictionary<string, long>();
                 foreach (var d in DishSeed)
                 {
