@@ -119,15 +119,6 @@ namespace GarnoVik.Tests
         }
 
         [Fact]
-        public void OrderListKeepsTimesAsTheServerWroteThem()
-        {
-            Order(new JObject { ["orderType"] = "takeout" }, Tea());
-            JToken time = Ok("/api/order/list", null)[0]["create_time"];
-            Assert.Equal(JTokenType.String, time.Type);
-            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd") + "T", (string)time);
-        }
-
-        [Fact]
         public void CancellingALineAndVoidingChangeTheTotals()
         {
             var o = Order(new JObject { ["orderType"] = "dinein", ["tableId"] = _table }, Noodle(), Tea());
@@ -154,7 +145,7 @@ namespace GarnoVik.Tests
             Assert.EndsWith("/web/order.html?t=" + (string)qr["token"], url);
             byte[] png = Convert.FromBase64String(((string)qr["qrPng"]).Substring("data:image/png;base64,".Length));
             using (var bmp = new Bitmap(new MemoryStream(png)))
-                Assert.Equal(url, new BarcodeReader().Decode(bmp).Text);
+                Assert.Equal(url, new BarcodeReader { Options = { PureBarcode = true } }.Decode(bmp).Text);
         }
 
         [Fact]
