@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using GarnoVik.Core.App;
 using GarnoVik.Core.Http;
 using Newtonsoft.Json.Linq;
@@ -15,35 +13,10 @@ namespace GarnoVik.Tests
     /// <summary>The program's own start serves the API on 127.0.0.1, driven through ApiClient as the app does.</summary>
     public class ApiServerTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_api_" + Guid.NewGuid().ToString("N"));
-        private readonly AppHost _host;
-        private readonly ApiClient _api;
+        private readonly Shop _shop = new Shop(signIn: false);
+        private ApiClient _api => _shop.Api;
 
-        public ApiServerTests()
-        {
-            _host = AppHost.Start(new AppHostOptions
-            {
-                DataDir = _dir, Port = FreePort(), CloudEnabled = false,
-                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
-            });
-            _api = new ApiClient(_host.BaseUrl);
-        }
-
-        public void Dispose()
-        {
-            _api.Dispose();
-            _host.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
+        public void Dispose() { _shop.Dispose(); }
 
         [Fact]
         public void SeededAccountSignsInAndItsTokenOpensTheMenu()
@@ -80,7 +53,7 @@ namespace GarnoVik.Tests
             {
                 Func<string, string, string, HttpStatusCode> send = (path, body, sign) =>
                 {
-                    var m = new HttpRequestMessage(HttpMethod.Post, _host.BaseUrl + path) { Content = new StringContent(body) };
+                    var m = new HttpRequestMessage(HttpMethod.Post, _shop.Host.BaseUrl + path) { Content = new StringContent(body) };
                     string ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
                     m.Headers.Add(ApiServer.RelayTimestampHeader, ts);
                     m.Headers.Add(ApiServer.RelaySignatureHeader, sign ?? RelayInternalAuth.Sign("POST", path, ts, body));
@@ -96,7 +69,7 @@ namespace GarnoVik.Tests
         [Fact]
         public void ThePresetMenuReachesTheTableQrPageWithItsOptions()
         {
-            _api.Token = (string)_api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
+            _shop.SignIn();
             ApiResult preset = _api.Post("/api/settings/food/preset", new JObject { ["businessMode"] = "dinein" });
             Assert.True(preset.Ok, preset.Message);
             ApiResult menu = _api.Get("/api/customer/menu?t=A01");
@@ -108,13 +81,13 @@ namespace GarnoVik.Tests
         [Fact]
         public void ATakenPortMovesTheServerToTheNextOne()
         {
-            var db = GarnoVik.Core.Db.SqliteDatabase.Open(Path.Combine(_dir, "second.db"));
+            var db = GarnoVik.Core.Db.SqliteDatabase.Open(Path.Combine(_shop.Dir, "second.db"));
             var m = new GarnoVik.Core.Db.DbManager(db);
             m.Init();
             using (var second = new ApiServer(new GarnoVik.Core.Db.RunConfig(db), m, new TokenStore(null, null)))
             {
-                int bound = PortGuard.StartWithFallback((ip, p) => second.Start(ip, p), "127.0.0.1", _host.Port, 5);
-                Assert.Equal(_host.Port + 1, bound);
+                int bound = PortGuard.StartWithFallback((ip, p) => second.Start(ip, p), "127.0.0.1", _shop.Host.Port, 5);
+                Assert.Equal(_shop.Host.Port + 1, bound);
             }
             m.Dispose();
         }

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using GarnoVik.Core.App;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -10,27 +8,10 @@ namespace GarnoVik.Tests
     /// <summary>Demo data, clean-up and backup export/import through the API the settings page calls.</summary>
     public class BackupTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_bak_" + Guid.NewGuid().ToString("N"));
-        private readonly AppHost _host;
-        private readonly ApiClient _api;
+        private readonly Shop _shop = new Shop();
+        private ApiClient _api => _shop.Api;
 
-        public BackupTests()
-        {
-            _host = AppHost.Start(new AppHostOptions
-            {
-                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = false,
-                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
-            });
-            _api = new ApiClient(_host.BaseUrl);
-            _api.Token = (string)_api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
-        }
-
-        public void Dispose()
-        {
-            _api.Dispose();
-            _host.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
+        public void Dispose() { _shop.Dispose(); }
 
         private JArray Orders() { return (JArray)_api.Get("/api/order/list?date=" + DateTime.Now.ToString("yyyy-MM-dd")).Data; }
 

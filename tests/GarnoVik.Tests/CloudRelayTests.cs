@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -15,35 +13,23 @@ namespace GarnoVik.Tests
     /// <summary>远程协助：AppHost 起的 RelayClient 向 stubs/cloud_relay.py 注册、上报心跳，并把中转来的请求交给本机 API。</summary>
     public class CloudRelayTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_cloud_" + Guid.NewGuid().ToString("N"));
+        private readonly Shop _shop = new Shop();
         private readonly Process _relay;
         private readonly int _relayPort;
         private readonly string _saasUrl;
 
         public CloudRelayTests()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "cloud_relay.py"))) dir = Path.GetDirectoryName(dir);
-            _relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "cloud_relay.py") + "\" 0 0")
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            _relayPort = int.Parse(_relay.StandardOutput.ReadLine().Substring("relay listening on 127.0.0.1:".Length));
+            _relay = Shop.Stub("cloud_relay.py", out string relay, "0 0");
+            _relayPort = int.Parse(relay.Substring("127.0.0.1:".Length));
             _saasUrl = _relay.StandardOutput.ReadLine().Substring("saas listening on ".Length);
         }
 
         public void Dispose()
         {
+            _shop.Dispose();
             try { _relay.Kill(); } catch (InvalidOperationException) { }
             _relay.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
-
-        private AppHostOptions Options(bool cloud)
-        {
-            return new AppHostOptions
-            {
-                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = cloud,
-                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
-            };
         }
 
         private JObject Relay(HttpClient http, string method, string path, string body)
@@ -57,15 +43,10 @@ namespace GarnoVik.Tests
         public void TheShopRegistersBeatsAndAnswersRelayedRequestsWithItsLocalAnswers()
         {
             // The cloud settings are saved through the API, as the settings page saves them.
-            using (AppHost first = AppHost.Start(Options(false)))
-            using (var api = new ApiClient(first.BaseUrl))
-            {
-                api.Token = (string)api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
-                ApiResult saved = api.Post("/api/settings/cloud", new JObject { ["saasUrl"] = _saasUrl, ["relayHost"] = "127.0.0.1", ["relayPort"] = _relayPort.ToString() });
-                Assert.True(saved.Ok, saved.Message);
-            }
+            _shop.Ok("/api/settings/cloud", new JObject { ["saasUrl"] = _saasUrl, ["relayHost"] = "127.0.0.1", ["relayPort"] = _relayPort.ToString() });
 
-            using (AppHost host = AppHost.Start(Options(true)))
+            _shop.Start(cloud: true);
+            AppHost host = _shop.Host;
             using (var http = new HttpClient())
             {
                 JObject seen = null;

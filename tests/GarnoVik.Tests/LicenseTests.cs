@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Text;
-using GarnoVik.Core.App;
 using GarnoVik.Core.Http;
 using GarnoVik.Core.License;
 using Newtonsoft.Json.Linq;
@@ -14,31 +11,22 @@ namespace GarnoVik.Tests
     /// <summary>The trial, activation and the licence server, as LoginForm reaches them: HttpLicenseRepository over the API AppHost.Start serves.</summary>
     public class LicenseTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_lic_" + Guid.NewGuid().ToString("N"));
-        private AppHost _host;
+        private Shop _shop;
         private HttpLicenseRepository _repo;
 
+        /// <summary>Starts the shop, or starts it again over the same data; the licence reads this machine's own parts.</summary>
         private void Start()
         {
-            _host = AppHost.Start(new AppHostOptions
-            {
-                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = false, InstalledPrinters = new List<string>()
-            });
-            _repo = new HttpLicenseRepository(new ApiClient(_host.BaseUrl));
-        }
-
-        private void Stop()
-        {
-            if (_host == null) return;
-            _repo.Dispose();
-            _host.Dispose();
-            _host = null;
+            if (_shop == null) _shop = new Shop(signIn: false, device: null);
+            else _shop.Start();
+            _repo = new HttpLicenseRepository(_shop.Api);
         }
 
         public void Dispose()
         {
-            Stop();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
+            if (_shop == null) return;
+            _repo.Dispose();
+            _shop.Dispose();
         }
 
         private static string B64Url(byte[] b)
@@ -54,7 +42,7 @@ namespace GarnoVik.Tests
             Assert.Equal("TRIAL", s.Status);
             Assert.Equal(30, s.TrialDaysLeft);
             Assert.Equal(MachineCode.Of(new[] { WindowsFingerprint.Collect() }), s.MachineCode);
-            Assert.Equal(s.MachineCode, _host.MachineCode);
+            Assert.Equal(s.MachineCode, _shop.Host.MachineCode);
 
             string payload = "{\"t\":\"LICENSE\",\"mc\":\"" + s.MachineCode + "\",\"kind\":\"PERPETUAL\"}";
             string code = "QD1." + B64Url(Encoding.UTF8.GetBytes(payload)) + "." + B64Url(new byte[256]);
@@ -62,7 +50,6 @@ namespace GarnoVik.Tests
             Assert.Equal("授权码校验失败（非本系统签发），请联系服务商", ex.Message);
             Assert.Equal("授权码格式不正确，请核对后重新输入", Assert.Throws<LicenseException>(() => _repo.Activate("QD1-123")).Message);
 
-            Stop();
             Start();
             LicenseInfo again = _repo.Status();
             Assert.Equal("TRIAL", again.Status);
@@ -73,15 +60,10 @@ namespace GarnoVik.Tests
         public void LicenceServerStandInRefusesApplyAndReset()
         {
             Start();
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "license_server.py"))) dir = Path.GetDirectoryName(dir);
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "license_server.py") + "\" 0")
-            { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var stub = Process.Start(psi))
+            using (var stub = Shop.Stub("license_server.py", out string url))
             {
                 try
                 {
-                    string url = stub.StandardOutput.ReadLine().Substring("listening on ".Length);
                     _repo.SetServerUrl(url);
                     LicenseInfo info = _repo.SaveShopInfo("测试店", "13800000000");
                     Assert.True(info.Applied());

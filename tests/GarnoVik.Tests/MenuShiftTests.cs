@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using GarnoVik.Core.App;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -10,34 +8,11 @@ namespace GarnoVik.Tests
     /// <summary>做法口味绑定与交班：按菜品编辑窗、交班页的调用方式走 AppHost 的本机 API。</summary>
     public class MenuShiftTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_menushift_" + Guid.NewGuid().ToString("N"));
-        private readonly AppHost _host;
-        private readonly ApiClient _api;
+        private readonly Shop _shop = new Shop();
 
-        public MenuShiftTests()
-        {
-            _host = AppHost.Start(new AppHostOptions
-            {
-                DataDir = _dir, Port = ApiServerTests.FreePort(), CloudEnabled = false,
-                InstalledPrinters = new List<string>(), DevicePartsProbe = () => "test-device"
-            });
-            _api = new ApiClient(_host.BaseUrl);
-            _api.Token = (string)Ok("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" })["token"];
-        }
+        public void Dispose() { _shop.Dispose(); }
 
-        public void Dispose()
-        {
-            _api.Dispose();
-            _host.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
-
-        private JToken Ok(string path, JObject body)
-        {
-            ApiResult r = body == null ? _api.Get(path) : _api.Post(path, body);
-            Assert.True(r.Ok, path + ": " + r.Message);
-            return r.Data;
-        }
+        private JToken Ok(string path, JObject body) { return _shop.Ok(path, body); }
 
         private long Dish(string name, double price)
         {
@@ -73,7 +48,7 @@ namespace GarnoVik.Tests
             Assert.Equal(40.0, (double)cur["summary"]["salePayable"]);
             Assert.Equal(20.0, (double)cur["summary"]["cashSales"]);
 
-            Assert.Equal(400, _api.Post("/api/shift/close", new JObject { ["countedCash"] = 215 }).HttpStatus);
+            Assert.Equal(400, _shop.Api.Post("/api/shift/close", new JObject { ["countedCash"] = 215 }).HttpStatus);
             var closed = Ok("/api/shift/close", new JObject { ["countedCash"] = 215, ["confirmDiff"] = true });
             Assert.Equal(-5.0, (double)closed["shift"]["diff_cash"]);
             Assert.False((bool)Ok("/api/shift/current", null)["open"]);

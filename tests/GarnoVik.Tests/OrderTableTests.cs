@@ -2,12 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using GarnoVik.Core;
-using GarnoVik.Core.App;
-using GarnoVik.Core.Db;
-using GarnoVik.Core.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZXing;
@@ -17,28 +11,11 @@ namespace GarnoVik.Tests
     /// <summary>点菜、桌台、订单查询与桌码：按收银端的调用方式走本机 API。</summary>
     public class OrderTableTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_order_" + Guid.NewGuid().ToString("N"));
-        private readonly DbManager _m;
-        private readonly ApiServer _server;
-        private readonly ApiClient _api;
+        private readonly Shop _shop = new Shop();
         private readonly long _noodle, _tea, _table;
 
         public OrderTableTests()
         {
-            Directory.CreateDirectory(_dir);
-            var db = SqliteDatabase.Open(Path.Combine(_dir, "pos.db"));
-            _m = new DbManager(db);
-            _m.Init();
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            _server = new ApiServer(new RunConfig(db), _m, new TokenStore(null, null));
-            _server.SetDataDir(_dir);
-            _server.Start("127.0.0.1", port);
-            _api = new ApiClient("http://127.0.0.1:" + port);
-            _api.Token = (string)Ok("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" })["token"];
-
             long cat = (long)Ok("/api/menu/category", new JObject { ["name"] = "面食" })["id"];
             Ok("/api/menu/option-group", new JObject { ["name"] = "辣度", ["kind"] = "taste", ["items"] = new JArray { new JObject { ["name"] = "加辣", ["extraPrice"] = 1 } } });
             _noodle = (long)Ok("/api/menu/dish", new JObject { ["name"] = "牛肉面", ["categoryId"] = cat, ["price"] = 20, ["memberPrice"] = 18,
@@ -47,20 +24,9 @@ namespace GarnoVik.Tests
             _table = (long)Ok("/api/table", new JObject { ["name"] = "A01" })["id"];
         }
 
-        public void Dispose()
-        {
-            _api.Dispose();
-            _server.Dispose();
-            _m.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
+        public void Dispose() { _shop.Dispose(); }
 
-        private JToken Ok(string path, JObject body)
-        {
-            ApiResult r = body == null ? _api.Get(path) : _api.Post(path, body);
-            Assert.True(r.Ok, path + ": " + r.Message);
-            return r.Data;
-        }
+        private JToken Ok(string path, JObject body) { return _shop.Ok(path, body); }
 
         private JObject Order(JObject body, params JObject[] items)
         {
@@ -124,7 +90,7 @@ namespace GarnoVik.Tests
             var o = Order(new JObject { ["orderType"] = "dinein", ["tableId"] = _table }, Noodle(), Tea());
             string no = (string)o["order_no"];
             var cancel = new JObject { ["orderNo"] = no, ["itemId"] = Line(o, _tea)["id"], ["reason"] = "点错", ["adminPassword"] = "654321" };
-            Assert.Equal(403, _api.Post("/api/order/cancel-item", cancel).HttpStatus);
+            Assert.Equal(403, _shop.Api.Post("/api/order/cancel-item", cancel).HttpStatus);
             cancel["adminPassword"] = "123456";
             Assert.True((bool)Ok("/api/order/cancel-item", cancel)["cancelled"]);
             Assert.False((bool)Ok("/api/order/cancel-item", cancel)["cancelled"]);
@@ -166,15 +132,15 @@ namespace GarnoVik.Tests
         {
             var o = Order(new JObject { ["orderType"] = "takeout" }, Noodle(), Tea());
             string no = (string)o["order_no"];
-            Assert.Equal(400, _api.Post("/api/order/status", new JObject { ["orderNo"] = no, ["status"] = "settled" }).HttpStatus);
+            Assert.Equal(400, _shop.Api.Post("/api/order/status", new JObject { ["orderNo"] = no, ["status"] = "settled" }).HttpStatus);
             Assert.Equal("making", (string)Ok("/api/order/status", new JObject { ["orderNo"] = no, ["status"] = "served", ["itemId"] = Line(o, _tea)["id"] })["status"]);
             Assert.Equal("served", (string)Ok("/api/order/status", new JObject { ["orderNo"] = no, ["status"] = "served" })["status"]);
 
             Ok("/api/checkout/pay", new JObject { ["orderNo"] = no });
-            var again = _api.Post("/api/order/status", new JObject { ["orderNo"] = no, ["status"] = "making" });
+            var again = _shop.Api.Post("/api/order/status", new JObject { ["orderNo"] = no, ["status"] = "making" });
             Assert.Equal(400, again.HttpStatus);
             Assert.Equal("该单已结账", again.Message);
-            Assert.Equal(400, _api.Post("/api/order/void", new JObject { ["orderNo"] = no }).HttpStatus);
+            Assert.Equal(400, _shop.Api.Post("/api/order/void", new JObject { ["orderNo"] = no }).HttpStatus);
         }
     }
 }

@@ -6,9 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using GarnoVik.Core.App;
-using GarnoVik.Core.Db;
-using GarnoVik.Core.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,43 +17,18 @@ namespace GarnoVik.Tests
     /// </summary>
     public class PrintingTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_print_" + Guid.NewGuid().ToString("N"));
-        private readonly DbManager _m;
-        private readonly ApiServer _server;
-        private readonly ApiClient _api;
+        private readonly Shop _shop = new Shop();
         private TcpListener _printer;
         private readonly BlockingCollection<byte[]> _jobs = new BlockingCollection<byte[]>();
         private static readonly Encoding Gbk = Encoding.GetEncoding("GBK");
 
-        public PrintingTests()
-        {
-            Directory.CreateDirectory(_dir);
-            var db = SqliteDatabase.Open(Path.Combine(_dir, "pos.db"));
-            _m = new DbManager(db);
-            _m.Init();
-            _server = new ApiServer(new RunConfig(db), _m, new TokenStore(null, null));
-            _server.SetDataDir(_dir);
-            int port = ApiServerTests.FreePort();
-            _server.Start("127.0.0.1", port);
-            _api = new ApiClient("http://127.0.0.1:" + port);
-            _api.Token = (string)Ok("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" })["token"];
-        }
-
         public void Dispose()
         {
             if (_printer != null) _printer.Stop();
-            _api.Dispose();
-            _server.Dispose();
-            _m.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
+            _shop.Dispose();
         }
 
-        private JToken Ok(string path, JObject body)
-        {
-            ApiResult r = body == null ? _api.Get(path) : _api.Post(path, body);
-            Assert.True(r.Ok, path + ": " + r.Message);
-            return r.Data;
-        }
+        private JToken Ok(string path, JObject body) { return _shop.Ok(path, body); }
 
         /// <summary>网口打印机：每个连接收到的字节算一张票。</summary>
         private void StartPrinter()
@@ -149,7 +121,7 @@ namespace GarnoVik.Tests
         [Fact]
         public void DriverPrinterPrintsThroughTheSpoolerAndAMissingOneFailsWithItsName()
         {
-            string spool = Path.Combine(_dir, "spool");
+            string spool = Path.Combine(_shop.Dir, "spool");
             Environment.SetEnvironmentVariable("WINSPOOL_STUB_DIR", spool);
             Assert.Contains("POS-80 Receipt", GarnoVik.Core.Print.PrinterDiscovery.InstalledPrinters());
             long front = Printer("front", "winspool", "POS-80 Receipt");

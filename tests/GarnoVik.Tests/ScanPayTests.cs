@@ -1,12 +1,8 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using GarnoVik.Core;
 using GarnoVik.Core.App;
 using GarnoVik.Core.Db;
-using GarnoVik.Core.Http;
 using GarnoVik.Core.Pay;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -23,55 +19,26 @@ namespace GarnoVik.Tests
             + "nXhe7n5lAJlhymB/UHK4DKHWN/YSzCy3AiEA1q0BvDyEbCZiGlw6p3w6Zg7xPSvzVHhNFtKHgM1JTHUCIDTL97vugthH1PTUXafO4Qk5+KCiqXZViXgHezpsT9ahAiBX"
             + "RJVK9goRKG6ch/YjJFXi4AivTuIU6EkJ/xjEWlPfQw==\n-----END RSA PRIVATE KEY-----";
 
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gv_pay_" + Guid.NewGuid().ToString("N"));
-        private readonly DbManager _m;
-        private readonly ApiServer _server;
-        private readonly ApiClient _api;
+        private readonly Shop _shop = new Shop();
         private readonly Process _gate;
         private readonly string _gateUrl;
         private readonly long _dish;
 
         public ScanPayTests()
         {
-            Directory.CreateDirectory(_dir);
-            var db = SqliteDatabase.Open(Path.Combine(_dir, "pos.db"));
-            _m = new DbManager(db);
-            _m.Init();
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            _server = new ApiServer(new RunConfig(db), _m, new TokenStore(null, null));
-            _server.SetDataDir(_dir);
-            _server.Start("127.0.0.1", port);
-            _api = new ApiClient("http://127.0.0.1:" + port);
-            _api.Token = (string)Ok("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" })["token"];
             long cat = (long)Ok("/api/menu/category", new JObject { ["name"] = "饮品" })["id"];
             _dish = (long)Ok("/api/menu/dish", new JObject { ["name"] = "柠檬茶", ["categoryId"] = cat, ["price"] = 12.34 })["id"];
-
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "paygate.py"))) dir = Path.GetDirectoryName(dir);
-            _gate = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "paygate.py") + "\" 0")
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            _gateUrl = _gate.StandardOutput.ReadLine().Substring("listening on ".Length);
+            _gate = Shop.Stub("paygate.py", out _gateUrl);
         }
 
         public void Dispose()
         {
             try { _gate.Kill(); } catch (InvalidOperationException) { }
             _gate.Dispose();
-            _api.Dispose();
-            _server.Dispose();
-            _m.Dispose();
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
+            _shop.Dispose();
         }
 
-        private JToken Ok(string path, JObject body)
-        {
-            ApiResult r = body == null ? _api.Get(path) : _api.Post(path, body);
-            Assert.True(r.Ok, path + ": " + r.Message);
-            return r.Data;
-        }
+        private JToken Ok(string path, JObject body) { return _shop.Ok(path, body); }
 
         private void GatewayPays(string orderId)
         {
@@ -102,7 +69,8 @@ namespace GarnoVik.Tests
             Assert.Equal("微信", method);
             Ok("/api/checkout/pay", new JObject { ["orderNo"] = no, ["payments"] = new JArray { new JObject { ["method"] = method, ["amount"] = 12.34, ["refNo"] = orderId } } });
             Assert.Equal("settled", (string)Ok("/api/order/detail?orderNo=" + no, null)["status"]);
-            Assert.Equal(method, _m.Db().Scalar("SELECT method FROM order_payments WHERE order_no = ? AND ref_no = ?", no, orderId));
+            using (var db = SqliteDatabase.Open(_shop.Host.DbPath))
+                Assert.Equal(method, db.Scalar("SELECT method FROM order_payments WHERE order_no = ? AND ref_no = ?", no, orderId));
         }
 
         [Fact]
@@ -135,13 +103,13 @@ namespace GarnoVik.Tests
         [Fact]
         public void MissingMerchantNumberIsRefused()
         {
-            ApiResult r = _api.Post("/api/settings/lakala", new JObject { ["termNo"] = "T001", ["url"] = _gateUrl });
+            ApiResult r = _shop.Api.Post("/api/settings/lakala", new JObject { ["termNo"] = "T001", ["url"] = _gateUrl });
             Assert.Equal(400, r.HttpStatus);
             Assert.Equal("商户号不能为空", r.Message);
             Assert.Equal("", (string)Ok("/api/pay/scan-provider", null)["provider"]);
-            r = _api.Post("/api/pay/scan", new JObject { ["amount"] = 1, ["authCode"] = "134567890123456789" });
+            r = _shop.Api.Post("/api/pay/scan", new JObject { ["amount"] = 1, ["authCode"] = "134567890123456789" });
             Assert.Equal("还未配置收款通道，请到「系统设置→支付对接」填写拉卡拉或易宝商户号", r.Message);
-            r = _api.Post("/api/pay/lakala/authcode", new JObject { ["amount"] = 1, ["authCode"] = "134567890123456789" });
+            r = _shop.Api.Post("/api/pay/lakala/authcode", new JObject { ["amount"] = 1, ["authCode"] = "134567890123456789" });
             Assert.Equal("还未配置拉卡拉商户号和终端号，请到「系统设置→支付对接」填写", r.Message);
         }
     }

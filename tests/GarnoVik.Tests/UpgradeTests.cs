@@ -1,12 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using GarnoVik.Core.App;
-using GarnoVik.Core.Db;
-using GarnoVik.Core.Http;
 using GarnoVik.Core.Upgrade;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -49,32 +45,17 @@ namespace GarnoVik.Tests
         [Fact]
         public void CheckReadsTheManifestOnTheLicenceServerAndDownloadsThePackage()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "gv_upg_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(dir, "prod"));
-            File.WriteAllText(Path.Combine(dir, "prod", "version.json"),
-                    "{\"versionCode\":20465,\"versionName\":\"2.4.65\",\"changelog\":\"修复打印\"}");
-            File.WriteAllBytes(Path.Combine(dir, "prod", "setup.exe"), new byte[] { (byte)'M', (byte)'Z', 1, 2 });
-            string stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(stubs, "stubs", "license_server.py"))) stubs = Path.GetDirectoryName(stubs);
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(stubs, "stubs", "license_server.py") + "\" 0")
-            { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["UPGRADE_DIR"] = dir;
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var db = SqliteDatabase.Open(Path.Combine(dir, "pos.db"));
-            var m = new DbManager(db);
-            m.Init();
-            using (var stub = Process.Start(psi))
-            using (var server = new ApiServer(new RunConfig(db), m, new TokenStore(null, null)))
-            using (var api = new ApiClient("http://127.0.0.1:" + port))
+            using (var shop = new Shop(signIn: false))
+            using (var stub = Shop.Stub("license_server.py", out string url, upgradeDir: shop.Dir))
             {
                 try
                 {
-                    server.SetDataDir(dir);
-                    server.Start("127.0.0.1", port);
-                    string url = stub.StandardOutput.ReadLine().Substring("listening on ".Length);
+                    string dir = shop.Dir;
+                    Directory.CreateDirectory(Path.Combine(dir, "prod"));
+                    File.WriteAllText(Path.Combine(dir, "prod", "version.json"),
+                            "{\"versionCode\":20465,\"versionName\":\"2.4.65\",\"changelog\":\"修复打印\"}");
+                    File.WriteAllBytes(Path.Combine(dir, "prod", "setup.exe"), new byte[] { (byte)'M', (byte)'Z', 1, 2 });
+                    ApiClient api = shop.Api;
                     Assert.True(api.Post("/api/license/server-url", new JObject { ["serverUrl"] = url + "/" }).Ok);
 
                     JObject r = (JObject)api.Get("/api/upgrade/login-check?versionCode=20464").Data;
@@ -93,7 +74,7 @@ namespace GarnoVik.Tests
                     Assert.True((bool)r["checked"] && !(bool)r["needUpdate"]);
 
                     // test 通道没有发布信息 → 前台预检改用 prod；/check 的 test 通道另需口令
-                    api.Token = (string)api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data["token"];
+                    shop.SignIn();
                     Assert.True(api.Post("/api/settings/upgrade-channel", new JObject { ["channel"] = "test",
                             ["password"] = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) }).Ok);
                     Assert.Equal("prod", (string)api.Get("/api/upgrade/front-check?versionCode=20464").Data["channel"]);
@@ -109,8 +90,6 @@ namespace GarnoVik.Tests
                     if (!stub.HasExited) stub.Kill();
                 }
             }
-            m.Dispose();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }
 }
