@@ -67,6 +67,8 @@ namespace GarnoVik.Tests
                 JObject login = Relay(http, "POST", "/api/auth/login", "{\"username\":\"admin\",\"password\":\"123456\"}");
                 Assert.Equal(200, (int)login["statusCode"]);
                 Assert.Equal("admin", (string)JObject.Parse((string)login["body"])["data"]["username"]);
+                // The shop signs what it forwards, so its API logs that sign-in as relayed, not as its own.
+                Assert.EndsWith("IP relay", (string)_shop.Ok("/api/operationlog/list?action=auth.login", null)[0]["detail"]);
 
                 JObject denied = Relay(http, "POST", "/api/backup/import", "{}");
                 Assert.Equal(403, (int)denied["statusCode"]);
