@@ -78,14 +78,7 @@ namespace GarnoVik.Core
             return long.TryParse(t.ToString().Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out l) ? l : def;
         }
 
-        public double BodyDouble(string key, double def)
-        {
-            JToken t = Body[key];
-            if (t == null || t.Type == JTokenType.Null) return def;
-            if (t.Type == JTokenType.Integer || t.Type == JTokenType.Float) return t.Value<double>();
-            double d;
-            return double.TryParse(t.ToString().Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : def;
-        }
+        public double BodyDouble(string key, double def) { return Domain.Biz.JNum(Body, key, def); }
 
         /// <summary>布尔字段：JSON 布尔、非零整数、"1"/"true" 为真；缺失返回 def。</summary>
         public bool BodyBool(string key, bool def)
