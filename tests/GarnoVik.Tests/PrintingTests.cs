@@ -119,6 +119,23 @@ namespace GarnoVik.Tests
         }
 
         [Fact]
+        public void CheckoutOfTwoCupsPrintsTwoStickersEachAtTheUnitPrice()
+        {
+            StartPrinter();
+            Printer("label", "tcp", "127.0.0.1");
+            Ok("/api/print/cup-config", new JObject { ["enabled"] = true });
+            long dish = (long)Ok("/api/menu/dish", new JObject { ["name"] = "酸梅汤", ["price"] = 6 })["id"];
+            string no = (string)Ok("/api/order", new JObject { ["orderType"] = "takeout", ["items"] = new JArray { new JObject { ["dishId"] = dish, ["qty"] = 2 } } })["order_no"];
+            Ok("/api/checkout/pay", new JObject { ["orderNo"] = no, ["payments"] = new JArray { new JObject { ["method"] = "现金", ["amount"] = 12 } } });
+            for (int i = 0; i < 2; i++)
+            {
+                string tspl = NextJob();
+                Assert.Contains("酸梅汤", tspl);
+                Assert.Contains("6.00", tspl);
+            }
+        }
+
+        [Fact]
         public void DriverPrinterPrintsThroughTheSpoolerAndAMissingOneFailsWithItsName()
         {
             string spool = Path.Combine(_shop.Dir, "spool");

@@ -845,7 +845,7 @@ public static class PrintService
                     qty = 20;
                 }
                 JObject sheet = CupSheet(pickup, name, it.GetString("spec_text"), it.GetString("addon_text"),
-                    it.GetString("remark"), it.GetDouble("price") / Math.Max(1, it.GetDouble("qty")), orderNo, time);
+                    it.GetString("remark"), it.GetDouble("amount") / Math.Max(1, it.GetDouble("qty")), orderNo, time);
                 for (int i = 0; i < qty; i++)
                 {
                     // The same JObject is added qty times. Each one is rendered separately below,
