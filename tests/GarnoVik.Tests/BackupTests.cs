@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using GarnoVik.Core.App;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,15 +31,19 @@ namespace GarnoVik.Tests
         }
 
         [Fact]
-        public void AnExportImportedBackKeepsTheOrdersAndTheirTimes()
+        public void AnExportImportedBackAfterResetKeepsOrdersTheirTimesOptionGroupsAndComboGroups()
         {
             _api.Post("/api/data/load-demo", new JObject { ["currentPassword"] = "123456" });
             JArray before = Orders();
             string time = (string)before[0]["create_time"];
             Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d", time);
+            string options = _shop.Ok("/api/menu/dish-option-groups?dishId=1", null).ToString();
+            Assert.NotEmpty(JObject.Parse(options)["groupNames"]);
+            long combo = (long)_shop.Ok("/api/menu/dish", new JObject { ["name"] = "双人套餐", ["price"] = 58, ["isCombo"] = true,
+                ["comboGroups"] = new JArray { new JObject { ["name"] = "主菜", ["pickCount"] = 1, ["items"] = new JArray { new JObject { ["dishId"] = 1 }, new JObject { ["dishId"] = 2 } } } } })["id"];
 
             JObject export = (JObject)_api.Get("/api/backup/export?currentPassword=123456").Data;
-            Assert.True(_api.Post("/api/data/clean-business", new JObject { ["currentPassword"] = "123456" }).Ok);
+            Assert.True(_api.Post("/api/data/reset-all", new JObject { ["currentPassword"] = "123456" }).Ok);
             Assert.Empty(Orders());
 
             ApiResult import = _api.Post("/api/backup/import", new JObject { ["data"] = export["data"] });
@@ -46,6 +51,10 @@ namespace GarnoVik.Tests
             JArray after = Orders();
             Assert.Equal(before.Count, after.Count);
             Assert.Equal(time, (string)after[0]["create_time"]);
+            Assert.Equal(options, _shop.Ok("/api/menu/dish-option-groups?dishId=1", null).ToString());
+            JToken groups = _shop.Ok("/api/menu/dish/" + combo, null)["comboGroups"];
+            Assert.Equal("主菜", (string)groups.Single()["name"]);
+            Assert.Equal(2, groups.Single()["items"].Count());
         }
     }
 }

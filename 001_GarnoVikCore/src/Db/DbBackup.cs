@@ -13,7 +13,8 @@ namespace GarnoVik.Core.Db
         /// <summary>备份与恢复涉及的业务表集合。新增业务表时必须在此同步，避免数据静默丢失。</summary>
         public static readonly IList<string> Tables = new List<string>
         {
-            "areas","dining_tables","categories","dishes","dish_specs","dish_addons","combo_items","price_periods",
+            "areas","dining_tables","categories","dishes","dish_specs","dish_addons","dish_option_groups","combo_groups","combo_items",
+            "option_groups","option_items","price_periods",
             "materials","dish_bom","material_flow","orders","order_items","order_payments","refunds","refund_items",
             "printers","print_rules","calls","shifts","member_categories","members","points_flow","balance_flow",
             "recharges","rules","coupons","pay_methods","users","roles","role_permissions",
