@@ -37,7 +37,7 @@ namespace GarnoVik.App
         private string _currentNo = "";
         private string _currentOrderNo = "";
 
-        public CallScreenForm(ApiClient api, Session session)
+        public CallScreenForm(ApiClient api, Session session, string dataDir)
         {
             _api = api; _session = session;
             Text = "叫号大屏";
@@ -69,7 +69,18 @@ namespace GarnoVik.App
             _chkVoice.Text = "语音播报"; _chkVoice.Font = UiKit.F(10.5f); _chkVoice.ForeColor = Color.White;
             _chkVoice.AutoSize = true; _chkVoice.Checked = Voice.Enabled;
             _chkVoice.Location = new Point(UiKit.Dpi(176), UiKit.Dpi(16));
-            _chkVoice.CheckedChanged += (s, e) => Voice.Enabled = _chkVoice.Checked;
+            _chkVoice.CheckedChanged += (s, e) =>
+            {
+                Voice.Enabled = _chkVoice.Checked;
+                try
+                {
+                    var prefs = new UiPrefs(dataDir);
+                    prefs.Load();
+                    prefs.VoiceAnnounce = _chkVoice.Checked;
+                    prefs.Save();
+                }
+                catch (System.Exception) { }
+            };
 
             _vol.Minimum = 0; _vol.Maximum = 100; _vol.Value = Voice.Volume;
             _vol.Width = UiKit.Dpi(160);

@@ -557,7 +557,7 @@ namespace GarnoVik.App
         private void OpenCallScreen()
         {
             if (_callScreen == null || _callScreen.IsDisposed)
-                _callScreen = new CallScreenForm(_api, _session);
+                _callScreen = new CallScreenForm(_api, _session, _host.DataDir);
             if (!_callScreen.Visible) _callScreen.Show(this);
             _callScreen.Activate();
         }

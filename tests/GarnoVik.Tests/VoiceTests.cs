@@ -35,5 +35,31 @@ namespace GarnoVik.Tests
                 File.Delete(log);
             }
         }
+
+        [Fact]
+        public void CallScreensVoiceSwitchIsRememberedForTheNextStart()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gv_prefs_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Voice.Enabled = true;
+            try
+            {
+                using (var screen = new GarnoVik.App.CallScreenForm(null, new GarnoVik.Core.App.Session(), dir))
+                {
+                    var prefs = new GarnoVik.Core.App.UiPrefs(dir);
+                    screen.SetVoiceOnForTest(false);
+                    prefs.Load();
+                    Assert.False(prefs.VoiceAnnounce);
+                    screen.SetVoiceOnForTest(true);
+                    prefs.Load();
+                    Assert.True(prefs.VoiceAnnounce);
+                }
+            }
+            finally
+            {
+                Voice.Enabled = true;
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
