@@ -40,6 +40,8 @@ namespace GarnoVik.App
         /// </summary>
         long _filter;
         bool _print = true;
+        /// <summary>Ticked dish ids under every filter; kept when the listed rows are rebuilt.</summary>
+        readonly List<long> _picked = new List<long>();
 
         public CupBatchDialog(JArray cats, JArray dishes)
         {
@@ -109,7 +111,11 @@ namespace GarnoVik.App
             {
                 if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
             };
-            _grid.CellValueChanged += delegate { UpdateHint(); };
+            _grid.CellValueChanged += (s, e) =>
+            {
+                if (e.RowIndex >= 0 && e.ColumnIndex == 0) KeepPick(_grid.Rows[e.RowIndex]);
+                UpdateHint();
+            };
 
             _hint.AutoSize = false;
             _hint.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(448));
@@ -153,8 +159,8 @@ namespace GarnoVik.App
 
         void FillGrid()
         {
-            // Rows are rebuilt from _dishes on every filter change, and every new row starts
-            // unticked. CheckedIds reads ticks only from the rows now listed.
+            // Rows are rebuilt from _dishes on every filter change; a row starts ticked when its
+            // dish id is kept in _picked.
             _grid.Rows.Clear();
             foreach (JToken d in _dishes)
             {
@@ -167,8 +173,8 @@ namespace GarnoVik.App
                 // Any non-zero print_label counts as printing, e.g. 1 or 2 shows "出", 0 shows
                 // "不出".
                 bool cup = PageKit.Int(d["print_label"]) != 0;
-                int row = _grid.Rows.Add(false, PageKit.Str(d, "name"), catName, cup ? "出" : "不出");
-                // The row keeps its source JToken so CheckedIds can read the dish id without a
+                int row = _grid.Rows.Add(_picked.Contains(PageKit.Lng(d["id"])), PageKit.Str(d, "name"), catName, cup ? "出" : "不出");
+                // The row keeps its source JToken so KeepPick can read the dish id without a
                 // separate index.
                 _grid.Rows[row].Tag = d;
             }
@@ -178,8 +184,19 @@ namespace GarnoVik.App
         void CheckVisible(bool on)
         {
             // Sets only the rows currently listed, i.e. the active category filter.
-            foreach (DataGridViewRow row in _grid.Rows) row.Cells[0].Value = on;
+            foreach (DataGridViewRow row in _grid.Rows) { row.Cells[0].Value = on; KeepPick(row); }
             UpdateHint();
+        }
+
+        /// <summary>Keeps or drops the row's dish id in _picked after its tick changed.</summary>
+        void KeepPick(DataGridViewRow row)
+        {
+            // Rows without a JToken tag are skipped, so only dish rows can contribute ids.
+            if (!(row.Tag is JToken)) return;
+            long id = PageKit.Lng(((JToken)row.Tag)["id"]);
+            _picked.Remove(id);
+            // A null checkbox value counts as unticked.
+            if (Convert.ToBoolean(row.Cells[0].Value ?? false)) _picked.Add(id);
         }
 
         void UpdateHint()
@@ -209,20 +226,7 @@ namespace GarnoVik.App
         /// <summary>勾上的菜品 id（可能横跨好几个分类）</summary>
         public List<long> CheckedIds
         {
-            // Built fresh on each read from the rows now in the grid; each access walks every row.
-            get
-            {
-                List<long> ids = new List<long>();
-                foreach (DataGridViewRow row in _grid.Rows)
-                {
-                    // Rows without a JToken tag are skipped, so only dish rows can contribute ids.
-                    if (!(row.Tag is JToken)) continue;
-                    // A null checkbox value counts as unticked. Duplicate dish ids in the data
-                    // yield duplicate entries.
-                    if (Convert.ToBoolean(row.Cells[0].Value ?? false)) ids.Add(PageKit.Lng(((JToken)row.Tag)["id"]));
-                }
-                return ids;
-            }
+            get { return new List<long>(_picked); }
         }
 
         public bool Print { get { return _print; } }
@@ -268,7 +272,10 @@ namespace GarnoVik.App
                 // if editing cannot start.
                 if (!_grid.IsCurrentCellInEditMode && !_grid.BeginEdit(true)) return false;
                 if (!_grid.IsCurrentCellInEditMode) return false;
-                cell.Value = !Convert.ToBoolean(cell.Value ?? false);
+                // Toggled through the editing value, as a click does; a Value set while editing is
+                // put back by EndEdit under Mono.
+                ((IDataGridViewEditingCell)cell).EditingCellFormattedValue = !Convert.ToBoolean(cell.Value ?? false);
+                _grid.NotifyCurrentCellDirty(true);
                 // Commits before EndEdit so CellValueChanged fires as it would for a real click.
                 if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
                 _grid.EndEdit();
