@@ -184,7 +184,7 @@ namespace GarnoVik.App
         void CheckVisible(bool on)
         {
             // Sets only the rows currently listed, i.e. the active category filter.
-            foreach (DataGridViewRow row in _grid.Rows) { row.Cells[0].Value = on; KeepPick(row); }
+            foreach (DataGridViewRow row in _grid.Rows) row.Cells[0].Value = on;
             UpdateHint();
         }
 
