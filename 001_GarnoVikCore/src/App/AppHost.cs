@@ -173,9 +173,9 @@ namespace GarnoVik.Core.App
                 // 只保留最近 3 份。
                 var olds = new System.Collections.Generic.List<string>(
                         System.IO.Directory.GetFiles(dir, "pos_v*.db"));
-                // Ordinal sorting here is oldest first only while the version parts sort as text,
-                // so the files removed are the first names in sort order, not by file time.
-                olds.Sort(StringComparer.OrdinalIgnoreCase);
+                // Sorting by the timestamp at the end of each name puts the oldest first, so the
+                // files removed are the earliest snapshots by name, not by file time.
+                olds.Sort((a, b) => string.CompareOrdinal(BackupStamp(a), BackupStamp(b)));
                 // With five backups present, the first two in sort order are deleted and three
                 // remain.
                 while (olds.Count > 3)
@@ -185,6 +185,12 @@ namespace GarnoVik.Core.App
                 }
             }
             catch (Exception) { }
+        }
+
+        static string BackupStamp(string path)
+        {
+            string name = System.IO.Path.GetFileNameWithoutExtension(path);
+            return name.Substring(name.LastIndexOf('_') + 1);
         }
 
         /// <summary>把当前版本写进 config.last_run_version。</summary>
