@@ -101,9 +101,9 @@ namespace GarnoVik.Core.Db
             if (!IsValidMode(mode)) throw new ArgumentException("非法模式: " + mode);
             _db.InTransaction(delegate
             {
-                // UPDATE changes only existing rows, so a key absent from config stays absent.
-                _db.Exec("UPDATE config SET value = ? WHERE key = 'app_mode'", mode);
-                _db.Exec("UPDATE config SET value = ? WHERE key = 'master_ip'", masterIp == null ? "" : masterIp);
+                // A key absent from config is inserted, an existing one is overwritten.
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('app_mode', ?)", (object)mode);
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", (object)(masterIp == null ? "" : masterIp));
             });
         }
 
