@@ -128,6 +128,30 @@ namespace GarnoVik.Tests
         }
 
         [Fact]
+        public void BalanceIsChargedNoMoreThanTheBillAndRefundsReturnNoMoreThanItPaid()
+        {
+            const string phone = "13800002222";
+            Ok("/api/member", new JObject { ["phone"] = phone, ["name"] = "李四" });
+            Ok("/api/member/recharge", new JObject { ["phone"] = phone, ["amount"] = 100, ["gift"] = 0 });
+            Func<double> balance = () => (double)Ok("/api/member/" + phone, null)["balance"];
+            Func<JArray, string> pay = payments =>
+            {
+                string no = (string)Order(new JObject { ["orderType"] = "takeout", ["memberPhone"] = phone }, Tea())["order_no"];
+                Ok("/api/checkout/pay", new JObject { ["orderNo"] = no, ["payments"] = payments });
+                return no;
+            };
+
+            pay(new JArray { new JObject { ["method"] = "会员余额", ["amount"] = 20 } });
+            Assert.Equal(87.66, balance(), 2);
+
+            string mixed = pay(new JArray { new JObject { ["method"] = "会员余额", ["amount"] = 5 }, new JObject { ["method"] = "现金", ["amount"] = 10 } });
+            Assert.Equal(82.66, balance(), 2);
+            Ok("/api/checkout/refund", new JObject { ["orderNo"] = mixed, ["amount"] = 7.34 });
+            Ok("/api/checkout/refund", new JObject { ["orderNo"] = mixed, ["amount"] = 5 });
+            Assert.Equal(87.66, balance(), 2);
+        }
+
+        [Fact]
         public void StatusChangesFollowTheLinesAndClosedOrdersRefuseThem()
         {
             var o = Order(new JObject { ["orderType"] = "takeout" }, Noodle(), Tea());

@@ -220,9 +220,16 @@ namespace GarnoVik.Core.Domain
                 throw ApiException.BadRequest("支付合计 " + Biz.Fmt(paidSum) + " 元，少于应收 " + Biz.Fmt(payable) + " 元");
 
             var memberPhone = Biz.JStr(calc, "memberPhone", "");
+            // 超出应收的部分是找零：先从现金里扣，不够再从后往前扣
+            var excess = Biz.R2(paidSum - payable);
+            var recorded = normalized.ConvertAll(x => x.Item2);
+            for (int i = 0; i < recorded.Count && excess > 0; i++)
+                if ("现金".Equals(normalized[i].Item1)) { var d = Math.Min(recorded[i], excess); recorded[i] = Biz.R2(recorded[i] - d); excess = Biz.R2(excess - d); }
+            for (int i = recorded.Count - 1; i >= 0 && excess > 0; i--)
+            { var d = Math.Min(recorded[i], excess); recorded[i] = Biz.R2(recorded[i] - d); excess = Biz.R2(excess - d); }
             double balanceUse = 0;
-            foreach (var n in normalized)
-                if ("会员余额".Equals(n.Item1)) balanceUse += n.Item2;
+            for (int i = 0; i < normalized.Count; i++)
+                if ("会员余额".Equals(normalized[i].Item1)) balanceUse += recorded[i];
             if (balanceUse > 0 && memberPhone.Length == 0)
                 throw ApiException.BadRequest("会员余额支付需要先选择会员");
 
@@ -247,11 +254,15 @@ namespace GarnoVik.Core.Domain
 
             db.InTransaction(() =>
             {
+                // 事务里再确认一次未被结账：同一单并发的两次结账只有一次能过
+                if ("settled".Equals(Biz.Str(db, "SELECT status FROM orders WHERE id = ?", order.GetLong("id"))))
+                    throw ApiException.BadRequest("该单已结账");
                 // 会员余额支付要先扣（余额不足会抛异常 -> 整单回滚）
                 if (balanceUse > 0) MemberService.PayBalance(ctx, memberPhone, balanceUse, orderNo, op);
-                foreach (var n in normalized)
-                    db.Exec("INSERT INTO order_payments(order_no, method, amount, ref_no, operator, create_time) VALUES(?,?,?,?,?,?)",
-                        orderNo, n.Item1, Math.Min(n.Item2, payable), n.Item3, op, Biz.Now());
+                for (int i = 0; i < normalized.Count; i++)
+                    if (recorded[i] > 0)
+                        db.Exec("INSERT INTO order_payments(order_no, method, amount, ref_no, operator, create_time) VALUES(?,?,?,?,?,?)",
+                            orderNo, normalized[i].Item1, recorded[i], normalized[i].Item3, op, Biz.Now());
                 db.Exec(@"UPDATE orders SET status = 'settled', pay_status = 'paid', total = ?, discount = ?, payable = ?, paid = ?,
                           member_phone = ?, coupon_id = ?, coupon_cut = ?, operator = ?, shift_no = ?, remark = ?,
                           checkout_time = ?, update_time = ? WHERE id = ?",
@@ -330,10 +341,11 @@ namespace GarnoVik.Core.Domain
                     foreach (Row it in db.Query("SELECT * FROM order_items WHERE order_id = ? AND status <> 'cancelled'", order.GetLong("id")))
                         db.Exec("INSERT INTO refund_items(refund_no, order_no, dish_id, dish_name, spec_text, qty, amount) VALUES(?,?,?,?,?,?,?)",
                             refundNo, orderNo, it.GetLong("dish_id"), it.GetString("dish_name"), it.GetString("spec_text") ?? "", it.GetDouble("qty"), it.GetDouble("amount"));
-                // 余额支付退回余额（按本单会员余额支付总额封顶）
+                // 余额支付退回余额（按本单会员余额支付中尚未退回的部分封顶）
                 var balanceUsed = Biz.Dbl(db, "SELECT IFNULL(SUM(amount),0) FROM order_payments WHERE order_no = ? AND method = '会员余额'", orderNo);
-                if (balanceUsed > 0 && !string.IsNullOrEmpty(order.GetString("member_phone")))
-                    MemberService.RefundBalanceToMember(ctx, order.GetString("member_phone"), Math.Min(balanceUsed, amount), orderNo, op);
+                var balanceLeft = Biz.R2(balanceUsed - refunded);
+                if (balanceLeft > 0 && !string.IsNullOrEmpty(order.GetString("member_phone")))
+                    MemberService.RefundBalanceToMember(ctx, order.GetString("member_phone"), Math.Min(balanceLeft, amount), orderNo, op);
             });
 
             if (full)
