@@ -289,11 +289,10 @@ namespace GarnoVik.Core.Domain
             // and refund paths write outside a transaction.
             db.InTransaction(delegate
             {
-                // The new balance is computed from the row read before the transaction and written
-                // as an absolute value. It is not written as balance + ?, so the amount and the
-                // gift are added to that earlier snapshot.
-                db.Exec("UPDATE members SET balance = ?, update_time = ? WHERE phone = ?",
-                    Biz.R2(mb.GetDouble("balance") + amount + gift), Biz.Now(), phone);
+                // The new balance is written as balance + ?, so the amount and the gift are added
+                // to the stored value at update time.
+                db.Exec("UPDATE members SET balance = balance + ?, update_time = ? WHERE phone = ?",
+                    Biz.R2(amount + gift), Biz.Now(), phone);
                 // The paid amount and the gift are logged as separate flow rows. This lets their
                 // chg values add up to the balance increase, amount + gift.
                 db.Exec("INSERT INTO balance_flow(phone, chg, reason, biz_no, operator, create_time) VALUES(?,?,?,?,?,?)",
@@ -338,8 +337,8 @@ namespace GarnoVik.Core.Domain
             if (amount <= 0 || mb.GetDouble("balance") < amount - 0.005)
                 throw ApiException.BadRequest("退款金额超出会员余额");
             var op = ApiServer.OperatorOf(req, ctx);
-            db.Exec("UPDATE members SET balance = ?, update_time = ? WHERE phone = ?",
-                Biz.R2(mb.GetDouble("balance") - amount), Biz.Now(), phone);
+            db.Exec("UPDATE members SET balance = balance - ?, update_time = ? WHERE phone = ?",
+                amount, Biz.Now(), phone);
             db.Exec("INSERT INTO balance_flow(phone, chg, reason, biz_no, operator, create_time) VALUES(?,?,?,?,?,?)",
                 phone, -amount, Biz.S(req, "reason", "余额退款"), "", op, Biz.Now());
             Biz.Log(ctx, op, "member.refund", phone, Biz.Fmt(amount));
