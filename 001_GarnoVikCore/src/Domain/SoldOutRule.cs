@@ -54,9 +54,9 @@ namespace GarnoVik.Core.Domain
         /// <summary>SQL 里 sold_out 仍对今天生效的判断片段（用于数据库侧取菜单）。</summary>
         public static string SoldOutActiveSql()
         {
-            // Database-side counterpart using the local date, but it only treats the flag as
-            // active when limit_qty is positive or unlimited, unlike the C# check.
-            return "IFNULL(sold_out,0) = 1 AND (limit_qty > 0 OR (limit_qty <= -1 AND (date(NULLIF(substr(IFNULL(limit_date,''),1,10),'')) IS NULL OR date(NULLIF(substr(IFNULL(limit_date,''),1,10),'')) >= date('now','localtime'))))";
+            // Database-side counterpart using the local date; like the C# check, only the limit
+            // date decides whether the flag is still active.
+            return "IFNULL(sold_out,0) = 1 AND (date(NULLIF(substr(IFNULL(limit_date,''),1,10),'')) IS NULL OR date(NULLIF(substr(IFNULL(limit_date,''),1,10),'')) >= date('now','localtime'))";
         }
 
         public static bool Expired(string limitDate, DateTime today)
