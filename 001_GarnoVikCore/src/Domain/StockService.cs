@@ -265,7 +265,7 @@ namespace GarnoVik.Core.Domain
 
         public static void RestoreOrder(ApiContext ctx, long orderId, string bizType)
         {
-            Rows items = ctx.Db.Db().Query("SELECT i.*, IFNULL(d.is_combo,0) AS is_combo FROM order_items i LEFT JOIN dishes d ON d.id = i.dish_id WHERE i.order_id = ?", orderId);
+            Rows items = ctx.Db.Db().Query("SELECT i.*, IFNULL(d.is_combo,0) AS is_combo FROM order_items i LEFT JOIN dishes d ON d.id = i.dish_id WHERE i.order_id = ? AND i.status <> 'cancelled'", orderId);
             DeductItems(ctx, items, bizType, null);
         }
 
