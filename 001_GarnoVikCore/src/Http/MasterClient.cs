@@ -118,7 +118,8 @@ namespace GarnoVik.Core.Http
                     }
                     finally
                     {
-                        done.Set();
+                        try { done.Set(); }
+                        catch (ObjectDisposedException) { }
                     }
                 });
                 t.IsBackground = true;
