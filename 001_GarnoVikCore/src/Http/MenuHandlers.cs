@@ -120,7 +120,7 @@ namespace GarnoVik.Core.Http
         {
             ApiServer.RequirePerm(req, ctx, new[] { "BACK_DISH" });
             JArray ids = req.Body["dishIds"] as JArray ?? new JArray();
-            long categoryId = GarnoVik.Core.Domain.Biz.QLong(req, "categoryId", 0);
+            long categoryId = GarnoVik.Core.Domain.Biz.L(req, "categoryId", 0);
             bool on = GarnoVik.Core.Domain.Biz.B(req, "print", true);
             JObject r = MenuService.SetPrintLabel(ctx.Db.Db(), ids, categoryId, on);
             // The log target depends on the branch taken. Given dish ids, it records the count,
