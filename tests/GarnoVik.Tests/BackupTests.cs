@@ -46,7 +46,8 @@ namespace GarnoVik.Tests
             Assert.True(_api.Post("/api/data/reset-all", new JObject { ["currentPassword"] = "123456" }).Ok);
             Assert.Empty(Orders());
 
-            ApiResult import = _api.Post("/api/backup/import", new JObject { ["data"] = export["data"] });
+            Assert.False(_api.Post("/api/backup/import", new JObject { ["data"] = export["data"] }).Ok);
+            ApiResult import = _api.Post("/api/backup/import", new JObject { ["data"] = export["data"], ["currentPassword"] = "123456" });
             Assert.True(import.Ok, import.Message);
             JArray after = Orders();
             Assert.Equal(before.Count, after.Count);

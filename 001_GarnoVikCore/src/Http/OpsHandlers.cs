@@ -32,6 +32,7 @@ namespace GarnoVik.Core.Http
         internal static ApiResponse BackupImport(ApiRequest req, ApiContext ctx)
         {
             ApiServer.RequirePerm(req, ctx, new[] {"BACK_SETTING_BACKUP"});
+            ApiServer.RequireSensitive(req, ctx);
             JToken dataToken = req.Body["data"];
             JObject data = dataToken == null || dataToken.Type == JTokenType.Null
                 ? null : dataToken as JObject;
