@@ -199,17 +199,31 @@ namespace GarnoVik.Core.Pay
             byte[] seq = ReadTag(pkcs1, ref pos, 0x30);
             int i = 0;
             ReadTag(seq, ref i, 0x02); // version
+            byte[] modulus = TrimLeadingZeros(ReadTag(seq, ref i, 0x02));
+            int half = (modulus.Length + 1) / 2;
             return new System.Security.Cryptography.RSAParameters
             {
-                Modulus = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
+                Modulus = modulus,
                 Exponent = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
-                D = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
-                P = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
-                Q = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
-                DP = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
-                DQ = TrimLeadingZeros(ReadTag(seq, ref i, 0x02)),
-                InverseQ = TrimLeadingZeros(ReadTag(seq, ref i, 0x02))
+                D = PadLeft(TrimLeadingZeros(ReadTag(seq, ref i, 0x02)), modulus.Length),
+                P = PadLeft(TrimLeadingZeros(ReadTag(seq, ref i, 0x02)), half),
+                Q = PadLeft(TrimLeadingZeros(ReadTag(seq, ref i, 0x02)), half),
+                DP = PadLeft(TrimLeadingZeros(ReadTag(seq, ref i, 0x02)), half),
+                DQ = PadLeft(TrimLeadingZeros(ReadTag(seq, ref i, 0x02)), half),
+                InverseQ = PadLeft(TrimLeadingZeros(ReadTag(seq, ref i, 0x02)), half)
             };
+        }
+
+        // 左侧补 0x00 至指定长度
+        private static byte[] PadLeft(byte[] value, int length)
+        {
+            if (value.Length >= length)
+            {
+                return value;
+            }
+            byte[] padded = new byte[length];
+            Array.Copy(value, 0, padded, length - value.Length, value.Length);
+            return padded;
         }
 
         private static byte[] ReadTag(byte[] buffer, ref int pos, byte expectedTag)
