@@ -46,10 +46,10 @@ namespace GarnoVik.Core.Print
             // no bytes, so no barcode command is sent.
             byte[] d = System.Text.Encoding.ASCII.GetBytes(data ?? "");
             if (d.Length == 0) return new byte[0];
-            // The length byte n holds at most 255, so data is cut to 255 bytes before it is
-            // written after the 4-byte header.
-            if (d.Length > 255) { byte[] t = new byte[255]; System.Array.Copy(d, t, 255); d = t; }
-            return Concat(new byte[] { 0x1D, 0x6B, 0x49, (byte)d.Length }, d);
+            // The length byte n holds at most 255 and counts the 2-byte code-set selector "{B",
+            // so data is cut to 253 bytes before it is written after the 6-byte header.
+            if (d.Length > 253) { byte[] t = new byte[253]; System.Array.Copy(d, t, 253); d = t; }
+            return Concat(new byte[] { 0x1D, 0x6B, 0x49, (byte)(d.Length + 2), 0x7B, 0x42 }, d);
         }
 
         #region 饮品封套贴

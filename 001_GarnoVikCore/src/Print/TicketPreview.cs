@@ -61,7 +61,9 @@ namespace GarnoVik.Core.Print
                         // The barcode length is clamped to the bytes left, so a truncated stream
                         // cannot read past the end.
                         int n = Math.Min(len, stream.Length - i - 4);
-                        lines.Add(new TicketPreviewLine { IsBarcode = true, Text = Encoding.ASCII.GetString(stream, i + 4, n), Align = align });
+                        // The code-set selector "{B" that opens the data is not part of the value.
+                        int sel = n >= 2 && stream[i + 4] == 0x7B ? 2 : 0;
+                        lines.Add(new TicketPreviewLine { IsBarcode = true, Text = Encoding.ASCII.GetString(stream, i + 4 + sel, n - sel), Align = align });
                         // The skip uses the declared length, not the clamped one; the loop bound
                         // stops parsing at the end.
                         i += 3 + len; continue;
