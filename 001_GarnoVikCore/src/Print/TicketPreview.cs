@@ -47,13 +47,13 @@ namespace GarnoVik.Core.Print
                     // StripMaxBlankGap.
                     if (c == 0x64 && i + 2 < stream.Length) { int n = stream[i + 2]; for (int r = 0; r < n; r++) lines.Add(new TicketPreviewLine { IsFeed = true }); i += 2; continue; } // ESC d 走纸
                     if (c == 0x70) { i += 4; continue; }                                  // ESC p 钱箱等，跳过
+                    if ((c == 0x45 || c == 0x2D || c == 0x47 || c == 0x4D || c == 0x74 || c == 0x7B || c == 0x4A || c == 0x52 || c == 0x20 || c == 0x33 || c == 0x56 || c == 0x72) && i + 2 < stream.Length) { i += 2; continue; }  // 单参数 ESC 命令，跳过
                     i++; continue;
                 }
                 if (b == 0x1D && i + 1 < stream.Length)
                 {
                     byte c = stream[i + 1];
-                    // Assumes GS V takes one parameter byte; a form with more arguments leaves the
-                    // extras as text.
+                    // GS V is skipped as the four bytes GS V m n that EscPos.Cut writes.
                     if (c == 0x56) { lines.Add(new TicketPreviewLine { IsCut = true }); i += 3; continue; }  // GS V
                     if (c == 0x6B && i + 3 < stream.Length && stream[i + 2] == 0x49)      // GS k 条码载荷
                     {
