@@ -1085,6 +1085,11 @@ namespace GarnoVik.App
 
             // BuildOptions appends every group it lays out to _groups, so the old entries must go
             // first or each group would appear twice.
+            List<CartLine.Pick> current = new List<CartLine.Pick>();
+            foreach (OptionGroup g in _groups)
+                foreach (OptItem it in g.Picked()) current.Add(new CartLine.Pick(g.Name, it.Name));
+            bool touched = _priceTouched;
+            string priceText = _price.Text;
             _groups.Clear();
             Controls.Remove(oldPanel);
             Panel newPanel = BuildOptions(_dish, _optionGroups);
@@ -1105,8 +1110,13 @@ namespace GarnoVik.App
                 ClientSize = new Size(ClientSize.Width, ClientSize.Height + delta);
             }
             // The rebuilt panel starts with every single-select group at "不选" and every list
-            // unchecked, so the line's saved picks are applied again.
-            RefillPicks();
+            // unchecked, so the picks made before expanding are applied again.
+            ApplyPicks(current, new List<string>());
+            foreach (OptionGroup g in _groups) ApplyChipLook(g);
+            _priceTouched = touched;
+            _priceSyncing = true;
+            _price.Text = priceText;
+            _priceSyncing = false;
             UpdateTotal();
         }
 
