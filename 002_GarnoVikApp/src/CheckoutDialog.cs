@@ -819,6 +819,7 @@ namespace GarnoVik.App {
             // afterwards recalculation leaves the entered amounts alone.
             if (!_payTouched) {
                 FillDefault(payable);
+                _payTouched = false;
             }
             // 会员（试算带出来的）
             string phone = (string)_calc["memberPhone"] ?? "";
@@ -858,11 +859,11 @@ namespace GarnoVik.App {
                 }
             }
             UpdateSum();
-            // FillDefault sets box text, which fires HookPay and marks the boxes touched; on later
-            // recalcs this refill runs after that and may not happen if the earlier fill already
-            // set the flag.
+            // FillDefault sets box text, which fires HookPay and marks the boxes touched, so the
+            // flag is cleared after each automatic refill.
             if (!first && !_payTouched) {
                 FillDefault(payable);
+                _payTouched = false;
             }
         }
 
