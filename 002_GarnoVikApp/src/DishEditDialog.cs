@@ -974,7 +974,8 @@ namespace GarnoVik.App
                 // 0 for a new dish, and Bind then skips the group calls. Binding has to come after
                 // the dish post because a new dish only has an id once the server returns one.
                 long id = r.Data == null ? _id : PageKit.Lng(r.Data["id"]);
-                BindGroups(id);
+                try { BindGroups(id); }
+                catch (ApiClientException bindEx) { UiKit.Error(this, bindEx.Message); }
                 if (_saved != null) _saved.Invoke();
                 DialogResult = DialogResult.OK;
                 Close();
