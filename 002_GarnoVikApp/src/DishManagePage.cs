@@ -376,9 +376,12 @@ namespace GarnoVik.App
                 // An empty dishIds makes CountBound show the new group as "还没设置".
                 body["dishIds"] = new JArray();
                 _groups.Add(body);
+                var keep = new List<long>();
+                foreach (object o in _list.CheckedItems) keep.Add(((Item)o).Id);
                 // FillList rebuilds every item from _groups, and the new group is then found by
                 // id.
                 FillList();
+                for (int i = 0; i < _list.Items.Count; i++) if (keep.Contains(((Item)_list.Items[i]).Id)) _list.SetItemChecked(i, true);
                 // Stop at the first item that matches the id.
                 for (int i = 0; i < _list.Items.Count; i++) if (((Item)_list.Items[i]).Id == id) { _list.SetItemChecked(i, true); break; }
                 UiKit.Info(this, "「" + name + "」建好了，已勾上；点「确定」就挂到这几道菜。", "提示");
