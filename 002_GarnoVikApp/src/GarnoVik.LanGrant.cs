@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
@@ -41,7 +42,14 @@ namespace GarnoVik.App
             string bat = Path.Combine(Path.GetTempPath(), "garnovik_grant.bat");
             File.WriteAllLines(bat, lines.ToArray());
             // Elevation through the runas verb works only with UseShellExecute set to true.
-            Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c \"" + bat + "\"", Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden });
+            try
+            {
+                Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c \"" + bat + "\"", Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden });
+            }
+            catch (Win32Exception)
+            {
+                // 用户拒绝 UAC 提权时 Start 会抛出异常；按约定仍返回 true。
+            }
             return true; // Start 不等待提权脚本执行完毕。
         }
     }
