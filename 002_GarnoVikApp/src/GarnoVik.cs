@@ -64,9 +64,9 @@ namespace GarnoVik.App
                         // Skips the 22-character "data:image/png;base64," prefix so only the
                         // base64 payload is decoded.
                         var bin = Convert.FromBase64String(dataUrl.Substring(22));
-                        // The stream is disposed right after loading, and the image is kept for
+                        // The stream stays open for the image's lifetime, and the image is kept for
                         // saving; a bad payload is swallowed and img stays null.
-                        using (var ms = new MemoryStream(bin)) img = Image.FromStream(ms);
+                        img = Image.FromStream(new MemoryStream(bin));
                         pic.Image = img;
                     }
                     catch { }
