@@ -23,6 +23,7 @@ namespace GarnoVik.App
         private readonly CheckBox _auto = new CheckBox();
         private readonly Timer _timer = new Timer();
         private bool _loading;
+        private bool _quietItems; // 静默刷新期间明细加载失败不弹窗
         /// <summary>
         /// Kept as a field so the exact same delegate instance can be removed and added back again.
         /// A new lambda would not unsubscribe.
@@ -207,6 +208,7 @@ namespace GarnoVik.App
             // the grid on top of each other.
             if (_loading) return;
             _loading = true;
+            _quietItems = silent;
             try
             {
                 // 只拿待接单/制作中的，完成态自动降噪
@@ -227,7 +229,8 @@ namespace GarnoVik.App
             // This sits outside the try/finally on purpose: the details reload even when the list
             // call failed or returned early, so the lower grid always matches whatever row is
             // current afterwards.
-            LoadItems();
+            try { LoadItems(); }
+            finally { _quietItems = false; }
         }
 
         /// <summary>
@@ -365,7 +368,7 @@ namespace GarnoVik.App
                     if (status == "served") PageKit.Tint(row, UiKit.TextHint);
                 }
             }
-            catch (ApiClientException ex) { UiKit.Error(this, ex.Message); }
+            catch (ApiClientException ex) { if (!_quietItems) UiKit.Error(this, ex.Message); }
         }
 
         private void StartOrder()
