@@ -66,7 +66,7 @@ namespace GarnoVik.App
         private string _current = "";
         private string _shopName = "";
         private CallScreenForm _callScreen;   // 外接/副屏叫号大屏（仅显示，可独立于主窗口）
-        private int _lastCallId;       // 上次看到的最大呼叫 id，用于检测新呼叫提示
+        private int _lastCallId = -1;  // 上次看到的最大呼叫 id，用于检测新呼叫提示（-1 表示尚无基线）
 
         public MainForm(AppHost host, ApiClient api, Session session)
         {
@@ -733,9 +733,9 @@ namespace GarnoVik.App
                 if (arr.Count == 0)
                 {
                     _callTag.Visible = false;
-                    // Resetting to 0 when the list is empty means the next call after a quiet
-                    // spell sets a fresh baseline and stays silent, matching the startup case.
-                    _lastCallId = 0;
+                    // An empty list still sets a baseline, keeping the highest id seen so far,
+                    // so the next new call after a quiet spell plays the sound.
+                    if (_lastCallId < 0) _lastCallId = 0;
                     return;
                 }
                 int maxId = 0;
@@ -749,9 +749,9 @@ namespace GarnoVik.App
                 _callTag.Text = "呼叫 " + arr.Count + " 桌";
                 _callTag.Visible = true;
                 // The sound plays only when a higher call id appears after a baseline is known; on
-                // the first poll _lastCallId is 0, so pending calls found at startup show the tag
+                // the first poll _lastCallId is -1, so pending calls found at startup show the tag
                 // silently.
-                if (maxId > _lastCallId && _lastCallId > 0) SystemSounds.Exclamation.Play();
+                if (maxId > _lastCallId && _lastCallId >= 0) SystemSounds.Exclamation.Play();
                 _lastCallId = maxId;
                 LayoutTop();
             }
