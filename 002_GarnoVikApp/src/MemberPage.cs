@@ -429,12 +429,13 @@ namespace GarnoVik.App
                         foreach (JToken c in cats) cat.Items.Add(PageKit.Str(c, "name"));
                 }
                 catch (ApiClientException) { /* 拿不到就只给个空白项 */ }
+                if (current.Length > 0 && !cat.Items.Contains(current)) cat.Items.Add(current);
                 // If the categories cannot be loaded, one blank item is added so that setting
                 // SelectedIndex to 0 does not throw on an empty list.
                 if (cat.Items.Count == 0) cat.Items.Add("");
                 cat.SelectedIndex = 0;
-                // The original category is selected only on an exact ordinal match. Otherwise the
-                // first candidate stays selected.
+                // The original category is selected on an exact ordinal match. It was added to the
+                // candidates above when missing, so editing keeps the stored level.
                 for (int i = 0; i < cat.Items.Count; i++)
                     if (current.Length > 0 && string.Equals(cat.Items[i].ToString(), current, StringComparison.Ordinal))
                         cat.SelectedIndex = i;
