@@ -204,6 +204,7 @@ namespace GarnoVik.App
                         _rendering = true;
                         _groups.SelectedIndex = signal;
                         _rendering = false;
+                        SwitchToGroup(((GroupItem)_groups.Items[signal]).Data);
                     }
                     return;
                 }
@@ -229,6 +230,14 @@ namespace GarnoVik.App
                     _rendering = false;
                 }
                 return;
+            }
+            int at = GroupIndex(PageKit.Lng(data["id"]));
+            if (at >= 0 && _groups.SelectedIndex != at)
+            {
+                _rendering = true;
+                _groups.SelectedIndex = at;
+                _rendering = false;
+                data = ((GroupItem)_groups.Items[at]).Data;
             }
             FillForm(data);
         }
