@@ -444,6 +444,8 @@ namespace GarnoVik.App
         public void LoadTable(long tableId, string tableName, string orderNo)
         {
             _tableId = tableId; _tableName = tableName ?? ""; _orderNo = orderNo ?? "";
+            // A table starts as dine-in; LoadOrder switches the type if the loaded order differs.
+            SelectType("dinein");
             // Lines from the previous table are cleared before the menu and order load, so they
             // can never be submitted to the new table.
             _cart.Clear();
@@ -521,6 +523,7 @@ namespace GarnoVik.App
             // against it.
             long keep = _catId;
             _catBar.SuspendLayout();
+            for (int i = _catBar.Controls.Count - 1; i >= 0; i--) _catBar.Controls[i].Dispose();
             _catBar.Controls.Clear();
             _catBtns.Clear();
             _catId = keep;
@@ -663,6 +666,7 @@ namespace GarnoVik.App
         void RenderDishes()
         {
             _grid.SuspendLayout();
+            for (int i = _grid.Controls.Count - 1; i >= 0; i--) _grid.Controls[i].Dispose();
             _grid.Controls.Clear();
             JArray cats = _menu == null ? null : _menu["categories"] as JArray;
             if (cats == null) { _grid.ResumeLayout(); return; }
@@ -1420,7 +1424,9 @@ namespace GarnoVik.App
             // An empty cart is never hung. The false result lets the click handler tell the user.
             if (_cart.Count == 0) return false;
             JObject body = BuildHangBody();
-            ApiResult res = _api.Post("/api/hang", body);
+            ApiResult res;
+            try { res = _api.Post("/api/hang", body); }
+            catch (ApiClientException ex) { UiKit.Error(this, ex.Message, "错误"); return true; }
             if (!res.Ok)
             {
                 UiKit.Error(this, res.Message.Length > 0 ? res.Message : "挂单失败", "错误");
