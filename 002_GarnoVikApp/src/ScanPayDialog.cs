@@ -29,6 +29,7 @@ namespace GarnoVik.App
         private readonly Button _cancel;
         private readonly Label _state = new Label();
         private bool _busy;
+        private bool _undecided;
 
         internal bool Paid { get; private set; }
         internal string PayMethod { get; private set; }
@@ -94,6 +95,10 @@ namespace GarnoVik.App
             Controls.AddRange(new Control[] { title, tips, _code, _go, _cancel, _state });
             AcceptButton = _go;
             CancelButton = _cancel;
+            FormClosing += (s, e) =>
+            {
+                if (_busy && DialogResult != DialogResult.OK && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
+            };
             Load += (s, e) =>
             {
                 // The dark title bar is cosmetic, so any failure is ignored and the dialog still
@@ -137,6 +142,7 @@ namespace GarnoVik.App
             _code.Enabled = false;
             _go.Enabled = false;
             _cancel.Text = "关闭";
+            _cancel.Enabled = false;
             SetState("支付中，请让顾客在付款码页面确认…", false);
             var body = new JObject
             {
@@ -213,8 +219,9 @@ namespace GarnoVik.App
             Ui(() =>
             {
                 _busy = false;
-                _code.Enabled = true;
-                _go.Enabled = true;
+                _cancel.Enabled = true;
+                _code.Enabled = !_undecided;
+                _go.Enabled = !_undecided;
                 _code.Focus();
                 _code.SelectAll();
                 SetState(msg, true);
@@ -253,6 +260,7 @@ namespace GarnoVik.App
             }
             // Reached only after all MaxPolls rounds end without a terminal verdict. That is 30
             // rounds × 2000 ms = 60 s, which matches the wording of the message.
+            _undecided = true;
             return ScanPayKit.FailText("TIME_OUT", "查单 60 秒仍未返回结果，单号 " + orderId);
         }
 
