@@ -502,13 +502,18 @@ namespace GarnoVik.App
                 JObject snap = new JObject();
                 snap["kind"] = snapshotKind;
                 snap["currentPassword"] = pwd;
-                // A snapshot failure that throws does not abort on its own. The user must confirm
-                // again to continue without a backup.
+                // A snapshot failure, thrown or returned, does not abort on its own. The user must
+                // confirm again to continue without a backup.
+                bool snapOk;
                 try
                 {
-                    _api.Post("/api/backup/snapshot", snap);
+                    snapOk = _api.Post("/api/backup/snapshot", snap).Ok;
                 }
                 catch (ApiClientException)
+                {
+                    snapOk = false;
+                }
+                if (!snapOk)
                 {
                     if (!UiKit.Confirm(this, "执行前的自动快照失败，继续执行会有数据丢失风险。仍要继续？", title))
                     {
