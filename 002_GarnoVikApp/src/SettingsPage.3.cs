@@ -339,7 +339,7 @@ namespace GarnoVik.App
                     if (!_kpCatPrinter.ContainsKey(cid)) _kpCatPrinter[cid] = pid;
                 }
             }
-            catch (ApiClientException) { }
+            catch (ApiClientException) { _kpCatRows = new JArray(); }
         }
         private void FillCategoryGrid()
         {
