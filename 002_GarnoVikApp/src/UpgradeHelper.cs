@@ -73,7 +73,7 @@ namespace GarnoVik.App
         private static CheckResult FallbackCheck(int localCode)
         {
             CheckResult r = new CheckResult();
-            string cloud = "http://updates.example";
+            string cloud = "https://updates.example";
             JObject prod = UpgradeManifest.Fetch(cloud, "prod");
             JObject test = UpgradeManifest.Fetch(cloud, "test");
             // Both the prod and test manifests are fetched, and Choose picks between them against
