@@ -45,7 +45,7 @@ namespace GarnoVik.App
             public readonly bool IsSpec;
             public readonly bool Multi;
 
-            /// <summary>排序优先级（#33）；规格组固定排在前面。</summary>
+            /// <summary>排序优先级；规格组固定排在前面。</summary>
             public readonly int KindOrder;
             public readonly List<OptItem> Items = new List<OptItem>();
             public readonly List<OptItem> Choices = new List<OptItem>();
@@ -116,7 +116,7 @@ namespace GarnoVik.App
         /// <summary>关弹窗之前缓存下来的本行 —— 校验不过就不关。</summary>
         private CartLine _result;
 
-        /// <summary>销售员在弹窗里点了「删除这道菜」（#42）。</summary>
+        /// <summary>销售员在弹窗里点了「删除这道菜」。</summary>
         private bool _deleted;
 
         /// <summary>新点菜：editing 传 null；修改已有行：editing 传 CartLine。</summary>
@@ -152,7 +152,7 @@ namespace GarnoVik.App
 
             if (editing != null)
             {
-                // “修改”模式下放删除键（#42）。
+                // “修改”模式下放删除键。
                 Button delBtn = UiKit.DangerOutlineButton("删除这道菜", UiKit.Dpi(100), UiKit.Dpi(28), null);
                 delBtn.Location = new Point(UiKit.Dpi(564), UiKit.Dpi(11));
                 delBtn.Click += (s, e) => RequestDelete();
@@ -215,7 +215,7 @@ namespace GarnoVik.App
             _total.TextAlign = ContentAlignment.MiddleLeft;
             Controls.Add(_total);
 
-            // 合计旁边那一行把单价是怎么来的写清楚（#27）。
+            // 合计旁边那一行把单价是怎么来的写清楚。
             _breakdown.AutoSize = false;
             _breakdown.Location = new Point(UiKit.Dpi(184), y + UiKit.Dpi(8));
             _breakdown.Size = new Size(UiKit.Dpi(140), UiKit.Dpi(22));
@@ -272,14 +272,14 @@ namespace GarnoVik.App
             }
         }
 
-        /// <summary>修改一行已经在账单里的菜，可多传一份这道菜的【子选项组】（#21）。返回改好的这一行；没点「保存修改」返回 null。</summary>
+        /// <summary>修改一行已经在账单里的菜，可多传一份这道菜的【子选项组】。返回改好的这一行；没点「保存修改」返回 null。</summary>
         internal static CartLine ShowForEdit(IWin32Window owner, JToken dish, CartLine line, JToken optionGroups = null)
         {
             bool deleted;
             return ShowForEdit(owner, dish, line, optionGroups, out deleted);
         }
 
-        /// <summary>同上，多返回一个 deleted —— 销售员在弹窗里点了「删除这道菜」（#42）。</summary>
+        /// <summary>同上，多返回一个 deleted —— 销售员在弹窗里点了「删除这道菜」。</summary>
         internal static CartLine ShowForEdit(IWin32Window owner, JToken dish, CartLine line, JToken optionGroups, out bool deleted)
         {
             using (AddDishDialog dialog = new AddDishDialog(dish, line, null, optionGroups))
@@ -296,13 +296,13 @@ namespace GarnoVik.App
             return new AddDishDialog(dish, null, null, null);
         }
 
-        /// <summary>单测用 —— 「修改这一行」模式（带 #42 的「删除这道菜」按钮）。</summary>
+        /// <summary>单测用 —— 「修改这一行」模式（带「删除这道菜」按钮）。</summary>
         internal static AddDishDialog ForEditTest(JToken dish, CartLine line, JToken optionGroups = null)
         {
             return new AddDishDialog(dish, line, null, optionGroups);
         }
 
-        /// <summary>单测看：有没有登记成「删除这一行」（#42）。</summary>
+        /// <summary>单测看：有没有登记成「删除这一行」。</summary>
         internal bool DeleteRequestedForTest()
         {
             return _deleted;
@@ -314,7 +314,7 @@ namespace GarnoVik.App
             RequestDelete();
         }
 
-        /// <summary>销售员点了「删除这道菜」（#42）。直接关掉弹窗，不再套一层确认。</summary>
+        /// <summary>销售员点了「删除这道菜」。直接关掉弹窗，不再套一层确认。</summary>
         private void RequestDelete()
         {
             // Closing skips Accept, so _result stays null and the caller sees only deleted = true.
@@ -338,7 +338,7 @@ namespace GarnoVik.App
             return texts.ToArray();
         }
 
-        /// <summary>单测用 —— 按组名取它的那些选项按钮，拿来看排得有没有溢出可见宽度（#24）。</summary>
+        /// <summary>单测用 —— 按组名取它的那些选项按钮，拿来看排得有没有溢出可见宽度。</summary>
         internal Button[] ChipsForTest(string groupName)
         {
             OptionGroup g = GroupByName(groupName);
@@ -406,13 +406,13 @@ namespace GarnoVik.App
             return CurrentPrice();
         }
 
-        /// <summary>单测用 —— 底部各控件的坐标（#27）：数量 / 单价 / 合计 / 确定不能互相盖住。</summary>
+        /// <summary>单测用 —— 底部各控件的坐标：数量 / 单价 / 合计 / 确定不能互相盖住。</summary>
         internal Point QtyPosForTest() { return _qty.Location; }
         internal Point PricePosForTest() { return _price.Location; }
         internal Point TotalPosForTest() { return _total.Location; }
         internal Point OkPosForTest() { return _okBtn.Location; }
 
-        /// <summary>单测用 —— 当前选项面板里有哪些组，按优先级排好的（#33）。</summary>
+        /// <summary>单测用 —— 当前选项面板里有哪些组，按优先级排好的。</summary>
         internal string[] GroupNamesForTest()
         {
             string[] names = new string[_groups.Count];
@@ -420,28 +420,28 @@ namespace GarnoVik.App
             return names;
         }
 
-        /// <summary>单测用 —— 当前是不是还挂着「＋ 库里其他选项」这个入口按钮（#33）。</summary>
+        /// <summary>单测用 —— 当前是不是还挂着「＋ 库里其他选项」这个入口按钮。</summary>
         internal bool HasMoreOptionsEntryForTest() { return _moreBtn != null && _moreBtn.Parent != null; }
 
         /// <summary>单测用 —— 直接展开「库里其他选项」，和销售员点一次入口按钮一样。</summary>
         internal void ExpandLibGroupsForTest() { ExpandLibGroups(); }
 
-        /// <summary>单测用 —— 单价拆解那一行的文字（#27）。</summary>
+        /// <summary>单测用 —— 单价拆解那一行的文字。</summary>
         internal string PriceBreakdownForTest() { return BreakdownCore(); }
 
-        /// <summary>单测用 —— 当前选项面板自己画的那个底色；没建过面板就是空色（#48）。</summary>
+        /// <summary>单测用 —— 当前选项面板自己画的那个底色；没建过面板就是空色。</summary>
         internal Color OptionsBackForTest() { return _optionPanel == null ? Color.Empty : _optionPanel.BackColor; }
 
-        /// <summary>单测用 —— 弹窗本身的底色（#48）。</summary>
+        /// <summary>单测用 —— 弹窗本身的底色。</summary>
         internal Color DialogBackForTest() { return BackColor; }
 
-        /// <summary>单测用 —— 选项区有没有自己那道线（#48）。</summary>
+        /// <summary>单测用 —— 选项区有没有自己那道线。</summary>
         internal bool HasOptionPanelBorderForTest() { return _optionBordered; }
 
-        /// <summary>单测用 —— 数量框现在写着什么（#49：＋/－只改这个框）。</summary>
+        /// <summary>单测用 —— 数量框现在写着什么（＋/－只改这个框）。</summary>
         internal string QtyTextForTest() { return _qty.Text; }
 
-        /// <summary>单测用 —— 当前已经加上的临时选项文案（#51）。</summary>
+        /// <summary>单测用 —— 当前已经加上的临时选项文案。</summary>
         internal string TempTextForTest()
         {
             List<string> parts = new List<string>();
@@ -449,7 +449,7 @@ namespace GarnoVik.App
             return parts.Count == 0 ? "" : "已加：" + string.Join("、", parts.ToArray());
         }
 
-        /// <summary>单测用 —— 加一条临时选项（#52：名字 + 金额一起给）。</summary>
+        /// <summary>单测用 —— 加一条临时选项（名字 + 金额一起给）。</summary>
         internal void AddTempForTest(string name, double extra)
         {
             AddTemp(name, extra);
@@ -489,10 +489,10 @@ namespace GarnoVik.App
             return null;
         }
 
-        /// <summary>加料组的排序优先级（task#33）。</summary>
+        /// <summary>加料组的排序优先级。</summary>
         private static int AddonKindOrder(JToken addon, string groupName)
         {
-            // 新版菜单下发的优先级最权威；老菜单没这一列才退回按组名猜（task#33）
+            // 新版菜单下发的优先级最权威；老菜单没这一列才退回按组名猜
             string k = addon == null ? "" : ((string)addon["group_kind"] ?? "");
             // An explicit group_kind takes precedence. Otherwise multi-select name groups rank as
             // addon, names containing 糖度 or 冰度 rank as taste, and everything else ranks as cook.
@@ -503,8 +503,8 @@ namespace GarnoVik.App
                 : OptionService.KindOrder("cook");
         }
 
-        /// <summary>修改一行已经在账单里的菜 —— 库里下发的子选项组（#21）分两份：这道菜的加料里有的、
-        /// 或已经记在这一行上的，直接展示；其余折叠进「＋ 库里其他选项 N 组」这个入口（task#33）。</summary>
+        /// <summary>修改一行已经在账单里的菜 —— 库里下发的子选项组分两份：这道菜的加料里有的、
+        /// 或已经记在这一行上的，直接展示；其余折叠进「＋ 库里其他选项 N 组」这个入口。</summary>
         private JArray SplitLibGroups(CartLine editing)
         {
             if (_optionGroups == null) return null;
@@ -566,7 +566,7 @@ namespace GarnoVik.App
 
         /// <summary>规格 + 加料 + 子选项（从产品库下发）。
         /// 规格来自 <c>dish-2.specs</c>；
-        /// 加料—口感/底料—糖度/冰度—其他加料 来自 dish-2.addons 加上库里的 option-groups（task#21/#33）。</summary>
+        /// 加料—口感/底料—糖度/冰度—其他加料 来自 dish-2.addons 加上库里的 option-groups。</summary>
         private Panel BuildOptions(JToken dish, JToken libGroups)
         {
             List<OptionGroup> metas = new List<OptionGroup>();
@@ -649,7 +649,7 @@ namespace GarnoVik.App
             // is removed before layout.
             metas.RemoveAll(g => g.Items.Count == 0);
 
-            // 按优先级排序（task#33）—— 不排序就只剩入库顺序这一种不可控的排法了。
+            // 按优先级排序 —— 不排序就只剩入库顺序这一种不可控的排法了。
             metas = new List<OptionGroup>(System.Linq.Enumerable.OrderBy(metas, g => g.KindOrder));
 
             // 没有子选项、库里也没有折叠的组就退回原来的布局。
@@ -669,7 +669,7 @@ namespace GarnoVik.App
             // the right of the group label.
             int left = UiKit.Dpi(76), rightLimit = UiKit.Dpi(680) - left - UiKit.Dpi(16);
 
-            // 按字宽算每颗按钮有多宽、排几行（task#24）—— 排不下就是看不见后半截。
+            // 按字宽算每颗按钮有多宽、排几行 —— 排不下就是看不见后半截。
             int total = 0;
             foreach (OptionGroup g in metas)
             {
@@ -697,7 +697,7 @@ namespace GarnoVik.App
             }
             // Room for the "＋ 库里其他选项" button is reserved only while it will be shown.
             int moreOff = HasMoreEntry() ? UiKit.Dpi(44) : 0;
-            // 选项区挂一张 CardBg 底色的面板，上下各画一道 Divider 色的线（#48）。
+            // 选项区挂一张 CardBg 底色的面板，上下各画一道 Divider 色的线。
             Panel panel = new Panel
             {
                 Size = new Size(UiKit.Dpi(680), total + moreOff + UiKit.Dpi(8)),
@@ -797,7 +797,7 @@ namespace GarnoVik.App
         }
 
         // ------------------------------------------------------------------
-        // 套餐成员必选（task#41）—— dish-2.comboGroups
+        // 套餐成员必选 —— dish-2.comboGroups
         // ------------------------------------------------------------------
 
         /// <summary>单测用 —— 组数（没套餐规则就是 0）。</summary>
@@ -868,7 +868,7 @@ namespace GarnoVik.App
             return null;
         }
 
-        /// <summary>一组套餐要选哪几道成员菜（dish-2.comboGroups，task#41）。</summary>
+        /// <summary>一组套餐要选哪几道成员菜（dish-2.comboGroups）。</summary>
         private sealed class ComboSelMember
         {
             public long DishId;
@@ -887,7 +887,7 @@ namespace GarnoVik.App
             public int Height;
         }
 
-        /// <summary>「套餐内容」分组面板（task#41）。
+        /// <summary>「套餐内容」分组面板。
         ///
         /// 选项（加料）与套餐成员是两件不同的事：
         ///   · 选项（加料）= 这一份要不要、往里加什么
@@ -962,7 +962,7 @@ namespace GarnoVik.App
                 total += g.Height;
             }
 
-            // #48 同 BuildOptions 的收尾 —— 挂 CardBg 底色 + 自己那道线。
+            // 同 BuildOptions 的收尾 —— 挂 CardBg 底色 + 自己那道线。
             Panel panel = new Panel { Size = new Size(W, total + UiKit.Dpi(8)), BackColor = UiKit.CardBg };
             panel.Paint += (s, e) =>
             {
@@ -1008,7 +1008,7 @@ namespace GarnoVik.App
             return panel;
         }
 
-        /// <summary>点选一道成员菜 —— pickCount<=1 的组是单选（别的自动清掉），>1 的多选凑够上限就得有人退一颗（#41）。</summary>
+        /// <summary>点选一道成员菜 —— pickCount<=1 的组是单选（别的自动清掉），>1 的多选凑够上限就得有人退一颗。</summary>
         private void SelectComboMember(ComboSelGroup g, ComboSelMember m)
         {
             // In a single-select group, clicking a member always selects it and clears the others,
@@ -1045,7 +1045,7 @@ namespace GarnoVik.App
             }
         }
 
-        /// <summary>「确定」被点时跑一次 —— 返回 "" 表示放行，否则就是给销售员看的提示（#41）。</summary>
+        /// <summary>「确定」被点时跑一次 —— 返回 "" 表示放行，否则就是给销售员看的提示。</summary>
         private string ValidateCombo()
         {
             foreach (ComboSelGroup g in _comboGroups)
@@ -1060,16 +1060,16 @@ namespace GarnoVik.App
             return "";
         }
 
-        /// <summary>一颗选项按钮按自己的字数算出来的宽度（#24）。</summary>
+        /// <summary>一颗选项按钮按自己的字数算出来的宽度。</summary>
         private int ChipWidth(OptItem it)
         {
             Size size = TextRenderer.MeasureText(it.ToString(), _chipFont);
             return Math.Max(UiKit.Dpi(80), size.Width + UiKit.Dpi(30));
         }
 
-        // ---- #33 库里其他选项的折叠 ------
+        // ---- 库里其他选项的折叠 ------
 
-        /// <summary>展开「库里其他选项」入口 —— 重建一份含全部库里选项组的选项区，下面的控件跟着下移（#33）。</summary>
+        /// <summary>展开「库里其他选项」入口 —— 重建一份含全部库里选项组的选项区，下面的控件跟着下移。</summary>
         private void ExpandLibGroups()
         {
             // Expanding only happens once, and only when folded groups and a built panel both
@@ -1165,7 +1165,7 @@ namespace GarnoVik.App
 
         private static bool IsMultiGroup(string name)
         {
-            // 组名里含「加料」——「加料」「免费加料」「自选加料」都是。含「小料」——「补充小料」同理（#33）。
+            // 组名里含「加料」——「加料」「免费加料」「自选加料」都是。含「小料」——「补充小料」同理。
             // 含「糖度」/「冰度」的优先走单选，不算进多选里去。
             return name.IndexOf("加料", StringComparison.Ordinal) >= 0
                 || name.IndexOf("小料", StringComparison.Ordinal) >= 0;
@@ -1232,7 +1232,7 @@ namespace GarnoVik.App
             return AutoPrice();
         }
 
-        /// <summary>单价来自哪里（#27）：没选过加价的东西就是菜价本身；
+        /// <summary>单价来自哪里：没选过加价的东西就是菜价本身；
         /// 选过了就拆成「基价 + 加价」；销售员手改过就注明按选项算的是多少。</summary>
         private string BreakdownCore()
         {
@@ -1299,7 +1299,7 @@ namespace GarnoVik.App
         }
 
         /// <summary>把一行已有的规格 / 加料填回面板。
-        /// 不做这一步的话，弹窗会选回一个空方案，等于把方案清了（#11）。</summary>
+        /// 不做这一步的话，弹窗会选回一个空方案，等于把方案清了。</summary>
         private void ApplyOptions(CartLine line)
         {
             if (line == null) return;
@@ -1308,7 +1308,7 @@ namespace GarnoVik.App
                 if (part.Trim().Length > 0) leftovers.Add(part.Trim());
 
             // 先按记下来的 group 归位 —— 按名字对不上时会被错当成临时选项，
-            // 每修改一次就多出一个临时选项（#25）。
+            // 每修改一次就多出一个临时选项。
             if (line.Picks != null && line.Picks.Count > 0) ApplyPicks(line.Picks, leftovers);
             else ApplyByNames(line, leftovers);
 
@@ -1345,7 +1345,7 @@ namespace GarnoVik.App
             _priceSyncing = false;
         }
 
-        /// <summary>结构化记录（task#21）逐个归位 —— 每一条记下来的选择都属于它原来的那一组。</summary>
+        /// <summary>结构化记录逐个归位 —— 每一条记下来的选择都属于它原来的那一组。</summary>
         private void ApplyPicks(List<CartLine.Pick> picks, List<string> leftovers)
         {
             foreach (CartLine.Pick p in picks)
@@ -1389,7 +1389,7 @@ namespace GarnoVik.App
         private void ApplyByNames(CartLine line, List<string> leftovers)
         {
             // 旧格式把 "a / b" 写在同一段里 —— 拆成两段再各自对号，
-            // 免得落成临时选项（#19 的老格式）。
+            // 免得落成临时选项（老格式）。
             List<string> split = new List<string>();
             // Each old-format segment is split on "/" and any " +price" suffix is removed. For
             // example, "珍珠 +2 / 椰果" becomes "珍珠" and "椰果".

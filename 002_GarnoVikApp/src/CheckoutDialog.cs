@@ -41,17 +41,17 @@ namespace GarnoVik.App {
         private Button _scanBtn, _fullBtn, _splitBtn, _reprintBtn;
         private Label _sub;
 
-        // 这单的堂食/外带/外卖（#24），可在这里改。
+        // 这单的堂食/外带/外卖，可在这里改。
         private string _orderType = "dinein";
         private readonly Dictionary<string, Button> _typeBtns = new Dictionary<string, Button>();
         private string _subBase = "";
 
-        // 收款方式：名字 + 金额输入框，跟着后台「支付方式」设置的那几种走（#30）
+        // 收款方式：名字 + 金额输入框，跟着后台「支付方式」设置的那几种走
         private readonly List<PayEntry> _payEntries = new List<PayEntry>();
         // 这些控件随支付方式数量变动，重建时单独清掉（标题、输入框、扫码按钮由各自区域管）
         private readonly List<Control> _payDynamic = new List<Control>();
 
-        // 扫码收款结果：这条单扫过码后，结账走这套收款（#28 / #30）
+        // 扫码收款结果：这条单扫过码后，结账走这套收款
         private bool _scanPaid;
         private double _scanAmount;
         private string _scanMethod = "";
@@ -64,17 +64,17 @@ namespace GarnoVik.App {
         private bool _roundTouched;
         private bool _paid;
         // 上次按手机号查到的会员。查完要记住：否则 Recalc 把后端回显的手机号写回输入框，
-        // 会触发 LostFocus → 再查 → 再 Recalc，点着查还没点完输入框就闪回去了（#19）
+        // 会触发 LostFocus → 再查 → 再 Recalc，点着查还没点完输入框就闪回去了
         private bool _memberLoaded;
         private bool _memberMiss;
-        // 后台配了扫码收款服务商才开方式底下的「扫码收款」（#28）；
+        // 后台配了扫码收款服务商才开方式底下的「扫码收款」；
         // 没配就自动隐藏，后台的收款方式列表照常生效，不影响手工收款
         private bool _scanReady;
         private readonly JObject _directBody;
         private readonly bool _direct;
         private bool _syncingRound;
 
-        // 卡片宽度：会员与优惠由折扣率+优惠券两行撑开，旧的 500 让「查」按钮压到输入框上（#65）
+        // 卡片宽度：会员与优惠由折扣率+优惠券两行撑开，旧的 500 让「查」按钮压到输入框上
         private int _cardW;
         private Panel _foot;
         private Button _okBtn;
@@ -110,8 +110,8 @@ namespace GarnoVik.App {
             BuildFoot();
             BuildHead();
 
-            // 试算走网络 IO，等窗口真正显示出来再发；构造里做的话主线程会卡死（#57）。
-            // 暗色标题栏也等句柄建好再套（#73）。
+            // 试算走网络 IO，等窗口真正显示出来再发；构造里做的话主线程会卡死。
+            // 暗色标题栏也等句柄建好再套。
             Load += (s, e) => { try { UiKit.DarkTitleBar(this); } catch (Exception) { } LoadPayMethods(); Recalc(true); };
         }
 
@@ -222,7 +222,7 @@ namespace GarnoVik.App {
             _rate.Enabled = canDiscount;
             _rate.Leave += (s, e) => { Recalc(false); };
             memberCard.Controls.Add(_rate);
-            // 优惠券跟折扣率挤一行时输入框压上「查」按钮（#65）
+            // 优惠券跟折扣率挤一行时输入框压上「查」按钮
             memberCard.Controls.Add(Cap("优惠券", 196, 106, 56));
             _coupon.Location = new Point(UiKit.Dpi(258), UiKit.Dpi(102)); _coupon.Width = UiKit.Dpi(160);
             _coupon.Enabled = canDiscount;
@@ -262,7 +262,7 @@ namespace GarnoVik.App {
             moneyCard.Controls.Add(MoneyRow("积分抵现", _pointsCut, my, _cardW)); my += UiKit.Dpi(22);
             moneyCard.Controls.Add(MoneyRow("抹零", _roundOff, my, _cardW));
 
-            // ========= 收款：方式按后台「支付方式」设置排（#30）=========
+            // ========= 收款：方式按后台「支付方式」设置排 =========
             _takeCard = CardPanel("收款", x, UiKit.Dpi(372), _cardW, UiKit.Dpi(192));
             right.Controls.Add(_takeCard);
             _scanBtn = UiKit.QuickButton("扫码收款", UiKit.Dpi(100), UiKit.Dpi(30));
@@ -320,7 +320,7 @@ namespace GarnoVik.App {
                 names = FallbackPayMethods;
             }
             // 没配扫码收款：列表里的微信 / 支付宝 / 银行卡一并去掉，
-            // 手工收款还按这个列表来（#28）
+            // 手工收款还按这个列表来
             if (!_scanReady) {
                 List<string> manual = new List<string>();
                 foreach (string n in names) {
@@ -371,7 +371,7 @@ namespace GarnoVik.App {
                 || name.Contains("银行卡");
         }
 
-        /// <summary>收款方式按后台「支付方式」设置排（#30）。读不到接口就用本机兜底列表。</summary>
+        /// <summary>收款方式按后台「支付方式」设置排。读不到接口就用本机兜底列表。</summary>
         private void LoadPayMethods() {
             // Any failure or empty provider name leaves scan payment off, and method layout still
             // runs below.
@@ -485,7 +485,7 @@ namespace GarnoVik.App {
                 Size = new Size(UiKit.Dpi(420), UiKit.Dpi(18)), Font = UiKit.F(9f), ForeColor = UiKit.TextSub,
                 TextAlign = ContentAlignment.MiddleLeft };
             _sub = sub;
-            // 堂食 / 外带 / 外卖（#24）。标题行右侧：小的「本单类型」标签 + 三个切换按钮。
+            // 堂食 / 外带 / 外卖。标题行右侧：小的「本单类型」标签 + 三个切换按钮。
             FlowLayoutPanel rightTop = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = UiKit.CardBg,
                 Padding = new Padding(0, UiKit.Dpi(11), UiKit.Dpi(14), 0) };
@@ -504,7 +504,7 @@ namespace GarnoVik.App {
             RenderTypeButtons();
         }
 
-        // ---------- 本单类型切换（#24）----------
+        // ---------- 本单类型切换 ----------
         private Button MakeTypeButton(string key, string text) {
             Button b = new Button { Text = text, Size = new Size(UiKit.Dpi(76), UiKit.Dpi(30)),
                 Margin = new Padding(UiKit.Dpi(7), 0, 0, 0), FlatStyle = FlatStyle.Flat,
@@ -523,7 +523,7 @@ namespace GarnoVik.App {
             }
         }
 
-        /// <summary>切换本单类型，立刻落库（#24）。</summary>
+        /// <summary>切换本单类型，立刻落库。</summary>
         private void SelectOrderType(string key) {
             // Clicking the already selected type does nothing and sends no request.
             if (key == _orderType) {
@@ -537,7 +537,7 @@ namespace GarnoVik.App {
                 _sub.Text = _subBase;
                 return;
             }
-            // 落库失败：标签显示「未保存」，按钮别显示成已经改过（#24）
+            // 落库失败：标签显示「未保存」，按钮别显示成已经改过
             _orderType = prev;
             RenderTypeButtons();
             _sub.Text = _subBase + "　类型未保存：" + err;
@@ -647,12 +647,12 @@ namespace GarnoVik.App {
             return row;
         }
 
-        /// <summary>收款框改动：标记已收款（别被重算冲掉），并刷新小结（#24）。</summary>
+        /// <summary>收款框改动：标记已收款（别被重算冲掉），并刷新小结。</summary>
         private void HookPay(TextBox box) {
             box.TextChanged += (s, e) => { _payTouched = true; UpdateSum(); };
         }
 
-        /// <summary>按手机号查会员；查完马上重算（#19）。「查」按钮和手机号输入框的失焦都走这里。
+        /// <summary>按手机号查会员；查完马上重算。「查」按钮和手机号输入框的失焦都走这里。
         /// 只读查找，不扣余额、不加积分。</summary>
         private void MemberThenCalc() {
             LookupMember();
@@ -675,7 +675,7 @@ namespace GarnoVik.App {
                 // auth errors are not mistaken for a customer who has no membership.
                 if (!r.Ok) {
                     // 这里原本只写「没找到会员」—— 会员服务没开、鉴权失败、网络断了，看上去都一样，
-                    // 老板会以为这顾客就是没会员。把错误信息带出来（#66）。
+                    // 老板会以为这顾客就是没会员。把错误信息带出来。
                     _memberLoaded = false;
                     _memberMiss = true;
                     _memberInfo.ForeColor = UiKit.Danger;
@@ -692,7 +692,7 @@ namespace GarnoVik.App {
         }
 
         /// <summary>按查询结果展示会员：0 个 = 没找到；>1 个 = 手机号复用，提示继续输入，
-        /// 不贸然显示第一条（可能是错的人）（#19）。</summary>
+        /// 不贸然显示第一条（可能是错的人）。</summary>
         internal void ApplyMemberSearchForTest(string kw, JArray rows) {
             ApplyMemberRows(kw, rows);
         }
@@ -747,7 +747,7 @@ namespace GarnoVik.App {
                 + (rows.Count > shown ? " 等" : "") + "\n请多输几位手机号，或用完整姓名搜索";
         }
 
-        /// <summary>会员信息两行展示（#19）。</summary>
+        /// <summary>会员信息两行展示。</summary>
         internal static string MemberInfoText(string name, string phone, string category, double rate, double balance, double points) {
             name = (name ?? "").Trim();
             phone = (phone ?? "").Trim();
@@ -869,7 +869,7 @@ namespace GarnoVik.App {
 
         private void UpdateSum() {
             double ss = SumBoxes() + (_scanPaid ? _scanAmount : 0);
-            // 收款小结：按应收（含抹零）算，抹零吃掉的尾数也要收够（#24）
+            // 收款小结：按应收（含抹零）算，抹零吃掉的尾数也要收够
             double payableNow = _calc == null ? 0 : Num(_calc["payable"]);
             // Rounding to cents before comparing keeps floating-point noise from showing a change
             // or shortfall of 0.00; the half-cent margins treat anything under 0.005 as exact.
@@ -886,7 +886,7 @@ namespace GarnoVik.App {
             }
         }
 
-        /// <summary>构造试算 / 结账用的请求体：只带填了的会员和优惠项（#24）。</summary>
+        /// <summary>构造试算 / 结账用的请求体：只带填了的会员和优惠项。</summary>
         private JObject PayBody() {
             JObject body = new JObject();
             if (_direct) {
@@ -936,7 +936,7 @@ namespace GarnoVik.App {
             double payable = Num(_calc["payable"]);
             JArray payments = new JArray();
             if (_scanPaid) {
-                // 已扫码收款：只提交扫码那笔，收款框必须清成 0，钱不能重复收（#28）
+                // 已扫码收款：只提交扫码那笔，收款框必须清成 0，钱不能重复收
                 if (SumBoxes() > 0.005) {
                     UiKit.Error(this, "这笔单已经扫码收了 ¥" + _scanAmount.ToString("0.00") + "，" + PayNamesText() + "请清成 0 再结账（钱不能重复收）。", "错误");
                     return;
@@ -953,7 +953,7 @@ namespace GarnoVik.App {
                 if (payments.Count == 0) {
                     AddPay(payments, DefaultPayName(), payable);
                 }
-                // 会员余额抵扣：没填手机号，或超出试算带出的当前余额，先在这里拦下（#20）
+                // 会员余额抵扣：没填手机号，或超出试算带出的当前余额，先在这里拦下
                 TextBox balBox = BoxOf("会员余额");
                 // This checks locally against the balance the last preview returned; the server
                 // may still reject it if the balance changed since then.
@@ -1074,7 +1074,7 @@ namespace GarnoVik.App {
         }
 
         private void FailSettle(string message) {
-            // 钱已经扫码收了再落单失败：弹窗不关，改成醒目提示，引导重试（#49）
+            // 钱已经扫码收了再落单失败：弹窗不关，改成醒目提示，引导重试
             if (_scanPaid) {
                 UiKit.Error(this, "已收款 ¥" + _scanAmount.ToString("0.00") + "，但落单失败：" + message
                     + "\r\n请勿重复收款！核对后点「重试结账」再提交一次。", "错误");
@@ -1170,7 +1170,7 @@ namespace GarnoVik.App {
             return double.TryParse(s.Trim(), out v) ? v : 0;
         }
 
-        /// <summary>抹零下拉项：ToString 给界面看，Key 提交后端（#25）。</summary>
+        /// <summary>抹零下拉项：ToString 给界面看，Key 提交后端。</summary>
         private sealed class RoundItem {
             public readonly string Key;
             private readonly string _text;
@@ -1185,7 +1185,7 @@ namespace GarnoVik.App {
             }
         }
 
-        /// <summary>收款方式：name 和账面/支付方式列表一样，输入框随行而定（#30）</summary>
+        /// <summary>收款方式：name 和账面/支付方式列表一样，输入框随行而定</summary>
         private sealed class PayEntry {
             public readonly string Name;
             public readonly TextBox Box;
@@ -1218,7 +1218,7 @@ namespace GarnoVik.App {
             return _reprintBtn != null && _reprintBtn.Visible;
         }
 
-        /// <summary>按这份列表排收款卡（当作已配好扫码收款）（#28）</summary>
+        /// <summary>按这份列表排收款卡（当作已配好扫码收款）</summary>
         internal void SetPayMethodsForTest(params string[] names) {
             SetScanPayForTest(true, names);
         }
@@ -1297,7 +1297,7 @@ namespace GarnoVik.App {
             SelectOrderType(key);
         }
 
-        /// <summary>按给定屏幕尺寸重排：与构造里取用的屏幕一致（#42）</summary>
+        /// <summary>按给定屏幕尺寸重排：与构造里取用的屏幕一致</summary>
         internal void LayoutForTest(int screenW, int screenH) {
             ClientSize = FitToScreen(900, 700, new Size(screenW, screenH));
             PerformLayout();
@@ -1312,7 +1312,7 @@ namespace GarnoVik.App {
             return _foot != null && _foot.Dock == DockStyle.Bottom;
         }
 
-        /// <summary>整个按钮可见可点：落在底部按钮条里，而不只有中心点在窗内（#42）。</summary>
+        /// <summary>整个按钮可见可点：落在底部按钮条里，而不只有中心点在窗内。</summary>
         internal bool ButtonInViewForTest(string text) {
             Button b = FindButton(_foot, text);
             if (b == null) {
