@@ -520,7 +520,7 @@ namespace GarnoVik.App
             if (editing != null && editing.Picks != null)
                 foreach (CartLine.Pick p in editing.Picks) if (p != null && (p.Group ?? "").Length > 0) lineGroups.Add(p.Group);
 
-            JArray run = new JArray();
+            JArray shown = new JArray();
             JArray more = new JArray();
             // Disabled or unnamed library groups are skipped. A group is shown directly if the
             // dish's addons or the line's saved picks use its name. The rest go into the folded
@@ -530,10 +530,10 @@ namespace GarnoVik.App
                 if (Num(g["disabled"]) > 0) continue;
                 string name = ((string)g["name"] ?? "").Trim();
                 if (name.Length == 0) continue;
-                (addonGroups.Contains(name) || lineGroups.Contains(name) ? run : more).Add(g);
+                (addonGroups.Contains(name) || lineGroups.Contains(name) ? shown : more).Add(g);
             }
             _moreLibGroups = more.Count > 0 ? more : null;
-            return run;
+            return shown;
         }
 
         private bool HasMoreEntry()
@@ -940,10 +940,10 @@ namespace GarnoVik.App
                                 if (m.DishId == p.DishId) m.Selected = true;
 
             // These are unscaled sizes and go through UiKit.Dpi wherever they are used.
-            const int rowH = 38, gap = 8, lineGap = 6, _off = 16;
+            const int rowH = 38, gap = 8, lineGap = 6, margin = 16;
             int W = UiKit.Dpi(560);
-            int left = UiKit.Dpi(_off), rightLimit = W - left * 2;
-            int g2 = UiKit.Dpi(gap);
+            int left = UiKit.Dpi(margin), rightLimit = W - left * 2;
+            int gapPx = UiKit.Dpi(gap);
             int total = UiKit.Dpi(8);
             foreach (ComboSelGroup g in _comboGroups)
             {
@@ -955,7 +955,7 @@ namespace GarnoVik.App
                     int w = Math.Max(UiKit.Dpi(64), TextRenderer.MeasureText(m.Name, _chipFont).Width + UiKit.Dpi(26));
                     if (rowWidth > 0 && rowWidth + w > rightLimit) { lines++; rowWidth = 0; }
                     g.Widths.Add(w);
-                    rowWidth += w + g2;
+                    rowWidth += w + gapPx;
                 }
                 // For example, 2 lines give 22 + 2×38 + 6 + 10 = 114 at 100% scale.
                 g.Height = UiKit.Dpi(22) + lines * UiKit.Dpi(rowH) + (lines - 1) * UiKit.Dpi(lineGap) + UiKit.Dpi(10);
@@ -1000,7 +1000,7 @@ namespace GarnoVik.App
                     b.Click += (s, e) => SelectComboMember(gg, mm);
                     m.Chip = b;
                     panel.Controls.Add(b);
-                    x += w + g2;
+                    x += w + gapPx;
                 }
                 ApplyComboLook(g);
                 y += g.Height;

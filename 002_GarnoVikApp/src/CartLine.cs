@@ -25,9 +25,9 @@ namespace GarnoVik.App {
             var parts = new System.Collections.Generic.List<string>();
             // Empty and blank pieces are dropped, so "a,,b " yields two parts, not four.
             foreach(string a in (Addons ?? "").Split(',')){ string t = a.Trim(); if(t.Length>0) parts.Add(t); }
-            string base2 = string.Join(" · ", parts.ToArray());
-            if(Remark.Length>0) base2 = base2.Length>0 ? base2+"\u3000"+Remark : Remark;                            // 备注 stays apart from the 做法 line
-            return base2; } }
+            string text = string.Join(" · ", parts.ToArray());
+            if(Remark.Length>0) text = text.Length>0 ? text+"\u3000"+Remark : Remark;                            // 备注 stays apart from the 做法 line
+            return text; } }
         public string SpecText { get { return Spec ?? ""; } }
         /// <summary>Second line under the dish name: own spec and add-ons, followed by the chosen combo options.</summary>
         public string SecondText { get {

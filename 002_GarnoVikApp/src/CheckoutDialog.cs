@@ -38,7 +38,7 @@ namespace GarnoVik.App {
         private readonly Label _payable = new Label();
         private readonly Label _sumInfo = new Label();
         private readonly Label _scanInfo = new Label();
-        private Button _scanBtn, _fullBtn, _splitBtn, _reprintBtn;
+        private Button _scanBtn, _fullBtn, _clearBtn, _reprintBtn;
         private Label _sub;
 
         // 这单的堂食/外带/外卖，可在这里改。
@@ -273,16 +273,16 @@ namespace GarnoVik.App {
             _fullBtn.Location = new Point(UiKit.Dpi(124), UiKit.Dpi(102));
             _fullBtn.Click += (s, e) => { CashFull(); };
             _takeCard.Controls.Add(_fullBtn);
-            _splitBtn = UiKit.QuickButton("清空金额", UiKit.Dpi(88), UiKit.Dpi(30));
-            _splitBtn.Location = new Point(UiKit.Dpi(220), UiKit.Dpi(102));
-            _splitBtn.Click += (s, e) => {
+            _clearBtn = UiKit.QuickButton("清空金额", UiKit.Dpi(88), UiKit.Dpi(30));
+            _clearBtn.Location = new Point(UiKit.Dpi(220), UiKit.Dpi(102));
+            _clearBtn.Click += (s, e) => {
                 foreach (PayEntry pe in _payEntries) {
                     pe.Box.Text = "0";
                 }
                 _payTouched = true;
                 UpdateSum();
             };
-            _takeCard.Controls.Add(_splitBtn);
+            _takeCard.Controls.Add(_clearBtn);
             _reprintBtn = UiKit.QuickButton("预打小票", UiKit.Dpi(88), UiKit.Dpi(30));
             _reprintBtn.Location = new Point(UiKit.Dpi(316), UiKit.Dpi(102));
             // Reprint needs an existing order number, so it is hidden for direct carts and for
@@ -356,14 +356,14 @@ namespace GarnoVik.App {
                 _payDynamic.Add(box);
                 _payEntries.Add(new PayEntry(names[i], box));
             }
-            int byRow = 40 + rows * 32 - 2;
-            _scanBtn.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(byRow));
-            _fullBtn.Location = new Point(UiKit.Dpi(124), UiKit.Dpi(byRow));
-            _splitBtn.Location = new Point(UiKit.Dpi(220), UiKit.Dpi(byRow));
-            _reprintBtn.Location = new Point(UiKit.Dpi(316), UiKit.Dpi(byRow));
-            _scanInfo.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(byRow + 38));
-            _sumInfo.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(byRow + 60));
-            _takeCard.Height = UiKit.Dpi(byRow + 90);
+            int buttonRowY = 40 + rows * 32 - 2;
+            _scanBtn.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(buttonRowY));
+            _fullBtn.Location = new Point(UiKit.Dpi(124), UiKit.Dpi(buttonRowY));
+            _clearBtn.Location = new Point(UiKit.Dpi(220), UiKit.Dpi(buttonRowY));
+            _reprintBtn.Location = new Point(UiKit.Dpi(316), UiKit.Dpi(buttonRowY));
+            _scanInfo.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(buttonRowY + 38));
+            _sumInfo.Location = new Point(UiKit.Dpi(16), UiKit.Dpi(buttonRowY + 60));
+            _takeCard.Height = UiKit.Dpi(buttonRowY + 90);
         }
 
         private static bool IsScanChannelMethod(string name) {
@@ -868,21 +868,21 @@ namespace GarnoVik.App {
         }
 
         private void UpdateSum() {
-            double ss = SumBoxes() + (_scanPaid ? _scanAmount : 0);
+            double received = SumBoxes() + (_scanPaid ? _scanAmount : 0);
             // 收款小结：按应收（含抹零）算，抹零吃掉的尾数也要收够
             double payableNow = _calc == null ? 0 : Num(_calc["payable"]);
             // Rounding to cents before comparing keeps floating-point noise from showing a change
             // or shortfall of 0.00; the half-cent margins treat anything under 0.005 as exact.
-            double diff = Math.Round(ss - payableNow, 2);
+            double diff = Math.Round(received - payableNow, 2);
             if (diff < -0.005) {
                 _sumInfo.ForeColor = UiKit.Danger;
-                _sumInfo.Text = "已收 " + ss.ToString("0.00") + "，还差 " + (-diff).ToString("0.00");
+                _sumInfo.Text = "已收 " + received.ToString("0.00") + "，还差 " + (-diff).ToString("0.00");
             } else if (diff > 0.005) {
                 _sumInfo.ForeColor = UiKit.Warning;
-                _sumInfo.Text = "已收 " + ss.ToString("0.00") + "，找零 " + diff.ToString("0.00");
+                _sumInfo.Text = "已收 " + received.ToString("0.00") + "，找零 " + diff.ToString("0.00");
             } else {
                 _sumInfo.ForeColor = UiKit.Success;
-                _sumInfo.Text = "已收 " + ss.ToString("0.00") + "，刚好";
+                _sumInfo.Text = "已收 " + received.ToString("0.00") + "，刚好";
             }
         }
 
@@ -915,10 +915,10 @@ namespace GarnoVik.App {
             if (c.Length > 0) {
                 body["couponCode"] = c;
             }
-            double u = Num(_points.Text);
+            double points = Num(_points.Text);
             // Zero, negative or unreadable points are not sent.
-            if (u > 0) {
-                body["pointsUsed"] = u;
+            if (points > 0) {
+                body["pointsUsed"] = points;
             }
             return body;
         }

@@ -867,10 +867,10 @@ namespace GarnoVik.App
         {
             _comboGrid.Rows.Clear();
             if (d == null) return;
-            JArray counted = d["comboGroups"] as JArray;
-            if (counted != null)
+            JArray comboGroups = d["comboGroups"] as JArray;
+            if (comboGroups != null)
             {
-                foreach (JToken g in counted)
+                foreach (JToken g in comboGroups)
                 {
                     string group = PageKit.Str(g, "name");
                     // The pick count is shown as a whole number; a fractional value is rounded by

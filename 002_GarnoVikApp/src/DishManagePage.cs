@@ -141,8 +141,8 @@ namespace GarnoVik.App
                 // bound counts dishes with at least one option group. With 3 rows whose counts are
                 // 0, 2 and 1, the status line shows 2.
                 if (groups > 0) bound++;
-                string haloText = PageKit.Str(row, "option_group_names");
-                if (haloText.Length == 0) haloText = "直接加购";
+                string optionNames = PageKit.Str(row, "option_group_names");
+                if (optionNames.Length == 0) optionNames = "直接加购";
                 bool sold = PageKit.Flag(row, "sold_out");
                 bool off = PageKit.Flag(row, "disabled");
                 // Sold out outranks disabled, and disabled outranks combo. A dish that is both
@@ -161,7 +161,7 @@ namespace GarnoVik.App
                 r.Cells[4].Value = PageKit.Money(PageKit.Num(row["price"]));
                 r.Cells[5].Value = PageKit.Money(PageKit.Num(row["member_price"]));
                 r.Cells[6].Value = specs > 0 ? specs + " 个" : "—";
-                r.Cells[7].Value = haloText;
+                r.Cells[7].Value = optionNames;
                 r.Cells[8].Value = printLabel ? "出" : "不出";
                 r.Cells[9].Value = status;
                 if (!printLabel) r.Cells[8].Style.ForeColor = UiKit.TextSub;

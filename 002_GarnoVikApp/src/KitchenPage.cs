@@ -63,7 +63,7 @@ namespace GarnoVik.App
         private void BuildBar()
         {
             _bar = PageKit.Bar(56);
-            var left = new Label
+            var title = new Label
             {
                 Text = "后厨看板", AutoSize = false,
                 Location = new Point(UiKit.Dpi(16), UiKit.Dpi(14)), Size = new Size(UiKit.Dpi(110), UiKit.Dpi(26)),
@@ -87,7 +87,7 @@ namespace GarnoVik.App
             _alert.Font = UiKit.F(9.5f, FontStyle.Bold);
             _alert.ForeColor = UiKit.Danger;
             _alert.TextAlign = ContentAlignment.MiddleLeft;
-            _bar.Controls.Add(left);
+            _bar.Controls.Add(title);
             _bar.Controls.Add(refresh);
             _bar.Controls.Add(_auto);
             _bar.Controls.Add(_alert);

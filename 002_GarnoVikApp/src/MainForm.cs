@@ -125,7 +125,7 @@ namespace GarnoVik.App
             _brandSub.AutoSize = false;
             _brandSub.Location = new Point(UiKit.Dpi(18), UiKit.Dpi(46));
             _brandSub.Size = new Size(UiKit.Dpi(176), UiKit.Dpi(20));
-            _brandVer.Text = "v" + WenVersion();
+            _brandVer.Text = "v" + AppVersion();
             _brandVer.Font = UiKit.F(8f);
             _brandVer.ForeColor = UiKit.SideBrandDim;
             _brandVer.AutoSize = false;
@@ -220,7 +220,7 @@ namespace GarnoVik.App
             _clock.Font = UiKit.F(9.5f);
             _clock.ForeColor = UiKit.TextSub;
             _clock.AutoSize = true;
-            _verTag.Text = "v" + WenVersion();
+            _verTag.Text = "v" + AppVersion();
             _verTag.Font = UiKit.F(8.5f);
             _verTag.ForeColor = UiKit.TextHint;
             _verTag.AutoSize = true;
@@ -785,7 +785,7 @@ namespace GarnoVik.App
             menu.Show(_gearBtn, new Point(0, _gearBtn.Height + 2));
         }
 
-        private static string WenVersion() => "2.4.64";
+        private static string AppVersion() => "2.4.64";
 
         private void CheckUpgradeSilently()
         {
@@ -873,7 +873,7 @@ namespace GarnoVik.App
 
         private void ShowAbout()
         {
-            string msg = "云帆餐饮管理系统  " + WenVersion()
+            string msg = "云帆餐饮管理系统  " + AppVersion()
                 + "\r\n\r\n店铺：" + (_shopName.Length > 0 ? _shopName : "-")
                 + "\r\n运行模式：" + _host.ModeBadge
                 + "\r\n服务地址：" + _host.BaseUrl

@@ -195,16 +195,16 @@ namespace GarnoVik.App
                     int i = _groups.SelectedIndex;
                     // Search forward from the clicked header first, then backward. This way a
                     // header jumps to the first group under it.
-                    int signal = NextGroupIndex(i);
-                    if (signal >= 0 && signal != i)
+                    int target = NextGroupIndex(i);
+                    if (target >= 0 && target != i)
                     {
                         // Setting SelectedIndex re-raises SelectedIndexChanged. The _rendering
                         // flag makes that nested call return at once, so it neither loops nor
                         // switches the form twice.
                         _rendering = true;
-                        _groups.SelectedIndex = signal;
+                        _groups.SelectedIndex = target;
                         _rendering = false;
-                        SwitchToGroup(((GroupItem)_groups.Items[signal]).Data);
+                        SwitchToGroup(((GroupItem)_groups.Items[target]).Data);
                     }
                     return;
                 }
@@ -892,12 +892,12 @@ namespace GarnoVik.App
             var matched = OptionPick.FilterDishes(_dishes, _search.Text, 0);
 
             // 按分类聚合（保持数据库排序，分类本身按它在分类列表里的位置排）
-            var order = new Dictionary<long, List<JToken>>();
+            var byCat = new Dictionary<long, List<JToken>>();
             var catOrder = new List<long>();
             foreach (JToken d in matched)
             {
                 long cid = PageKit.Lng(d["category_id"]);
-                if (!order.TryGetValue(cid, out var lst)) { lst = new List<JToken>(); order[cid] = lst; catOrder.Add(cid); }
+                if (!byCat.TryGetValue(cid, out var lst)) { lst = new List<JToken>(); byCat[cid] = lst; catOrder.Add(cid); }
                 lst.Add(d);
             }
             // Known categories keep their position in the category list. See CatSort for the rest.
@@ -909,7 +909,7 @@ namespace GarnoVik.App
             _dishList.Items.Clear();
             foreach (long cid in catOrder)
             {
-                var ds = order[cid];
+                var ds = byCat[cid];
                 int boundHere = 0;
                 foreach (JToken d in ds)
                     if (boundDishes.Contains(PageKit.Lng(d["id"]))) boundHere++;
@@ -1192,9 +1192,9 @@ namespace GarnoVik.App
             if (picked.Count == 0)
             { UiKit.Info(this, $"先勾上要{(bind ? "套用" : "摘掉")}的菜（可先展开分类再点「全选本类」）"); return; }
 
-            string pick = BindGroupNames(groupIds);
+            string groupNames = BindGroupNames(groupIds);
             if (!bind && !UiKit.Confirm(this,
-                $"把「{pick}」从勾选的 {picked.Count} 道菜上摘掉？\n这些菜的这几组选项会被清掉（菜品本身不受影响）。",
+                $"把「{groupNames}」从勾选的 {picked.Count} 道菜上摘掉？\n这些菜的这几组选项会被清掉（菜品本身不受影响）。",
                 "摘掉确认")) return;
 
             var body = OptionPick.BuildBindBody(groupIds, picked, bind);
@@ -1206,8 +1206,8 @@ namespace GarnoVik.App
                 // The count of changes comes from the server. A missing body is handed to
                 // PageKit.Lng as null.
                 int changed = (int)PageKit.Lng(r.Data == null ? null : r.Data["changed"]);
-                UiKit.Info(this, bind ? $"已把「{pick}」套到 {picked.Count} 道菜上（共变更 {changed} 处）。"
-                                      : $"已从 {picked.Count} 道菜上摘掉「{pick}」（共变更 {changed} 处）。");
+                UiKit.Info(this, bind ? $"已把「{groupNames}」套到 {picked.Count} 道菜上（共变更 {changed} 处）。"
+                                      : $"已从 {picked.Count} 道菜上摘掉「{groupNames}」（共变更 {changed} 处）。");
                 // Keep the same groups ticked across the refresh. FillBindGroups reads this once
                 // and then clears it.
                 _bindKeep = groupIds;

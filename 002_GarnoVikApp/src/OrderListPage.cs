@@ -399,7 +399,7 @@ namespace GarnoVik.App
                 UiKit.Info(this, "这道菜已经退过了");
                 return;
             }
-            string detailName = PageKit.Str(it, "dish_name");
+            string dishName = PageKit.Str(it, "dish_name");
             JObject body;
             ApiResult r;
             try
@@ -414,7 +414,7 @@ namespace GarnoVik.App
                 return;
             }
             if (!Check(r)) return;
-            using (var dlg = new CancelReasonDialog(r.Data as JArray ?? new JArray(), detailName))
+            using (var dlg = new CancelReasonDialog(r.Data as JArray ?? new JArray(), dishName))
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 // The body is built inside the using block because the dialog's inputs are gone

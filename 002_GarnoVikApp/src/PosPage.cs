@@ -27,7 +27,7 @@ namespace GarnoVik.App
         // 行高不用系统的自动增高，在 RecalcRowHeights 里按菜名列宽度现量现算，
         // 菜名和细节一起垂直居中。
         readonly Dictionary<int, List<string>> _subLines = new Dictionary<int, List<string>>();
-        private Font _subFontForName;
+        private Font _subFont;
         private bool _measuring;
         readonly Panel _billBar = new Panel();
         string _orderType = "dinein"; // dinein/takeout/delivery
@@ -823,7 +823,7 @@ namespace GarnoVik.App
         /// <summary>细节行的字体,拖列宽时也要现用它量换行。</summary>
         Font SubFont
         {
-            get { if (_subFontForName == null) _subFontForName = UiKit.F(8.5f); return _subFontForName; }
+            get { if (_subFont == null) _subFont = UiKit.F(8.5f); return _subFont; }
         }
 
         /// <summary>写进细节行的内容:「规格 · 其余细节」,任一为空就只写另一个。</summary>

@@ -198,8 +198,8 @@ namespace GarnoVik.App
                 using (Pen pen = new Pen(UiKit.BtnBorder, 1f))
                     g.DrawLine(pen, r.Left, r.Top, r.Left, r.Bottom - 1);
                 int cx = r.Left + r.Width / 2, cy = r.Top + r.Height / 2;
-                const float E = 1.6f;
-                using (Pen pen = new Pen(UiKit.TextSub, E))
+                const float chevronPenWidth = 1.6f;
+                using (Pen pen = new Pen(UiKit.TextSub, chevronPenWidth))
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     // Two strokes meeting at the centre form a downward chevron 8 px wide and 4 px

@@ -262,24 +262,24 @@ namespace GarnoVik.App
 
         private void RefreshAbout()
         {
-            long kb = 0;
+            long dbBytes = 0;
             try
             {
                 if (File.Exists(Host.DbPath))
                 {
                     // This holds the file length in bytes; the division by 1024 is done when it is
                     // displayed. For example, 2,621,440 bytes shows as 2560 KB.
-                    kb = new FileInfo(Host.DbPath).Length;
+                    dbBytes = new FileInfo(Host.DbPath).Length;
                 }
             }
             catch (Exception)
             {
                 // A missing or unreadable file shows as 0 KB instead of raising an error.
-                kb = 0;
+                dbBytes = 0;
             }
             _aboutInfo.Text = "版本：2.4.64"
                                + "\r\n机器码：" + (Host.MachineCode ?? "-")
-                               + "\r\n数据库：" + Host.DbPath + "（" + (kb / 1024).ToString(CultureInfo.InvariantCulture) + " KB）";
+                               + "\r\n数据库：" + Host.DbPath + "（" + (dbBytes / 1024).ToString(CultureInfo.InvariantCulture) + " KB）";
         }
 
         private bool CanSaveAnySection()
@@ -410,9 +410,9 @@ namespace GarnoVik.App
 
         private void Save()
         {
-            // Captured before saving, so BusinessModeSaved receives the mode in effect before this
-            // save.
-            string prevMode = SelectedCode(_mode, ModeCodes);
+            // Read before the reload below, so BusinessModeSaved receives the mode chosen in the
+            // combo, which the main window then switches to.
+            string chosenMode = SelectedCode(_mode, ModeCodes);
 
             // 按段保存：没权限的段计入"跳过"并在汇总里提示，就不会让一个
             // 收银员以为全部保存都成功了。
@@ -439,7 +439,7 @@ namespace GarnoVik.App
                 // 营业参数是这一批里唯一一段会动「经营模式」的，所以只认这一段保存成功。
                 if (t.Saved.IndexOf("营业参数") >= 0 && BusinessModeSaved != null)
                 {
-                    BusinessModeSaved(prevMode);
+                    BusinessModeSaved(chosenMode);
                 }
             }
 
@@ -531,7 +531,7 @@ namespace GarnoVik.App
                     return;
                 }
                 // A caller-supplied callback replaces the generic "已完成" message, for example
-                // LoadDemoStats or ShowTables.
+                // ShowDemoStats or ShowCleanStats.
                 if (after != null)
                 {
                     after(resp.Data as JObject);
@@ -816,14 +816,14 @@ namespace GarnoVik.App
             return i < 0 || i >= codes.Length ? codes[0] : codes[i];
         }
 
-        private static void LoadDemoStats(JObject data)
+        private static void ShowDemoStats(JObject data)
         {
             // This is static and has no page instance, so the message is parented to whichever
             // form is active.
             UiKit.Info(Form.ActiveForm, "演示数据已生成。" + DescribeCounts(data == null ? null : data["stats"] as JObject), "提示");
         }
 
-        private static void ShowTables(JObject data)
+        private static void ShowCleanStats(JObject data)
         {
             UiKit.Info(Form.ActiveForm, "营业数据已清理。" + DescribeCounts(data == null ? null : data["tables"] as JObject), "提示");
         }

@@ -124,10 +124,10 @@ namespace GarnoVik.App
         private static int KpNeedWidth(DataGridView g, DataGridViewColumn col)
         {
             var w = TextWidth(g, col.HeaderText);
-            var lc = col as DataGridViewComboBoxColumn;
-            if (lc != null)
+            var comboCol = col as DataGridViewComboBoxColumn;
+            if (comboCol != null)
             {
-                foreach (var it in lc.Items)
+                foreach (var it in comboCol.Items)
                 {
                     var tw = TextWidth(g, Convert.ToString(it));
                     if (tw > w) w = tw;
@@ -154,15 +154,15 @@ namespace GarnoVik.App
         private void KpFitColumns(DataGridView g)
         {
             if (g == null || g.Columns.Count == 0) return;
-            var colGap = 0;
+            var usedWidth = 0;
             foreach (DataGridViewColumn col in g.Columns)
             {
                 var w = KpNeedWidth(g, col);
                 col.Width = w;
-                colGap += w;
+                usedWidth += w;
             }
             // 表内剩余宽度都归首列
-            var rest = g.Width - UiKit.Dpi(4) - UiKit.Dpi(17) - colGap;
+            var rest = g.Width - UiKit.Dpi(4) - UiKit.Dpi(17) - usedWidth;
             if (rest > 0) g.Columns[0].Width += rest;
         }
         private static Color KpTargetColor(string text)

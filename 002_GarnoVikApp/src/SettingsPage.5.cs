@@ -240,7 +240,7 @@ namespace GarnoVik.App
                             if (key.Length == 0) continue;
                             // The block is first seeded with the defaults for its key. Saved text,
                             // width and size then override those defaults.
-                            CupDesignerPanel.Block block = new CupDesignerPanel.Block { Key = key, X = DouOf(e["x"]), Y = DouOf(e["y"]) };
+                            CupDesignerPanel.Block block = new CupDesignerPanel.Block { Key = key, X = DoubleOf(e["x"]), Y = DoubleOf(e["y"]) };
                             SeedCupBlock(block);
                             string customText = PageKit.Str(e, "text");
                             if (IsCustomCupKey(key))
@@ -257,7 +257,7 @@ namespace GarnoVik.App
                             }
                             // The saved size is rounded to whole millimetres. A value of 0 or less
                             // keeps the seeded size.
-                            int savedMm = (int)Math.Round(DouOf(e["size"]));
+                            int savedMm = (int)Math.Round(DoubleOf(e["size"]));
                             if (savedMm > 0)
                             {
                                 block.SizeMm = savedMm;
@@ -458,7 +458,7 @@ namespace GarnoVik.App
         private static CupDesignerPanel.Block PreviewBlock(JToken t, bool barcode)
         {
             CupDesignerPanel.Block b = new CupDesignerPanel.Block();
-            b.Key = PageKit.Str(t, "key"); b.X = DouOf(t["x"]); b.Y = DouOf(t["y"]); b.Text = PageKit.Str(t, "text"); b.Barcode = barcode;
+            b.Key = PageKit.Str(t, "key"); b.X = DoubleOf(t["x"]); b.Y = DoubleOf(t["y"]); b.Text = PageKit.Str(t, "text"); b.Barcode = barcode;
             b.Custom = "1".Equals(PageKit.Str(t, "custom")) || IsCustomCupKey(b.Key);
             if (barcode)
             {
@@ -548,7 +548,7 @@ namespace GarnoVik.App
             }
         }
 
-        private static double DouOf(JToken t)
+        private static double DoubleOf(JToken t)
         {
             double v;
             // The parse uses invariant culture, so "1.5" reads the same under any locale. Null or

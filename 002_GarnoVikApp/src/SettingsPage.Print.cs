@@ -245,7 +245,7 @@ namespace GarnoVik.App {
             // validated separately in SaveCupFormatSection.
             if (!int.TryParse(_cupW.Text.Trim(), out w) || w <= 0) w = 40;   // lint-allow-magic-1m: 未输入纸宽的自动兜底，非真实可调纸宽
             if (!int.TryParse(_cupH.Text.Trim(), out h) || h <= 0) h = 30;   // lint-allow-magic-1m: 未输入纸高的自动兜底，非真实可调纸高
-            _cupDesigner.Load(w, h, CupGapForTest(), _cupBlocks);
+            _cupDesigner.Load(w, h, CupGapOrDefault(), _cupBlocks);
             if (selectKey != null) _cupDesigner.SelectKey(selectKey);
             SyncCupSizeBar();
             SyncCupCustomBox();
@@ -255,7 +255,7 @@ namespace GarnoVik.App {
         /// An empty, non-numeric or negative gap falls back to 2 mm for drawing only; the saved
         /// value is validated in SaveCupFormatSection.
         /// </summary>
-        private int CupGapForTest() {
+        private int CupGapOrDefault() {
             int gap;
             return !int.TryParse(_cupGap.Text.Trim(), out gap) || gap < 0 ? 2 : gap;
         }

@@ -462,12 +462,12 @@ namespace GarnoVik.App
             // Each destructive operation passes its endpoint, a snapshot tag, a title, a
             // confirmation prompt and a follow-up action to RunDataOp. Reset passes null as its
             // follow-up.
-            demo.Click += (s, e) => RunDataOp("/api/data/load-demo", "before-demo", "加载演示数据", "将清空现有业务数据并生成近 10 天演示流水，确定继续？", LoadDemoStats);
+            demo.Click += (s, e) => RunDataOp("/api/data/load-demo", "before-demo", "加载演示数据", "将清空现有业务数据并生成近 10 天演示流水，确定继续？", ShowDemoStats);
             c.Controls.Add(demo);
             Button clean = UiKit.DangerOutlineButton("清理营业数据", UiKit.Dpi(120), UiKit.Dpi(32), null);
             clean.Location = new Point(UiKit.Dpi(266), UiKit.Dpi(100));
             clean.Enabled = canBackup;
-            clean.Click += (s, e) => RunDataOp("/api/data/clean-business", "before-clean", "清理营业数据", "将清空订单/支付/班次等营业流水（档案保留），确定继续？", ShowTables);
+            clean.Click += (s, e) => RunDataOp("/api/data/clean-business", "before-clean", "清理营业数据", "将清空订单/支付/班次等营业流水（档案保留），确定继续？", ShowCleanStats);
             c.Controls.Add(clean);
             Button reset = UiKit.DangerButton("全部清空", UiKit.Dpi(110), UiKit.Dpi(32), null);
             reset.Location = new Point(UiKit.Dpi(396), UiKit.Dpi(100));

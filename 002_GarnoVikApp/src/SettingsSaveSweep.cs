@@ -79,26 +79,26 @@ namespace GarnoVik.App {
     /// Failed with the exception's message; a Failed verdict without a
     /// message gets "保存失败".</summary>
     internal static Tally RunAll(IList<Section> sections, Func<string, bool> hasPermission) {
-      Tally out_ = new Tally();
-      if (sections == null) return out_;
+      Tally tally = new Tally();
+      if (sections == null) return tally;
       foreach (Section s in sections) {
         if (s == null || s.Run == null) continue;
         // The permission check comes before the closure runs, so a section without permission
         // never touches its controls or the API. A null hasPermission denies every section that
         // names a permission.
         if (s.Permission.Length > 0 && (hasPermission == null || !hasPermission(s.Permission))) {
-          out_.Skipped.Add(new Entry(s.Name, "没有这一区的修改权限"));
+          tally.Skipped.Add(new Entry(s.Name, "没有这一区的修改权限"));
           continue;
         }
         Outcome o;
         // Catching every exception keeps the sweep going, so later sections still get their
         // verdict.
         try { o = s.Run(); } catch (Exception ex) { o = new Outcome(Code.Failed, ex.Message); }
-        if (o.Code == Code.Saved)       out_.Saved.Add(s.Name);
-        else if (o.Code == Code.Skipped) out_.Skipped.Add(new Entry(s.Name, o.Message));
-        else                            out_.Failed.Add(new Entry(s.Name, o.Message.Length > 0 ? o.Message : "保存失败"));
+        if (o.Code == Code.Saved)       tally.Saved.Add(s.Name);
+        else if (o.Code == Code.Skipped) tally.Skipped.Add(new Entry(s.Name, o.Message));
+        else                            tally.Failed.Add(new Entry(s.Name, o.Message.Length > 0 ? o.Message : "保存失败"));
       }
-      return out_;
+      return tally;
     }
 
     /// <summary>Status-line text for the sweep. An empty tally returns
@@ -119,8 +119,8 @@ namespace GarnoVik.App {
         parts.Add("没存上 " + tally.Failed.Count + " 项：" + JoinEntries(tally.Failed, false));
       if (tally.Skipped.Count > 0)
         parts.Add("跳过 " + tally.Skipped.Count + " 项：" + JoinEntries(tally.Skipped, true));
-      string sep = string.Join("；", parts.ToArray());
-      return parts.Count <= 1 ? sep : sep + "。";
+      string joined = string.Join("；", parts.ToArray());
+      return parts.Count <= 1 ? joined : joined + "。";
     }
 
     /// <summary>Joins entries for the status line: name plus the reason in

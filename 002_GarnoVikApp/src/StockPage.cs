@@ -92,7 +92,7 @@ namespace GarnoVik.App
 
             Button btnCheck = UiKit.Button("盘点", UiKit.Dpi(66), UiKit.Dpi(30));
             btnCheck.Location = new Point(UiKit.Dpi(730), UiKit.Dpi(13));
-            btnCheck.Click += delegate { Check(); };
+            btnCheck.Click += delegate { CountStock(); };
 
             Button btnCost = UiKit.Button("重算成本", UiKit.Dpi(88), UiKit.Dpi(30));
             btnCost.Location = new Point(UiKit.Dpi(802), UiKit.Dpi(13));
@@ -333,13 +333,13 @@ namespace GarnoVik.App
             JObject item = new JObject { { "materialId", PageKit.Lng(m["id"]) }, { "qty", qty } };
             if (stockIn)
             {
-                string pin = MainForm.PromptText("入库单价",
+                string priceInput = MainForm.PromptText("入库单价",
                     name + " 每" + unit + "进价（留空按现成本价 ¥" + PageKit.Money(PageKit.Num(m["cost_price"])) + "）", "", false);
-                if (pin == null) return;
+                if (priceInput == null) return;
                 double price;
                 // A blank, unparsable or non-positive price leaves "price" out of the item, so the
                 // entry falls back to the current cost price that the prompt shows.
-                if (pin.Trim().Length > 0 && double.TryParse(pin, out price) && price > 0) item["price"] = price;
+                if (priceInput.Trim().Length > 0 && double.TryParse(priceInput, out price) && price > 0) item["price"] = price;
             }
             // The endpoint takes a list of items; this screen always sends exactly one.
             body["items"] = new JArray { item };
@@ -360,7 +360,7 @@ namespace GarnoVik.App
         /// confirming it unchanged posts a count with no difference. Zero is allowed but negative
         /// is not.
         /// </summary>
-        private void Check()
+        private void CountStock()
         {
             JToken m = Selected();
             if (m == null) { UiKit.Info(this, "请先在「原料档案」里选一项原料"); _tabs.SelectedIndex = 0; return; }

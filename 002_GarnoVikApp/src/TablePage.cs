@@ -240,7 +240,7 @@ namespace GarnoVik.App
             _board.Controls.Clear();
             foreach (Control c in oldCards) c.Dispose();
 
-            int total = 0, free = 0, seated = 0, final = 0;
+            int total = 0, free = 0, seated = 0, awaitingCheckout = 0;
             foreach (JToken t in _rows)
             {
                 // Tables without an area_id count as area 0, which the "未分区" (no area) section
@@ -252,12 +252,12 @@ namespace GarnoVik.App
                 // Status "serving" is counted as awaiting checkout. Any status other than free or
                 // serving, including "cooking", is counted as seated.
                 if (st == "free") free++;
-                else if (st == "serving") final++;
+                else if (st == "serving") awaitingCheckout++;
                 else seated++;
             }
-            _stat.Text = "共 " + total + " 张桌　空闲 " + free + "　在座 " + seated + "　待结账 " + final;
+            _stat.Text = "共 " + total + " 张桌　空闲 " + free + "　在座 " + seated + "　待结账 " + awaitingCheckout;
 
-            int yy = UiKit.Dpi(6);
+            int y = UiKit.Dpi(6);
             // 分区显示：每桌按它自己的区分组（区名做小标题）
             // 筛到某一区就只画那一区；筛「全部」则把所有有桌的区都画出来。
             List<AreaItem> secs = new List<AreaItem>();
@@ -284,9 +284,9 @@ namespace GarnoVik.App
                 // Empty areas are skipped only when more than one area exists, so a single area
                 // still shows its heading with 0 tables.
                 if (sub.Count == 0 && _areas.Count > 1) continue;
-                Label lab = new Label { Text = sec.Name + "（" + sub.Count + " 桌）", Font = UiKit.F(10F, FontStyle.Bold), ForeColor = UiKit.TextMain, AutoSize = false, Location = new Point(UiKit.Dpi(12), yy), Size = new Size(UiKit.Dpi(400), UiKit.Dpi(24)) };
+                Label lab = new Label { Text = sec.Name + "（" + sub.Count + " 桌）", Font = UiKit.F(10F, FontStyle.Bold), ForeColor = UiKit.TextMain, AutoSize = false, Location = new Point(UiKit.Dpi(12), y), Size = new Size(UiKit.Dpi(400), UiKit.Dpi(24)) };
                 _board.Controls.Add(lab);
-                yy += UiKit.Dpi(28);
+                y += UiKit.Dpi(28);
                 int x = UiKit.Dpi(12);
                 int cw = UiKit.Dpi(156), ch = UiKit.Dpi(100), gap = UiKit.Dpi(10);
                 // Cards wrap by position, not by count. Usable width is the board width minus 28
@@ -297,9 +297,9 @@ namespace GarnoVik.App
                 if (usable < cw * 2) usable = cw * 4;
                 foreach (JToken t in sub)
                 {
-                    if (x + cw > usable) { x = UiKit.Dpi(12); yy += ch + gap; }
+                    if (x + cw > usable) { x = UiKit.Dpi(12); y += ch + gap; }
                     TableCard card = new TableCard(t, _session);
-                    card.Location = new Point(x, yy);
+                    card.Location = new Point(x, y);
                     card.Size = new Size(cw, ch);
                     // The row is put in Tag so the shared click handler knows which table was
                     // tapped.
@@ -310,11 +310,11 @@ namespace GarnoVik.App
                 }
                 // After the last row of cards, step down by one card height plus an 18 px gap
                 // before the next section heading.
-                yy += ch + UiKit.Dpi(18);
+                y += ch + UiKit.Dpi(18);
             }
             // The empty hint depends on the whole list for the current filter, not on each
             // section, so it appears only when no table matches at all.
-            if (total == 0) AddEmptyHint(yy);
+            if (total == 0) AddEmptyHint(y);
             _board.ResumeLayout();
         }
 

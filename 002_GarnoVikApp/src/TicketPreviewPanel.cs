@@ -38,17 +38,17 @@ namespace GarnoVik.App
             int bigRowH = UiKit.Dpi(36);
             // The paper is the text columns plus an 8 px margin on each side before scaling. For
             // example, 48 columns × 7 + 16 gives 352, and 32 columns gives 240.
-            int textW = _cols * cell + UiKit.Dpi(16);
-            int left = (Width - textW) / 2;
+            int paperW = _cols * cell + UiKit.Dpi(16);
+            int left = (Width - paperW) / 2;
             // On a panel narrower than the paper, a minimum left margin is kept, so the paper runs
             // past the right edge instead of starting off-screen on the left.
             if (left < UiKit.Dpi(8)) left = UiKit.Dpi(8);
             int y = UiKit.Dpi(12);
 
             using (var pb = new SolidBrush(Color.White))
-                g.FillRectangle(pb, left, y - UiKit.Dpi(8), textW, Height - y + UiKit.Dpi(8));
+                g.FillRectangle(pb, left, y - UiKit.Dpi(8), paperW, Height - y + UiKit.Dpi(8));
             using (var pen = new Pen(Color.FromArgb(210, 214, 220)))
-                g.DrawLine(pen, left, y - UiKit.Dpi(8), left + textW, y - UiKit.Dpi(8));
+                g.DrawLine(pen, left, y - UiKit.Dpi(8), left + paperW, y - UiKit.Dpi(8));
 
             int x = left + UiKit.Dpi(8);
             int fullW = _cols * cell;
@@ -181,20 +181,20 @@ namespace GarnoVik.App
                     int sy = t.ScaleY > 0 ? t.ScaleY : t.Scale;
                     // Positions are converted at 8 dots per millimetre. For example, ScaleY 2 at 4
                     // px/mm gives 24 × 2 / 8 × 4 = 24 px.
-                    float fontSmall = 24f * Math.Max(1, sy) / 8f * scale;   // 24 号固件字为 24×24 点
+                    float fontPx = 24f * Math.Max(1, sy) / 8f * scale;   // 24 号固件字为 24×24 点
                     // Text that would render under 4 px is skipped rather than drawn as noise.
-                    if (fontSmall < 4f) continue;
-                    using (var font = new Font("微软雅黑", fontSmall, FontStyle.Bold, GraphicsUnit.Pixel))
+                    if (fontPx < 4f) continue;
+                    using (var font = new Font("微软雅黑", fontPx, FontStyle.Bold, GraphicsUnit.Pixel))
                     {
                         float tx = x + (t.X / 8f) * scale;
                         float ty = y + (t.Y / 8f) * scale;
                         // 横向缩放：X 与 Y 倍数不同时按比例拉伸文字
-                        float sx2 = (float)Math.Max(1, t.Scale) / Math.Max(1, sy);
+                        float stretchX = (float)Math.Max(1, t.Scale) / Math.Max(1, sy);
                         // The transform is saved and restored so the horizontal stretch doesn't
                         // carry over to the next text or the barcodes.
                         var st = g.Save();
                         g.TranslateTransform(tx, ty);
-                        g.ScaleTransform(sx2, 1f);
+                        g.ScaleTransform(stretchX, 1f);
                         g.DrawString(t.Text, font, ink, 0, 0);
                         g.Restore(st);
                     }

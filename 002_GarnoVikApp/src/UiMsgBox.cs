@@ -16,8 +16,8 @@ namespace GarnoVik.App
         public static DialogResult Show(IWin32Window owner, string text, string caption, Kind kind, bool showCancel)
         {
             // 页面（UserControl）当 owner 时，以它所在的窗口为父窗口居中。
-            Control oc = owner as Control;
-            IWin32Window parent = oc != null ? (IWin32Window)oc.FindForm() : owner;
+            Control ownerControl = owner as Control;
+            IWin32Window parent = ownerControl != null ? (IWin32Window)ownerControl.FindForm() : owner;
 
             using (BrandForm f = new BrandForm())
             {

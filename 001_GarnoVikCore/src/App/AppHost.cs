@@ -153,7 +153,7 @@ namespace GarnoVik.Core.App
                 string prevVer = prev == null ? "" : Convert.ToString(prev).Trim();
                 // An empty previous version means the database never recorded one; the same
                 // version means no upgrade. Both skip the backup.
-                if (prevVer.Length == 0 || prevVer == HOME_VERSION) return;
+                if (prevVer.Length == 0 || prevVer == CurrentVersion) return;
 
                 // 先刷干净 WAL。
                 try { db.Exec("PRAGMA wal_checkpoint(FULL)"); } catch (Exception) { }
@@ -164,7 +164,7 @@ namespace GarnoVik.Core.App
                 // The name is built from the old and new versions plus a timestamp, e.g.
                 // pos_v2.4.63_to_v2.4.64_20240101-093000.db.
                 string dest = System.IO.Path.Combine(dir,
-                    "pos_v" + prevVer + "_to_v" + HOME_VERSION + "_" +
+                    "pos_v" + prevVer + "_to_v" + CurrentVersion + "_" +
                     DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".db");
                 // Overwrite is allowed because two upgrades within the same second produce the
                 // same name.
@@ -196,7 +196,7 @@ namespace GarnoVik.Core.App
         /// <summary>把当前版本写进 config.last_run_version。</summary>
         internal static void MarkRunVersion(ISqlDatabase db)
         {
-            try { db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('last_run_version', ?)", HOME_VERSION); }
+            try { db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('last_run_version', ?)", CurrentVersion); }
             catch (Exception) { }
         }
         #endregion
@@ -338,7 +338,7 @@ namespace GarnoVik.Core.App
         }
 
         /// <summary>本版版本号，写入 last_run_version 并用于升级前备份的判定。</summary>
-        const string HOME_VERSION = "2.4.64";
+        const string CurrentVersion = "2.4.64";
 
         void StartDiscovery(int port, string machineCode)
         {

@@ -224,10 +224,10 @@ namespace GarnoVik.Core.Cloud
 
                     WriteMessage(raw, "{\"type\":\"ping\"}");
 
-                    CloudIdentity baseId = IdentityNow();
-                    if (baseId != null && baseId.CustomerId.Length > 0)
+                    CloudIdentity identity = IdentityNow();
+                    if (identity != null && identity.CustomerId.Length > 0)
                     {
-                        string frame = ProfileJson(baseId);
+                        string frame = ProfileJson(identity);
                         if (!frame.Equals(lastProfile))
                         {
                             // 门店资料变化时，随 ping 立即推一次

@@ -52,8 +52,8 @@ namespace GarnoVik.Core.Db
         {
             // Example: at 10:00 with a 19:00 schedule, today's 19:00 has not arrived yet, so the
             // result is yesterday's 19:00.
-            DateTime eachDay = now.Date.AddHours(hour).AddMinutes(minute);
-            return now < eachDay ? eachDay.AddDays(-1) : eachDay;
+            DateTime todayDue = now.Date.AddHours(hour).AddMinutes(minute);
+            return now < todayDue ? todayDue.AddDays(-1) : todayDue;
         }
 
         public static DateTime DueSince(DateTime now) { return DueSince(now, DefaultHour, 0); }
@@ -61,9 +61,9 @@ namespace GarnoVik.Core.Db
         /// <summary>下一次预定时刻：今天的 <paramref name="hour"/>:<paramref name="minute"/> 还没到就是今天的，过了就是明天的。</summary>
         public static DateTime NextDue(DateTime now, int hour, int minute)
         {
-            DateTime eachDay = now.Date.AddHours(hour).AddMinutes(minute);
+            DateTime todayDue = now.Date.AddHours(hour).AddMinutes(minute);
             // Landing exactly on the scheduled time counts as past, so the next one is tomorrow's.
-            return now < eachDay ? eachDay : eachDay.AddDays(1);
+            return now < todayDue ? todayDue : todayDue.AddDays(1);
         }
 
         public static DateTime NextDue(DateTime now) { return NextDue(now, DefaultHour, 0); }

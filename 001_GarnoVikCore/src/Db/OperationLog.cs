@@ -46,7 +46,7 @@ namespace GarnoVik.Core.Db
         public static Rows List(ISqlDatabase db, string date, string from, string @operator, string action, int limit)
         {
             // WHERE 1=1 lets every filter below start with AND.
-            var where = new StringBuilder("SELECT * FROM operation_log WHERE 1=1");
+            var sql = new StringBuilder("SELECT * FROM operation_log WHERE 1=1");
             var args = new List<object>();
 
             string dateText = TrimToNull(date);
@@ -56,35 +56,35 @@ namespace GarnoVik.Core.Db
                 // Half-open range over text: day D gives create_time >= D as yyyy-MM-dd and < D+1.
                 // This relies on create_time starting with yyyy-MM-dd.
                 DateTime day = ToDate(dateText);
-                where.Append(" AND create_time >= ? AND create_time < ?");
+                sql.Append(" AND create_time >= ? AND create_time < ?");
                 args.Add(day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 args.Add(day.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
             else if (fromText != null)
             {
                 DateTime start = ToDate(fromText);
-                where.Append(" AND create_time >= ?");
+                sql.Append(" AND create_time >= ?");
                 args.Add(start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
 
             string operatorText = TrimToNull(@operator);
             if (operatorText != null)
             {
-                where.Append(" AND operator = ?");
+                sql.Append(" AND operator = ?");
                 args.Add(operatorText);
             }
             string actionText = TrimToNull(action);
             if (actionText != null)
             {
-                where.Append(" AND action LIKE ?");
+                sql.Append(" AND action LIKE ?");
                 // This is a prefix match, and any % or _ in the input also acts as a wildcard.
                 args.Add(actionText + "%");
             }
 
-            where.Append(" ORDER BY id DESC LIMIT ?");
+            sql.Append(" ORDER BY id DESC LIMIT ?");
             // A zero or negative limit falls back to 200.
             args.Add(limit <= 0 ? DefaultLimit : limit);
-            return db.Query(where.ToString(), args.ToArray());
+            return db.Query(sql.ToString(), args.ToArray());
         }
 
         /// <summary>删掉 <paramref name="keepDays"/> 天之前的日志，返回删除行数。</summary>

@@ -20,7 +20,7 @@ namespace GarnoVik.Core.Domain
         /// This lock guards the shared two-digit order-number counter.
         /// </summary>
         private static readonly object NoLock = new object();
-        private static int _noSeed;
+        private static int _noCounter;
 
         // ---------------------------------------------------------------- 时间
         public static string Now()
@@ -81,8 +81,8 @@ namespace GarnoVik.Core.Domain
                 // The counter wraps at 100, so more than 100 numbers with one prefix in the same
                 // second repeat a number. Sequences are per process and not shared across
                 // instances.
-                _noSeed = (_noSeed + 1) % 100;
-                seq = _noSeed;
+                _noCounter = (_noCounter + 1) % 100;
+                seq = _noCounter;
             }
             return prefix + DateTime.Now.ToString("yyyyMMddHHmmss") + seq.ToString("00");
         }

@@ -81,7 +81,7 @@ namespace GarnoVik.Core.Domain
             int dishCount = 0, orderCount = 0, itemCount = 0, memberCount = 0;
             db.InTransaction(() =>
             {
-                var n0 = Biz.Now();
+                var now = Biz.Now();
                 // -- 桌台区域 --
                 db.Exec("DELETE FROM areas");
                 db.Exec("DELETE FROM categories");
@@ -90,19 +90,19 @@ namespace GarnoVik.Core.Domain
                 var areaRoom = AddArea(db, "包间", 20);
                 var areaTakeout = AddArea(db, "外带区", 30);
                 var tableIds = new List<long>();
-                for (int i = 1; i <= 6; i++) tableIds.Add(AddTable(db, areaHall, "A" + i.ToString("00"), 4, i * 10, n0));
-                tableIds.Add(AddTable(db, areaRoom, "B01", 8, 10, n0));
-                tableIds.Add(AddTable(db, areaRoom, "B02", 10, 20, n0));
-                tableIds.Add(AddTable(db, areaTakeout, "W01", 1, 10, n0));
+                for (int i = 1; i <= 6; i++) tableIds.Add(AddTable(db, areaHall, "A" + i.ToString("00"), 4, i * 10, now));
+                tableIds.Add(AddTable(db, areaRoom, "B01", 8, 10, now));
+                tableIds.Add(AddTable(db, areaRoom, "B02", 10, 20, now));
+                tableIds.Add(AddTable(db, areaTakeout, "W01", 1, 10, now));
 
                 // -- 分类与菜品 --
                 var catIds = new Dictionary<string, long>();
-                catIds["热菜"] = AddCategory(db, "热菜", "kitchen", 10, n0);
-                catIds["凉菜"] = AddCategory(db, "凉菜", "kitchen", 20, n0);
-                catIds["主食"] = AddCategory(db, "主食", "kitchen", 30, n0);
-                catIds["饮品"] = AddCategory(db, "饮品", "bar", 40, n0);
-                catIds["小食"] = AddCategory(db, "小食", "bar", 50, n0);
-                catIds["套餐"] = AddCategory(db, "套餐", "kitchen", 60, n0);
+                catIds["热菜"] = AddCategory(db, "热菜", "kitchen", 10, now);
+                catIds["凉菜"] = AddCategory(db, "凉菜", "kitchen", 20, now);
+                catIds["主食"] = AddCategory(db, "主食", "kitchen", 30, now);
+                catIds["饮品"] = AddCategory(db, "饮品", "bar", 40, now);
+                catIds["小食"] = AddCategory(db, "小食", "bar", 50, now);
+                catIds["套餐"] = AddCategory(db, "套餐", "kitchen", 60, now);
 
                 // AddOptionsFor binds the built-in option groups by name, so they must exist first.
                 OptionService.SeedDefaults(db);
@@ -110,14 +110,14 @@ namespace GarnoVik.Core.Domain
                 foreach (var d in DishSeed)
                 {
                     var id = AddDish(db, (string)d[0], (string)d[1], catIds[(string)d[2]], (string)d[3],
-                        Num(d[4]), Num(d[5]), Num(d[6]), n0);
+                        Num(d[4]), Num(d[5]), Num(d[6]), now);
                     dishIds[(string)d[0]] = id;
                     dishCount++;
                     AddOptionsFor(db, id, (string)d[2], (int)d[7] == 1);
                 }
 
                 // 套餐：一荤一饭一饮
-                var comboId = AddDish(db, "9001", "招牌套餐（一荤一饭一饮）", catIds["套餐"], "份", 13d, 42d, 39d, n0);
+                var comboId = AddDish(db, "9001", "招牌套餐（一荤一饭一饮）", catIds["套餐"], "份", 13d, 42d, 39d, now);
                 db.Exec("UPDATE dishes SET is_combo = 1 WHERE id = ?", comboId);
                 db.Exec("INSERT INTO combo_items(combo_dish_id, dish_id, qty, sort_no) VALUES(?,?,?,?)", comboId, dishIds["1001"], 1d, 10);
                 db.Exec("INSERT INTO combo_items(combo_dish_id, dish_id, qty, sort_no) VALUES(?,?,?,?)", comboId, dishIds["1031"], 1d, 20);
@@ -127,7 +127,7 @@ namespace GarnoVik.Core.Domain
                 // -- 配料库 + 配方 --
                 var matIds = new Dictionary<string, long>();
                 foreach (var m in MaterialSeed)
-                    matIds[(string)m[0]] = AddMaterial(db, (string)m[0], (string)m[1], (string)m[2], Num(m[3]), Num(m[4]), Num(m[5]), n0);
+                    matIds[(string)m[0]] = AddMaterial(db, (string)m[0], (string)m[1], (string)m[2], Num(m[3]), Num(m[4]), Num(m[5]), now);
                 AddBom(db, dishIds["2001"], matIds["M01"], 50d);
                 AddBom(db, dishIds["2001"], matIds["M02"], 100d);
                 AddBom(db, dishIds["2001"], matIds["M03"], 20d);
@@ -139,20 +139,20 @@ namespace GarnoVik.Core.Domain
                 db.Exec("UPDATE dishes SET stock_mode = 'bom' WHERE code IN ('2001','2002','2003','1032')");
 
                 // -- 会员等级 + 会员 --
-                AddMemberCategory(db, "普通会员", 100d, 0, n0);
-                AddMemberCategory(db, "银卡会员", 95d, 0, n0);
-                AddMemberCategory(db, "金卡会员", 90d, 1, n0);
+                AddMemberCategory(db, "普通会员", 100d, 0, now);
+                AddMemberCategory(db, "银卡会员", 95d, 0, now);
+                AddMemberCategory(db, "金卡会员", 90d, 1, now);
                 foreach (var m in MemberSeed)
                 {
-                    AddMember(db, (string)m[0], (string)m[1], (string)m[2], Num(m[3]), Num(m[4]), Num(m[5]), (int)m[6], n0);
+                    AddMember(db, (string)m[0], (string)m[1], (string)m[2], Num(m[3]), Num(m[4]), Num(m[5]), (int)m[6], now);
                     memberCount++;
                 }
 
                 // -- 优惠券 --
                 db.Exec("INSERT INTO coupons(code, name, type, value, min_amount, valid_from, valid_to, enabled, create_time) VALUES(?,?,?,?,?,?,?,1,?)",
-                    "WELCOME10", "新客立减 10 元", "amount", 10d, 50d, DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd"), DateTime.Now.AddDays(60).ToString("yyyy-MM-dd"), n0);
+                    "WELCOME10", "新客立减 10 元", "amount", 10d, 50d, DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd"), DateTime.Now.AddDays(60).ToString("yyyy-MM-dd"), now);
                 db.Exec("INSERT INTO coupons(code, name, type, value, min_amount, valid_from, valid_to, enabled, create_time) VALUES(?,?,?,?,?,?,?,1,?)",
-                    "VIP88", "会员 88 折", "discount", 88d, 100d, DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd"), DateTime.Now.AddDays(60).ToString("yyyy-MM-dd"), n0);
+                    "VIP88", "会员 88 折", "discount", 88d, 100d, DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd"), DateTime.Now.AddDays(60).ToString("yyyy-MM-dd"), now);
 
                 // -- 历史班次 + 最近 10 天的订单 --
                 var rnd = new Lcg(20261025);
@@ -197,11 +197,11 @@ namespace GarnoVik.Core.Domain
                         int wanted = 1 + rnd.Next(3);
                         for (int w = 0; w < wanted; w++)
                         {
-                            var d0 = DishSeed[rnd.Next(DishSeed.Length)];
+                            var seedDish = DishSeed[rnd.Next(DishSeed.Length)];
                             // The slot layout is {dish id, name, category id, price, qty, cost}.
                             // Price comes from seed index 5 and cost from index 4. Each dish gets
                             // a qty of 1 or 2, and the same dish may be picked twice.
-                            picked.Add(new object[] { dishIds[(string)d0[0]], (string)d0[1], catIds[(string)d0[2]], Num(d0[5]), (double)(1 + rnd.Next(2)), Num(d0[4]) });
+                            picked.Add(new object[] { dishIds[(string)seedDish[0]], (string)seedDish[1], catIds[(string)seedDish[2]], Num(seedDish[5]), (double)(1 + rnd.Next(2)), Num(seedDish[4]) });
                         }
                         double orderTotal = 0, orderCost = 0;
                         foreach (var p in picked)
@@ -235,9 +235,9 @@ namespace GarnoVik.Core.Domain
                             var cost = Biz.R2(Num(p[5]) * Num(p[4]));
                             // Settled items are served. In the "making" order only the first item
                             // is making; every other open item is pending.
-                            var ist = !openNow ? "served" : ("making".Equals(status) && seq == 0) ? "making" : "pending";
+                            var itemStatus = !openNow ? "served" : ("making".Equals(status) && seq == 0) ? "making" : "pending";
                             db.Exec("INSERT INTO order_items(order_id, dish_id, dish_name, category_id, spec_text, addon_text, remark, price, qty, amount, cost, status, printed, seq, create_time) VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)",
-                                oid, (long)p[0], (string)p[1], (long)p[2], null, null, null, Num(p[3]), Num(p[4]), amt, cost, ist, openNow ? 0 : 1, ++seq, ts);
+                                oid, (long)p[0], (string)p[1], (long)p[2], null, null, null, Num(p[3]), Num(p[4]), amt, cost, itemStatus, openNow ? 0 : 1, ++seq, ts);
                             itemCount++;
                         }
                         // Only settled orders count toward the day's cash, revenue and order
@@ -298,37 +298,37 @@ namespace GarnoVik.Core.Domain
                         "pending".Equals(row.GetString("status")) ? "occupied" : "cooking",
                         row.GetLong("id"), row.GetDouble("payable"),
                         Biz.Long(db, "SELECT COUNT(*) FROM order_items WHERE order_id = ?", row.GetLong("id")),
-                        row.GetInt("guest_count"), row.GetString("create_time"), n0, row.GetLong("table_id"));
+                        row.GetInt("guest_count"), row.GetString("create_time"), now, row.GetLong("table_id"));
                 }
 
                 // 充值流水
                 db.Exec("INSERT INTO recharges(phone, amount, gift, pay_method, operator, shift_no, create_time) VALUES(?,?,?,?,?,?,?)",
-                    "13800000001", 500d, 100d, "微信", "cashier", "BC" + DateTime.Today.AddDays(-2).ToString("yyyyMMdd") + "01", n0);
+                    "13800000001", 500d, 100d, "微信", "cashier", "BC" + DateTime.Today.AddDays(-2).ToString("yyyyMMdd") + "01", now);
                 // The recharge shift numbers point at the shifts generated for yesterday and the
                 // day before.
                 db.Exec("INSERT INTO recharges(phone, amount, gift, pay_method, operator, shift_no, create_time) VALUES(?,?,?,?,?,?,?)",
-                    "13900000004", 1000d, 200d, "现金", "cashier", "BC" + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "01", n0);
+                    "13900000004", 1000d, 200d, "现金", "cashier", "BC" + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "01", now);
                 db.Exec("INSERT INTO printers(name, kind, channel, target, paper_width, copies, enabled, create_time) VALUES(?,?,?,?,?,?,1,?)",
-                    "前台小票机", "front", "winspool", "", 80, 1, n0);
+                    "前台小票机", "front", "winspool", "", 80, 1, now);
                 db.Exec("INSERT INTO printers(name, kind, channel, target, paper_width, copies, enabled, create_time) VALUES(?,?,?,?,?,?,1,?)",
-                    "后厨打印机", "kitchen", "winspool", "", 80, 1, n0);
+                    "后厨打印机", "kitchen", "winspool", "", 80, 1, now);
                 db.Exec("INSERT INTO printers(name, kind, channel, target, paper_width, copies, enabled, create_time) VALUES(?,?,?,?,?,?,1,?)",
-                    "吧台打印机", "bar", "winspool", "", 80, 1, n0);
+                    "吧台打印机", "bar", "winspool", "", 80, 1, now);
                 // Looks up each printer kind's id after insertion, taking the lowest id if there
                 // are several.
-                var fPtr = Biz.Long(db, "SELECT id FROM printers WHERE kind = 'front' ORDER BY id LIMIT 1");
-                var kPtr = Biz.Long(db, "SELECT id FROM printers WHERE kind = 'kitchen' ORDER BY id LIMIT 1");
-                var bPtr = Biz.Long(db, "SELECT id FROM printers WHERE kind = 'bar' ORDER BY id LIMIT 1");
+                var frontPrinterId = Biz.Long(db, "SELECT id FROM printers WHERE kind = 'front' ORDER BY id LIMIT 1");
+                var kitchenPrinterId = Biz.Long(db, "SELECT id FROM printers WHERE kind = 'kitchen' ORDER BY id LIMIT 1");
+                var barPrinterId = Biz.Long(db, "SELECT id FROM printers WHERE kind = 'bar' ORDER BY id LIMIT 1");
                 foreach (var kv in catIds)
                 {
                     // Each category goes to the bar printer when its print_target is bar, and to
                     // the kitchen printer otherwise.
-                    var p = "bar".Equals(CategoryTargetOf(db, kv.Value)) ? bPtr : kPtr;
+                    var p = "bar".Equals(CategoryTargetOf(db, kv.Value)) ? barPrinterId : kitchenPrinterId;
                     db.Exec("INSERT OR IGNORE INTO print_rules(category_id, printer_id, enabled) VALUES(?,?,1)", kv.Value, p);
                 }
                 // Drinks get a second rule for the front printer as well, in addition to the bar
                 // printer.
-                db.Exec("INSERT OR IGNORE INTO print_rules(category_id, printer_id, enabled) VALUES(?,?,1)", catIds["饮品"], fPtr);
+                db.Exec("INSERT OR IGNORE INTO print_rules(category_id, printer_id, enabled) VALUES(?,?,1)", catIds["饮品"], frontPrinterId);
             });
             r["dishes"] = dishCount;
             r["orders"] = orderCount;
@@ -481,9 +481,9 @@ namespace GarnoVik.Core.Domain
             var take = EnsureArea(db, "外带区", 20, now);
             if ("dinein".Equals(mode))
             {
-                var pri = EnsureArea(db, "包间", 30, now);
+                var roomArea = EnsureArea(db, "包间", 30, now);
                 for (int i = 1; i <= 6; i++) { AddTable(db, hall, "A" + i.ToString("00"), 4, i * 10, now); n++; }
-                AddTable(db, pri, "B01", 8, 10, now); AddTable(db, pri, "B02", 10, 20, now); n += 2;
+                AddTable(db, roomArea, "B01", 8, 10, now); AddTable(db, roomArea, "B02", 10, 20, now); n += 2;
                 for (int i = 1; i <= 1; i++) { AddTable(db, take, "W" + i.ToString("00"), 1, i * 10, now); n++; }
             }
             else if ("fastfood".Equals(mode))

@@ -46,12 +46,12 @@ namespace GarnoVik.Core.Domain
         static JObject Compute(ApiContext ctx, Row order, ApiRequest req)
         {
             var db = ctx.Db.Db();
-            var items = Biz.R2(Biz.Dbl(db, "SELECT IFNULL(SUM(amount),0) FROM order_items WHERE order_id = ? AND status <> 'cancelled'", order.GetLong("id")));
-            if (items <= 0) throw ApiException.BadRequest("这单还没有菜品，不能结账");
+            var itemsTotal = Biz.R2(Biz.Dbl(db, "SELECT IFNULL(SUM(amount),0) FROM order_items WHERE order_id = ? AND status <> 'cancelled'", order.GetLong("id")));
+            if (itemsTotal <= 0) throw ApiException.BadRequest("这单还没有菜品，不能结账");
 
             var memberPhone = Biz.S(req, "memberPhone");
             if (memberPhone.Length == 0) memberPhone = order.GetString("member_phone") ?? "";
-            var res = ApplyFavor(ctx, req, items, memberPhone);
+            var res = ApplyFavor(ctx, req, itemsTotal, memberPhone);
 
             res["orderNo"] = order.GetString("order_no");
             res["tableName"] = order.GetString("table_name") ?? "";
@@ -67,7 +67,7 @@ namespace GarnoVik.Core.Domain
             var db = ctx.Db.Db();
             var arr = req.Body["items"] as JArray;
             if (arr == null || arr.Count == 0) throw ApiException.BadRequest("请先选择菜品");
-            var lines = new JArray(); double items = 0;
+            var lines = new JArray(); double itemsTotal = 0;
             foreach (JToken it in arr)
             {
                 long dishId = Biz.JLong(it, "dishId");
@@ -79,7 +79,7 @@ namespace GarnoVik.Core.Domain
                 var price = Biz.JNum(it, "unitPrice");
                 var unit = price > 0 ? Biz.R2(price) : Biz.JNum(q, "price");
                 var amt = Biz.R2(unit * qty);
-                items = Biz.R2(items + amt);
+                itemsTotal = Biz.R2(itemsTotal + amt);
                 lines.Add(new JObject
                 {
                     ["id"] = 0,
@@ -92,8 +92,8 @@ namespace GarnoVik.Core.Domain
                 });
             }
             if (lines.Count == 0) throw ApiException.BadRequest("没有可下单的菜品");
-            if (items <= 0) throw ApiException.BadRequest("这单还没有菜品，不能结账");
-            var res = ApplyFavor(ctx, req, items, Biz.S(req, "memberPhone"));
+            if (itemsTotal <= 0) throw ApiException.BadRequest("这单还没有菜品，不能结账");
+            var res = ApplyFavor(ctx, req, itemsTotal, Biz.S(req, "memberPhone"));
             res["orderNo"] = "";
             res["tableName"] = Biz.S(req, "tableName");
             var type = Biz.S(req, "orderType", "dinein");

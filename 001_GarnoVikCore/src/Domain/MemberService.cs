@@ -369,8 +369,8 @@ namespace GarnoVik.Core.Domain
         /// <summary>实付金额 × 积分倍率（向下取整）</summary>
         public static double EarnPoints(ISqlDatabase db, double payable)
         {
-            var rate = db.Query("SELECT * FROM rules WHERE rule_type = 'points_rate' AND enabled = 1 LIMIT 1").First();
-            var rateVal = rate == null ? 1.0 : Biz.ParseDouble(rate.GetString("param2"), 1.0);
+            var rateRule = db.Query("SELECT * FROM rules WHERE rule_type = 'points_rate' AND enabled = 1 LIMIT 1").First();
+            var rateVal = rateRule == null ? 1.0 : Biz.ParseDouble(rateRule.GetString("param2"), 1.0);
             // Only whole currency units earn points, and the cents are dropped before the rate is
             // applied. For example, a payable of 88.9 at a rate of 1.5 earns floor(88.9) × 1.5 =
             // 132.
@@ -519,12 +519,12 @@ namespace GarnoVik.Core.Domain
             if ("discount".Equals(c.GetString("type")))
             {
                 // 折扣券：value=折扣，如 88 表示 88 折，省 12%
-                var off = c.GetDouble("value");
+                var payRate = c.GetDouble("value");
                 // A discount coupon's value is the percentage still paid, so the cut is what
                 // remains of 100. For example, with value 88 on an amount of 250, the cut is 250 ×
                 // 12 / 100 = 30. A value above 100 would give a negative cut, because the only
                 // bound applied afterwards is the upper one.
-                cut = Biz.R2(amount * (100 - off) / 100);
+                cut = Biz.R2(amount * (100 - payRate) / 100);
             }
             else
             {

@@ -1068,7 +1068,7 @@ public static class PrintService
         var f = CupFormatFromBody(body);
         var elems = CupElemsForPreview(f, body);
         JObject s = CupSample();
-        var currentCup = new JObject();
+        var preview = new JObject();
         var paper = new JObject();
         paper["w"] = f.WidthMm;
         paper["h"] = f.HeightMm;
@@ -1111,10 +1111,10 @@ public static class PrintService
             }
             texts.Add(t);
         }
-        currentCup["paper"] = paper;
-        currentCup["texts"] = texts;
-        currentCup["barcodes"] = barcodes;
-        return currentCup;
+        preview["paper"] = paper;
+        preview["texts"] = texts;
+        preview["barcodes"] = barcodes;
+        return preview;
     }
 
     // body 里的 paperW/paperH/gap/showX 覆盖默认杯贴设计，供 PreviewCup 使用
@@ -1373,11 +1373,11 @@ public static class PrintService
         {
             throw ApiException.NotFound("订单不存在");
         }
-        long uid = 0;
+        long printerId = 0;
         Row printer = FirstPrinter(db, "front");
-        if (printer != null) { uid = printer.GetLong("id"); }
+        if (printer != null) { printerId = printer.GetLong("id"); }
         // With no enabled front printer the receipt is laid out at 48 columns.
-        int width = uid > 0 ? WidthOf(db, uid) : 48;
+        int width = printerId > 0 ? WidthOf(db, printerId) : 48;
         bool settled = "settled".Equals(order.GetString("status"));
         StringBuilder sb = new StringBuilder();
         if (Biz.CfgSwitch(ctx, "receipt_show_shopname", true))

@@ -259,8 +259,8 @@ namespace GarnoVik.Core.Domain
             if (to == null)
             {
                 // 目标桌没有账单：等价转台
-                var transFrom = new JObject { ["orderNo"] = from.GetString("order_no"), ["toTableId"] = toTable };
-                var r = Transfer(new ApiRequest("POST", "/api/table/transfer", new System.Collections.Generic.Dictionary<string, string>(), transFrom, req.Token, req.RemoteIp), ctx);
+                var transferBody = new JObject { ["orderNo"] = from.GetString("order_no"), ["toTableId"] = toTable };
+                var r = Transfer(new ApiRequest("POST", "/api/table/transfer", new System.Collections.Generic.Dictionary<string, string>(), transferBody, req.Token, req.RemoteIp), ctx);
                 r["merged"] = false;
                 return r;
             }
@@ -316,8 +316,8 @@ namespace GarnoVik.Core.Domain
             string op = ApiServer.OperatorOf(req, ctx);
 
             // 建目标桌新账单
-            var transferRes = OrderService.OpenTable(ctx, toTable, (int)from.GetLong("guest_count"), "pos", op);
-            long toOrderId = Biz.JLong(transferRes, "orderId", 0);
+            var opened = OrderService.OpenTable(ctx, toTable, (int)from.GetLong("guest_count"), "pos", op);
+            long toOrderId = Biz.JLong(opened, "orderId", 0);
 
             // 把这些明细移到新账单
             string idsStr = string.Join(",", ids.ToArray());
@@ -334,7 +334,7 @@ namespace GarnoVik.Core.Domain
             OrderService.SyncTable(ctx, toOrderId);
 
             Biz.Log(ctx, op, "table.split", from.GetString("order_no"), ids.Count + " 项 → " + target.GetString("name"));
-            return new JObject { ["orderNo"] = Biz.JStr(transferRes, "orderNo", ""), ["movedItems"] = ids.Count };
+            return new JObject { ["orderNo"] = Biz.JStr(opened, "orderNo", ""), ["movedItems"] = ids.Count };
         }
 
         /// <summary>清台：把桌台释放（账单直接作废）。</summary>

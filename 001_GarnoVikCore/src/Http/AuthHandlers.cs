@@ -40,13 +40,13 @@ namespace GarnoVik.Core.Http
             if (!Seeder.Sha256(password).Equals(u.GetString("password")))
             {
                 ctx.Tokens.RecordFail(key);
-                int f = u.GetInt("fail_count") + 1;
-                if (f >= 3)
+                int failCount = u.GetInt("fail_count") + 1;
+                if (failCount >= 3)
                     // 锁定 10 分钟，计数归零
                     ctx.Db.Db().Exec("UPDATE users SET fail_count = 0, lock_until = ? WHERE username = ?",
                         LicenseService.IsoNow(ApiServer.NowMs() + 600_000), account);
                 else
-                    ctx.Db.Db().Exec("UPDATE users SET fail_count = ? WHERE username = ?", f, account);
+                    ctx.Db.Db().Exec("UPDATE users SET fail_count = ? WHERE username = ?", failCount, account);
                 throw new ApiException(401, "UNAUTHORIZED", "用户名或密码错误");
             }
             ctx.Db.Db().Exec("UPDATE users SET fail_count = 0, lock_until = NULL WHERE username = ?", account);
@@ -60,8 +60,8 @@ namespace GarnoVik.Core.Http
                 // max<=0：不计数、不拒绝；否则最多 max 台设备同时在线（含主机）
                 if (max >= 1)
                 {
-                    var key2 = DeviceSlots.KeyOf(req.RemoteIp, req.Header("x-device-mc"));
-                    if (ctx.DeviceSlots.Handle(key2, login: true, max) == DeviceSlots.Outcome.Denied)
+                    var deviceKey = DeviceSlots.KeyOf(req.RemoteIp, req.Header("x-device-mc"));
+                    if (ctx.DeviceSlots.Handle(deviceKey, login: true, max) == DeviceSlots.Outcome.Denied)
                         throw new ApiException(403, "DEVICE_LIMIT",
                             "站点数已满（授权 " + max + " 台设备同时在线，含主机）：请让其它设备退出登录或关闭其 APP 后重试");
                 }

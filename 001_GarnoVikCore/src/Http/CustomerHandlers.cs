@@ -139,14 +139,14 @@ namespace GarnoVik.Core.Http
                 data["message"] = "本店暂未开通在线支付，请到前台结账或呼叫服务员";
                 return ApiResponse.Ok(data);
             }
-            var upper = Biz.S(req, "channel", "WECHAT").ToUpperInvariant();
-            if (upper != "WECHAT" && upper != "ALIPAY") throw ApiException.BadRequest("仅支持微信/支付宝");
+            var channel = Biz.S(req, "channel", "WECHAT").ToUpperInvariant();
+            if (channel != "WECHAT" && channel != "ALIPAY") throw ApiException.BadRequest("仅支持微信/支付宝");
             string realOrderId = "H5" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             if ("拉卡拉".Equals(provider))
             {
                 var client = PayHandlers.BuildLakala(ctx);
                 long amountFen = (long)Math.Round(payable * 100, MidpointRounding.AwayFromZero);
-                var pr = client.Preorder(realOrderId, amountFen, upper, "桌号 " + table.GetString("name"), "10m");
+                var pr = client.Preorder(realOrderId, amountFen, channel, "桌号 " + table.GetString("name"), "10m");
                 if (!pr.Success) throw ApiException.BadRequest("支付下单失败：" + pr.Message);
                 data["qrCode"] = pr.QrCode;
                 data["orderId"] = pr.OrderId ?? realOrderId;
@@ -155,14 +155,14 @@ namespace GarnoVik.Core.Http
             {
                 var client = PayHandlers.BuildYeepay(ctx);
                 var pr = client.Prepay(realOrderId, payable.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
-                    upper, "桌号 " + table.GetString("name"), "10m");
+                    channel, "桌号 " + table.GetString("name"), "10m");
                 if (!pr.Success) throw ApiException.BadRequest("支付下单失败：" + pr.Message);
                 data["qrCode"] = pr.PrePayTn;
                 data["orderId"] = pr.OrderId ?? realOrderId;
             }
             QrPayments[(string)data["orderId"]] = Tuple.Create(orderNo, table.GetLong("id"), ToFen(payable));
             data["provider"] = provider;
-            data["channel"] = upper;
+            data["channel"] = channel;
             data["needCashier"] = false;
             return ApiResponse.Ok(data);
         }

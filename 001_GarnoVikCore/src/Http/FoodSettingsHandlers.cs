@@ -140,8 +140,8 @@ namespace GarnoVik.Core.Http
         internal static ApiResponse Preset(ApiRequest req, ApiContext ctx)
         {
             ApiServer.RequirePerm(req, ctx, "BACK_SETTING_MODE");
-            string name = Biz.S(req, "businessMode", Biz.Cfg(ctx, "business_mode", "dinein"));
-            return ApiResponse.Ok(DemoService.Preset(ctx, name, ApiServer.OperatorOf(req, ctx)));
+            string mode = Biz.S(req, "businessMode", Biz.Cfg(ctx, "business_mode", "dinein"));
+            return ApiResponse.Ok(DemoService.Preset(ctx, mode, ApiServer.OperatorOf(req, ctx)));
         }
     }
 }

@@ -362,36 +362,36 @@ namespace GarnoVik.Core.Http
                 string need = ApiServer.ConfigGet(ctx, "upgrade_test_password", "");
                 if (pass == null || need.Length == 0 || !need.Equals(pass)) throw ApiException.NoPermission();
             }
-            int vc = ParseVersionCode(req);
+            int versionCode = ParseVersionCode(req);
             string prefix = "upgrade_" + channel + "_";
-            int lat = ApiServer.ConfigGetInt(ctx, prefix + "latest", 0);
+            int latest = ApiServer.ConfigGetInt(ctx, prefix + "latest", 0);
             int force = ApiServer.ConfigGetInt(ctx, prefix + "force", 0);
             string url = ApiServer.ConfigGet(ctx, prefix + "url", "");
             string nm = ApiServer.ConfigGet(ctx, prefix + "name", "");
             string changelog = ApiServer.ConfigGet(ctx, prefix + "changelog", "");
-            bool hasLocal = url.Length != 0;
+            bool checkedOk = url.Length != 0;
             JObject hosted = null;
             if (url.Length == 0)
             {
                 hosted = FetchHostedUpgrade(channel, ctx);
                 if (hosted != null)
                 {
-                    lat = HostedInt(hosted, "versionCode", lat);
+                    latest = HostedInt(hosted, "versionCode", latest);
                     force = HostedInt(hosted, "force", force);
                     url = HostedUrl(hosted, channel);
                     nm = HostedString(hosted, "versionName", nm);
                     changelog = HostedString(hosted, "changelog", changelog);
-                    hasLocal = true;
+                    checkedOk = true;
                 }
             }
 
-            bool needUpdate = vc < lat;
+            bool needUpdate = versionCode < latest;
             var data = new JObject
             {
                 ["needUpdate"] = needUpdate,
-                ["checked"] = hasLocal,
-                ["force"] = needUpdate && force > 0 && vc <= force,
-                ["latest"] = lat,
+                ["checked"] = checkedOk,
+                ["force"] = needUpdate && force > 0 && versionCode <= force,
+                ["latest"] = latest,
                 ["latestName"] = nm
             };
             data["changelog"] = changelog ?? "";

@@ -87,12 +87,12 @@ namespace GarnoVik.Core.Http
                 }
             }
 
-            long idv;
+            long savedId;
             if (id > 0)
             {
                 ctx.Db.Db().Exec("UPDATE pay_methods SET name = ?, enabled = ?, sort = ? WHERE id = ?",
                     new object[] { name, enabled, sort, id });
-                idv = id;
+                savedId = id;
             }
             else
             {
@@ -100,11 +100,11 @@ namespace GarnoVik.Core.Http
                     new object[] { name, sort, enabled });
                 // Read straight after the insert on the same database handle, so no other write
                 // may come between these two calls.
-                idv = ctx.Db.Db().LastInsertId();
+                savedId = ctx.Db.Db().LastInsertId();
             }
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "settings.paymethod.save", name,
                 (id > 0 ? "修改" : "新增") + "支付方式（排序 " + sort.ToString() + "，" + (enabled == 1 ? "启用" : "停用") + "）");
-            return ApiResponse.Ok(new JObject { ["ok"] = true, ["id"] = idv });
+            return ApiResponse.Ok(new JObject { ["ok"] = true, ["id"] = savedId });
         }
 
         /// <summary>
@@ -129,9 +129,9 @@ namespace GarnoVik.Core.Http
             {
                 // The count includes the row being deleted, so a value of 1 means this is the only
                 // enabled method left.
-                object online = ctx.Db.Db().Scalar("SELECT COUNT(*) FROM pay_methods WHERE enabled = 1");
-                long onlineCnt = online == null ? 0L : Convert.ToInt64(online, CultureInfo.InvariantCulture);
-                if (onlineCnt <= 1L) throw ApiException.BadRequest("至少保留一个启用的支付方式");
+                object counted = ctx.Db.Db().Scalar("SELECT COUNT(*) FROM pay_methods WHERE enabled = 1");
+                long enabledCount = counted == null ? 0L : Convert.ToInt64(counted, CultureInfo.InvariantCulture);
+                if (enabledCount <= 1L) throw ApiException.BadRequest("至少保留一个启用的支付方式");
             }
 
             // The deleted row's values are read from the earlier select so the audit text can

@@ -136,18 +136,18 @@ namespace GarnoVik.Core.Print
         {
             // Exclusion wins over both the item list and the category list for this printer, but
             // only when the line has a barcode.
-            if (!string.IsNullOrEmpty(line.Barcode) && ContainsCategory(printer.ExcludeItems, line.Barcode)) return false;
+            if (!string.IsNullOrEmpty(line.Barcode) && ContainsIgnoreCase(printer.ExcludeItems, line.Barcode)) return false;
             // Item list is checked before category, so a listed barcode prints even when its
             // category is not routed here.
-            if (!string.IsNullOrEmpty(line.Barcode) && ContainsCategory(printer.Items, line.Barcode)) return true;
-            return !string.IsNullOrEmpty(line.Category) && ContainsCategory(printer.Categories, line.Category);
+            if (!string.IsNullOrEmpty(line.Barcode) && ContainsIgnoreCase(printer.Items, line.Barcode)) return true;
+            return !string.IsNullOrEmpty(line.Category) && ContainsIgnoreCase(printer.Categories, line.Category);
         }
 
-        private static bool ContainsCategory(List<string> categories, string category)
+        private static bool ContainsIgnoreCase(List<string> values, string value)
         {
-            if (categories == null) return false;
+            if (values == null) return false;
             // Comparison ignores case using ordinal rules; null entries are ignored.
-            foreach (var c in categories) if (c != null && c.Equals(category, StringComparison.OrdinalIgnoreCase)) return true;
+            foreach (var c in values) if (c != null && c.Equals(value, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
     }

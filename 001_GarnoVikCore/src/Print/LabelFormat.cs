@@ -449,10 +449,10 @@ namespace GarnoVik.Core.Print
                     {
                         // Any font number of 55 or more previews at 4× scale. Everything else
                         // previews at 1×.
-                        int mul = IntOf(p, 0, 7);
+                        int font = IntOf(p, 0, 7);
                         m.Texts.Add(new LabelPreviewText
                         {
-                            Scale = mul >= 55 ? 4 : 1,
+                            Scale = font >= 55 ? 4 : 1,
                             X = IntOf(p, 2, 20),
                             Y = IntOf(p, 3, 20),
                             Text = string.Join(" ", p, 4, p.Length - 4)

@@ -463,10 +463,10 @@ namespace GarnoVik.Core.Print
                     // Large-font selection uses HeightMm when it is set, otherwise SizeMm, with a
                     // threshold of more than 6.
                     bool big = (e.HeightMm > 0 ? e.HeightMm : e.SizeMm) > 6;
-                    int cp = WidthDotsOf(e);
+                    int widthDots = WidthDotsOf(e);
                     // Text is trimmed only when the element has a width. Without one it is sent at
                     // full length.
-                    if (cp > 0) text = TrimToWidth(text, big ? 4 : 1, cp);
+                    if (widthDots > 0) text = TrimToWidth(text, big ? 4 : 1, widthDots);
                     sb.Append(big ? "T 55" : "T 7").Append(" 0 ").Append(x).Append(" ").Append(y).Append(" ").Append(text).Append("\r\n");
                     if (e.Bold)
                         sb.Append(big ? "T 55" : "T 7").Append(" 0 ").Append(x + 2).Append(" ").Append(y).Append(" ").Append(text).Append("\r\n");

@@ -185,7 +185,7 @@ namespace GarnoVik.Core.Print
             IPrinterChannel ch = LabelChannelOrRefresh();
             if (ch == null) throw new InvalidOperationException("未配置标签打印机（请在「系统设置→标签打印」选择打印机）");
             LabelFormat fmt = format ?? LabelFormat.FirstOfType(LabelFormat.Defaults(), "price");
-            string P = (protocol ?? "").Trim().ToUpperInvariant();
+            string proto = (protocol ?? "").Trim().ToUpperInvariant();
             int sent = 0, ok = 0;
             foreach (JToken tk in labels)
             {
@@ -201,7 +201,7 @@ namespace GarnoVik.Core.Print
                     // Rendering sits inside the try, so a render error on the very first copy is
                     // also rethrown rather than counted.
                     try {
-                        string cmd = P == "CPCL"
+                        string cmd = proto == "CPCL"
                             ? LabelRender.CpclLabel(fmt, EscPos.Str(it, "name"), barcode, EscPos.Num(it, "price"), 0)
                             : LabelRender.TsplLabel(fmt, EscPos.Str(it, "name"), barcode, EscPos.Num(it, "price"));
                         byte[] bytes = EncodeText(cmd);
@@ -244,8 +244,8 @@ namespace GarnoVik.Core.Print
         /// 配置为空或解析失败时默认贴整单、出标签机。</summary>
         public string TestCupSticker(JObject receipt)
         {
-            JObject cfg = null; Func<string> f2 = CupStickerConfigProvider;
-            string json = f2 == null ? null : f2(); if (!string.IsNullOrEmpty(json)) { try { cfg = JObject.Parse(json); } catch (Exception) { cfg = null; } }
+            JObject cfg = null; Func<string> provider = CupStickerConfigProvider;
+            string json = provider == null ? null : provider(); if (!string.IsNullOrEmpty(json)) { try { cfg = JObject.Parse(json); } catch (Exception) { cfg = null; } }
             // With no usable config the fallback is unscoped, so every named item lands on one
             // whole-order sticker.
             if (cfg == null) cfg = new JObject { ["mode"] = "whole", ["out"] = "label" };
@@ -257,7 +257,7 @@ namespace GarnoVik.Core.Print
         /// suppress=true makes a missing channel or send failure end quietly; false rethrows so a
         /// test can report the reason.
         /// </summary>
-        private void DispatchCupStickers(JObject receipt, JObject c, bool suppress)
+        private void DispatchCupStickers(JObject receipt, JObject cfg, bool suppress)
         {
             // Without an order number nothing is printed, because the order number is used as each
             // sticker's barcode.
@@ -266,11 +266,11 @@ namespace GarnoVik.Core.Print
             string time = FmtCupTime(EscPos.Str(receipt, "createTime"));
 
             // ①单品选择：mode=item 时逐商品计张；整单模式只出 1 张。
-            bool itemMode = "item".Equals(EscPos.Str(c, "mode"), StringComparison.OrdinalIgnoreCase);
+            bool itemMode = "item".Equals(EscPos.Str(cfg, "mode"), StringComparison.OrdinalIgnoreCase);
             // Any out value other than "receipt" (case-insensitive), including missing, sends to
             // the label printer.
-            bool toLabel = !"receipt".Equals(EscPos.Str(c, "out"), StringComparison.OrdinalIgnoreCase);
-            List<string> catList = JStrList(c["categories"]), itemList = JStrList(c["items"]);
+            bool toLabel = !"receipt".Equals(EscPos.Str(cfg, "out"), StringComparison.OrdinalIgnoreCase);
+            List<string> catList = JStrList(cfg["categories"]), itemList = JStrList(cfg["items"]);
             // With both lists empty every item qualifies; once either list has entries, an item
             // must match one of them.
             bool scoped = catList.Count > 0 || itemList.Count > 0;
@@ -298,9 +298,9 @@ namespace GarnoVik.Core.Print
             else
             {
                 StringBuilder sb = new StringBuilder();
-                JArray its2 = receipt["items"] as JArray;
-                if (its2 != null)
-                    foreach (JToken tk in its2)
+                JArray items = receipt["items"] as JArray;
+                if (items != null)
+                    foreach (JToken tk in items)
                     {
                         JObject it = tk as JObject; if (it == null) continue;
                         if (!CupItemApplies(it, catList, itemList, scoped)) continue;
@@ -330,7 +330,7 @@ namespace GarnoVik.Core.Print
                 // An empty or unparseable format list falls back to the built-in defaults before
                 // formatId is matched.
                 if (fmts.Count == 0) fmts = LabelFormat.Defaults();
-                LabelFormat fmt = LabelFormat.Find(fmts, EscPos.Str(c, "formatId"))
+                LabelFormat fmt = LabelFormat.Find(fmts, EscPos.Str(cfg, "formatId"))
                     ?? LabelFormat.FirstOfType(fmts, "cup")
                     ?? LabelFormat.FirstOfType(LabelFormat.Defaults(), "cup");
                 foreach (JObject j in jobs)
@@ -392,10 +392,10 @@ namespace GarnoVik.Core.Print
         /// <summary>JArray → 去掉两端空白的字串清单（长度为 0 剔除）；非数组返回空清单。</summary>
         private static List<string> JStrList(JToken t)
         {
-            List<string> z = new List<string>();
+            List<string> list = new List<string>();
             JArray arr = t as JArray;
-            if (arr != null) foreach (JToken x in arr) { string s = x == null || x.Type == JTokenType.Null ? "" : x.ToString().Trim(); if (s.Length > 0) z.Add(s); }
-            return z;
+            if (arr != null) foreach (JToken x in arr) { string s = x == null || x.Type == JTokenType.Null ? "" : x.ToString().Trim(); if (s.Length > 0) list.Add(s); }
+            return list;
         }
         private static string JoinTokens(JToken t, string sep) { return string.Join(sep, JStrList(t).ToArray()); }
 
@@ -422,9 +422,9 @@ namespace GarnoVik.Core.Print
         {
             try
             {
-                Func<string> cfgRet = KitchenConfigProvider;
-                if (cfgRet == null) return;
-                List<KitchenPrinter> printers = KitchenRouter.Parse(cfgRet());
+                Func<string> kitchenConfig = KitchenConfigProvider;
+                if (kitchenConfig == null) return;
+                List<KitchenPrinter> printers = KitchenRouter.Parse(kitchenConfig());
                 if (printers.Count == 0) return;
 
                 JArray arr = receipt["items"] as JArray;

@@ -82,7 +82,7 @@ namespace GarnoVik.Core.Print
         /// <summary>把连续空白行(走纸或纯空白文本)压成最多 StripMaxBlankGap 行，多出的丢弃。</summary>
         private static List<TicketPreviewLine> CompactBlank(List<TicketPreviewLine> lines)
         {
-            List<TicketPreviewLine> orders = new List<TicketPreviewLine>(lines.Count);
+            List<TicketPreviewLine> kept = new List<TicketPreviewLine>(lines.Count);
             int blanks = 0;
             foreach (TicketPreviewLine ln in lines)
             {
@@ -91,9 +91,9 @@ namespace GarnoVik.Core.Print
                 bool blank = ln.IsFeed || (ln.Text != null && ln.Text.Trim().Length == 0);
                 if (blank) { blanks++; if (blanks > StripMaxBlankGap) continue; }
                 else blanks = 0;
-                orders.Add(ln);
+                kept.Add(ln);
             }
-            return orders;
+            return kept;
         }
 
         /// <summary>空白压缩时保留的连续空白行数上限。</summary>

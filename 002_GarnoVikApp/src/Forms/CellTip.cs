@@ -120,10 +120,10 @@ namespace GarnoVik.App.Forms
                     // Column x positions start at 0 and add up widths in collection order;
                     // horizontal scroll is not taken into account.
                     Int32 x = 0;
-                    for (Int32 i1 = 0; i1 < list.Columns.Count; i1++)
+                    for (Int32 column = 0; column < list.Columns.Count; column++)
                     {
-                        Int32 w = list.Columns[i1].Width;
-                        if (pt.X >= x && pt.X < x + w) { row = i; col = i1; return true; }
+                        Int32 w = list.Columns[column].Width;
+                        if (pt.X >= x && pt.X < x + w) { row = i; col = column; return true; }
                         x += w;
                     }
                     return false;

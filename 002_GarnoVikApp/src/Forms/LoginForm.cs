@@ -305,13 +305,13 @@ namespace GarnoVik.App.Forms
             _upgradeBtn.SetBounds(PAD + 2 * (regW + gap), regY, regW, UiKit.Dpi(38));
             _netBtn.SetBounds(RIGHT - regW, regY, regW, UiKit.Dpi(38));
 
-            int bxx = _upgradeBtn.Right - UiKit.Dpi(20);
+            int badgeX = _upgradeBtn.Right - UiKit.Dpi(20);
             var bSize = UiKit.NewBadgeSize();
             int bw = bSize.Width, bh = bSize.Height;
             // The badge sits over the upgrade button's top-right corner. It is pulled back inside
             // the window if it would go past the right edge.
-            if (bxx + bw > W - UiKit.Dpi(2)) bxx = W - UiKit.Dpi(2) - bw;
-            _upgradeBadge.SetBounds(bxx, _upgradeBtn.Top - UiKit.Dpi(8), bw, bh);
+            if (badgeX + bw > W - UiKit.Dpi(2)) badgeX = W - UiKit.Dpi(2) - bw;
+            _upgradeBadge.SetBounds(badgeX, _upgradeBtn.Top - UiKit.Dpi(8), bw, bh);
             // The badge is clipped to a pill shape that matches its size, so the clip region has
             // to be rebuilt every time its bounds change.
             RebuildBadgeRegion();

@@ -643,10 +643,10 @@ namespace GarnoVik.App.Forms
                 count = 1;
             }
             // Examples: 2.5 shows "+2.5", -1 shows "-1", and 0 shows "0" with no sign.
-            string sign = add == 0 ? "0" : (add > 0 ? "+" + add.ToString("0.##") : add.ToString("0.##"));
+            string signedAmount = add == 0 ? "0" : (add > 0 ? "+" + add.ToString("0.##") : add.ToString("0.##"));
             _price.Text = count == 0
                 ? "这一组还没选：加价 0 元"
-                : "已选 " + count + " 项，这一组加价 " + sign + " 元";
+                : "已选 " + count + " 项，这一组加价 " + signedAmount + " 元";
         }
 
         internal static void Show(IWin32Window owner, string name, OptionKindDef kind, bool multi, JArray items)

@@ -95,11 +95,11 @@ internal sealed class TableActionDialog : BrandForm
             return "空闲 · " + seats + " 座";
         }
         // Missing fields fall back to "在座" and zeros, e.g. "在座 · 0 人 · 0 个菜 · ¥0.00".
-        var order = (string?)row["order_statusText"] ?? "在座";
+        var status = (string?)row["order_statusText"] ?? "在座";
         var guests = row["guest_count"] != null ? (int)row["guest_count"] : 0;
         var amount = row["bill_amount"] != null ? (double)row["bill_amount"] : 0;
         var items = row["bill_items"] != null ? (int)row["bill_items"] : 0;
-        return order + " · " + guests + " 人 · " + items + " 个菜 · ¥" + amount.ToString("0.00");
+        return status + " · " + guests + " 人 · " + items + " 个菜 · ¥" + amount.ToString("0.00");
     }
 
     private void Done(Result r)

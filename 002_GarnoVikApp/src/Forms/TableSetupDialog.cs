@@ -209,9 +209,9 @@ public sealed class TableSetupDialog : BrandForm
             }
             _tables = tablesResult.Data as JArray ?? new JArray();
         }
-        catch (ApiClientException toast)
+        catch (ApiClientException ex)
         {
-            UiKit.Error(this, toast.Message, "错误");
+            UiKit.Error(this, ex.Message, "错误");
             return;
         }
 
@@ -319,10 +319,10 @@ public sealed class TableSetupDialog : BrandForm
             return;
         }
         var current = AreaToken(id);
-        var current1 = (string?)current?["name"] ?? "";
-        var name = NamePromptDialog.Ask(this, "区域改名", "新的区域名称", current1);
+        var currentName = (string?)current?["name"] ?? "";
+        var name = NamePromptDialog.Ask(this, "区域改名", "新的区域名称", currentName);
         // Cancel or an unchanged name sends nothing.
-        if (name == null || name == current1) return;
+        if (name == null || name == currentName) return;
         // Existing sort_no and disabled flag are resent so a rename does not reset order or
         // re-enable the area.
         var sortNo = current == null ? 0 : (int)(long)current["sort_no"]!;
@@ -375,9 +375,9 @@ public sealed class TableSetupDialog : BrandForm
                 return;
             }
         }
-        catch (ApiClientException toast)
+        catch (ApiClientException ex)
         {
-            UiKit.Error(this, toast.Message, "错误");
+            UiKit.Error(this, ex.Message, "错误");
             LoadData();
             return;
         }
@@ -396,10 +396,10 @@ public sealed class TableSetupDialog : BrandForm
             return;
         }
         var current = AreaToken(id);
-        var current1 = (string?)current?["name"] ?? "";
+        var currentName = (string?)current?["name"] ?? "";
         // The server is expected to refuse deleting an area that still holds tables; its message
         // is shown as the error.
-        if (!UiKit.Confirm(this, "删除区域「" + current1 + "」？区域下还有桌台时会拒绝删除。", "删除区域"))
+        if (!UiKit.Confirm(this, "删除区域「" + currentName + "」？区域下还有桌台时会拒绝删除。", "删除区域"))
             return;
         try
         {
@@ -410,9 +410,9 @@ public sealed class TableSetupDialog : BrandForm
                 return;
             }
         }
-        catch (ApiClientException toast)
+        catch (ApiClientException ex)
         {
-            UiKit.Error(this, toast.Message, "错误");
+            UiKit.Error(this, ex.Message, "错误");
             return;
         }
         MarkChanged();
@@ -472,9 +472,9 @@ public sealed class TableSetupDialog : BrandForm
                 return;
             }
         }
-        catch (ApiClientException toast)
+        catch (ApiClientException ex)
         {
-            UiKit.Error(this, toast.Message, "错误");
+            UiKit.Error(this, ex.Message, "错误");
             return;
         }
         MarkChanged();
@@ -493,9 +493,9 @@ public sealed class TableSetupDialog : BrandForm
                 return;
             }
         }
-        catch (ApiClientException toast)
+        catch (ApiClientException ex)
         {
-            UiKit.Error(this, toast.Message, "错误");
+            UiKit.Error(this, ex.Message, "错误");
             return;
         }
         MarkChanged();

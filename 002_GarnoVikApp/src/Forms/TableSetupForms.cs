@@ -205,7 +205,7 @@ namespace GarnoVik.App.Forms {
             _from.Location = new Point(UiKit.Dpi(160), UiKit.Dpi(144));
             Label cntCap = Cap("数量", 256, 122);
             _count.Location = new Point(UiKit.Dpi(256), UiKit.Dpi(144));
-            Label secCap = Cap("座位数", 352, 122);
+            Label seatsCap = Cap("座位数", 352, 122);
             _seats.Location = new Point(UiKit.Dpi(352), UiKit.Dpi(144));
 
             _preview.AutoSize = false;
@@ -234,7 +234,7 @@ namespace GarnoVik.App.Forms {
             Controls.Add(_from);
             Controls.Add(cntCap);
             Controls.Add(_count);
-            Controls.Add(secCap);
+            Controls.Add(seatsCap);
             Controls.Add(_seats);
             Controls.Add(_preview);
             Controls.Add(gen);

@@ -511,13 +511,13 @@ namespace GarnoVik.App.Forms {
             string cap = ButtonCaption;
             if (cap.Length == 0) return; // 校验期隐藏按钮
             if (_phase == Phase.Download) {
-                Rectangle air = BtnRect();
-                Rectangle r = new Rectangle(air.X, air.Y, air.Width - 1, air.Height - 1);
+                Rectangle btnBounds = BtnRect();
+                Rectangle r = new Rectangle(btnBounds.X, btnBounds.Y, btnBounds.Width - 1, btnBounds.Height - 1);
                 using (var p = UiKit.RoundedRect(r, UiKit.Dpi(7))) {
                     using (var b = new SolidBrush(_btnHover ? UiKit.Elevated : UiKit.BtnNeutral)) g.FillPath(b, p);
                     using (var pen = new Pen(UiKit.BtnBorder)) g.DrawPath(pen, p);
                 }
-                TextRenderer.DrawText(g, cap, UiKit.FontBold, air, UiKit.TextMain, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, cap, UiKit.FontBold, btnBounds, UiKit.TextMain, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 return;
             }
             Rectangle br = BtnRect();
