@@ -143,7 +143,7 @@ namespace GarnoVik.App
             {
                 int pad = UiKit.Dpi(14);
                 float aw = Width - pad * 2;
-                float ah = Height - (int)(pad * 3);
+                float ah = Height - pad * 3;
                 if (aw < 8) aw = 8;
                 if (ah < 8) ah = 8;
                 // Scale is the smaller of the width fit and the height fit. The height fit

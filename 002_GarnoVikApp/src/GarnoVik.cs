@@ -326,7 +326,7 @@ namespace GarnoVik.App
                 if (col == null || string.IsNullOrEmpty(col.Name) || !col.Visible) continue;
                 JObject spec = new JObject();
                 if (col.InheritedAutoSizeMode == DataGridViewAutoSizeColumnMode.Fill)
-                    spec["w"] = Math.Round((double)col.FillWeight, 2);
+                    spec["w"] = Math.Round(col.FillWeight, 2);
                 else
                     spec["px"] = dpi > 1.0001f ? (int)Math.Round(col.Width / dpi) : col.Width;
                 o[col.Name] = spec;

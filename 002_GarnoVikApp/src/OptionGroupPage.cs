@@ -104,7 +104,7 @@ namespace GarnoVik.App
                 // Warn using the count of dishes this group is attached to on the server, taken
                 // from the loaded group object, because removing an item changes all of those
                 // dishes once saved.
-                int used = _current == null ? 0 : PageKit.Int((JToken)_current["dish_count"]);
+                int used = _current == null ? 0 : PageKit.Int(_current["dish_count"]);
                 string impact = used <= 0
                     ? "这一组还没挂到菜上，删掉不影响任何菜品。"
                     : $"保存后，挂了这一组的 {used} 道菜都会少这一项；已经结账的历史订单不受影响。";

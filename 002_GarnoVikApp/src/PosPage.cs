@@ -912,16 +912,14 @@ namespace GarnoVik.App
         /// <summary>单行文字的像素宽度。</summary>
         static int MeasureLine(string text, Font font)
         {
-            int common = TextRenderer.MeasureText(text, font, Size.Empty,
+            return TextRenderer.MeasureText(text, font, Size.Empty,
                 TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
-            return common;
         }
 
         static int GlyphH(string text, Font font)
         {
-            int h = TextRenderer.MeasureText(text ?? "", font, Size.Empty,
+            return TextRenderer.MeasureText(text ?? "", font, Size.Empty,
                 TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height;
-            return h;
         }
 
         int NameBlockHeight(string name, List<string> lines)

@@ -284,8 +284,7 @@ namespace GarnoVik.App
 
         private bool CanSaveAnySection()
         {
-            List<SettingsSaveSweep.Section> chain = BuildSaveSections();
-            foreach (SettingsSaveSweep.Section s in chain)
+            foreach (SettingsSaveSweep.Section s in BuildSaveSections())
             {
                 // An empty permission string means the section needs no permission. One allowed
                 // section is enough to return true.

@@ -123,7 +123,7 @@ namespace GarnoVik.App
         {
             // The suggested name numbers on from the row count. For example, two existing rows
             // give "厨房机3". Invariant culture keeps the digits plain.
-            string suggest = "厨房机" + Convert.ToString(((JContainer)_kitchenRows).Count + 1, CultureInfo.InvariantCulture);
+            string suggest = "厨房机" + Convert.ToString(_kitchenRows.Count + 1, CultureInfo.InvariantCulture);
             using (KitchenPrinterDialog dialog = new KitchenPrinterDialog(null, _api, suggest))
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
             RefreshKitchenPrinters(); _status.Text = "已新增后厨机";
@@ -419,7 +419,7 @@ namespace GarnoVik.App
                 if (b.SizeMm > 0) o["size"] = b.SizeMm;
                 arr.Add(o);
             }
-            if (((JContainer)arr).Count > 0) body["elems"] = arr;
+            if (arr.Count > 0) body["elems"] = arr;
         }
 
         private bool CupBlockShown(string key)

@@ -971,7 +971,7 @@ namespace GarnoVik.App
 
                     // The amount is shown only for seated tables; it is drawn in the danger
                     // colour, and in the hint colour when the status is free.
-                    string amt = seated ? "¥" + ((double)(double)_row["bill_amount"]).ToString("0.00") : "";
+                    string amt = seated ? "¥" + ((double)_row["bill_amount"]).ToString("0.00") : "";
                     if (amt.Length > 0) e.Graphics.DrawString(amt, fAmt, ta, pad, Height - UiKit.Dpi(32));
 
                     if (seated)

@@ -17,7 +17,7 @@ namespace GarnoVik.App
         {
             // 页面（UserControl）当 owner 时，以它所在的窗口为父窗口居中。
             Control ownerControl = owner as Control;
-            IWin32Window parent = ownerControl != null ? (IWin32Window)ownerControl.FindForm() : owner;
+            IWin32Window parent = ownerControl != null ? ownerControl.FindForm() : owner;
 
             using (BrandForm f = new BrandForm())
             {

@@ -109,7 +109,7 @@ namespace GarnoVik.Core.Db
                     // The upper bound is fixed before reading, so rows inserted during the export
                     // are not chased. An empty table gives 0, the loop is skipped and [] is still
                     // written.
-                    long maxId = Convert.ToInt64(db.Scalar("SELECT IFNULL(MAX(rowid),0) FROM " + t) ?? (object)0L, CultureInfo.InvariantCulture);
+                    long maxId = Convert.ToInt64(db.Scalar("SELECT IFNULL(MAX(rowid),0) FROM " + t) ?? 0L, CultureInfo.InvariantCulture);
                     long lastId = 0L;
                     // Keyset paging on rowid: each batch starts after the highest rowid already
                     // written. Example: maxId 12000 with batch size 5000 takes three batches,

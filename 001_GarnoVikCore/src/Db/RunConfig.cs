@@ -72,7 +72,7 @@ namespace GarnoVik.Core.Db
             string bound = MasterMc();
             _db.InTransaction(delegate
             {
-                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", (object)trimmedIp);
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", trimmedIp);
                 _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('api_port', ?)", port.ToString(CultureInfo.InvariantCulture));
                 // The fingerprint is written only on first pairing and only when a non-blank code
                 // is given.
@@ -102,8 +102,8 @@ namespace GarnoVik.Core.Db
             _db.InTransaction(delegate
             {
                 // A key absent from config is inserted, an existing one is overwritten.
-                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('app_mode', ?)", (object)mode);
-                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", (object)(masterIp == null ? "" : masterIp));
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('app_mode', ?)", mode);
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", masterIp == null ? "" : masterIp);
             });
         }
 
@@ -116,8 +116,8 @@ namespace GarnoVik.Core.Db
             string ip = masterIp == null ? "" : masterIp.Trim();
             _db.InTransaction(delegate
             {
-                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('app_mode', ?)", (object)mode);
-                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", (object)ip);
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('app_mode', ?)", mode);
+                _db.Exec("INSERT OR REPLACE INTO config(key, value) VALUES('master_ip', ?)", ip);
                 // Clearing the host IP also clears the bound fingerprint, which lets the next
                 // SaveMasterHost pair again.
                 if (ip.Length == 0)

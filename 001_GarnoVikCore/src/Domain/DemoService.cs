@@ -201,7 +201,7 @@ namespace GarnoVik.Core.Domain
                             // The slot layout is {dish id, name, category id, price, qty, cost}.
                             // Price comes from seed index 5 and cost from index 4. Each dish gets
                             // a qty of 1 or 2, and the same dish may be picked twice.
-                            picked.Add(new object[] { dishIds[(string)seedDish[0]], (string)seedDish[1], catIds[(string)seedDish[2]], Num(seedDish[5]), (double)(1 + rnd.Next(2)), Num(seedDish[4]) });
+                            picked.Add(new object[] { dishIds[(string)seedDish[0]], seedDish[1], catIds[(string)seedDish[2]], Num(seedDish[5]), (double)(1 + rnd.Next(2)), Num(seedDish[4]) });
                         }
                         double orderTotal = 0, orderCost = 0;
                         foreach (var p in picked)
@@ -225,7 +225,7 @@ namespace GarnoVik.Core.Domain
                             orderNo, "dinein", rnd.Next(4) == 0 ? "h5" : rnd.Next(3) == 0 ? "mp" : "pos", tableId, tableName,
                             2 + rnd.Next(5), status, openNow ? "unpaid" : "paid",
                             orderTotal, 0d, payable, paid, Biz.R2(orderCost), memberPhone, "cashier", "BC" + day.ToString("yyyyMMdd") + "01", null, openNow ? "none" : "done", 0,
-                            ts, openNow ? null : ts, openNow ? (object)null : (object)ts);
+                            ts, openNow ? null : ts, openNow ? null : ts);
                         orderCount++;
                         var oid = db.LastInsertId();
                         int seq = 0;
@@ -237,7 +237,7 @@ namespace GarnoVik.Core.Domain
                             // is making; every other open item is pending.
                             var itemStatus = !openNow ? "served" : ("making".Equals(status) && seq == 0) ? "making" : "pending";
                             db.Exec("INSERT INTO order_items(order_id, dish_id, dish_name, category_id, spec_text, addon_text, remark, price, qty, amount, cost, status, printed, seq, create_time) VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)",
-                                oid, (long)p[0], (string)p[1], (long)p[2], null, null, null, Num(p[3]), Num(p[4]), amt, cost, itemStatus, openNow ? 0 : 1, ++seq, ts);
+                                oid, p[0], p[1], p[2], null, null, null, Num(p[3]), Num(p[4]), amt, cost, itemStatus, openNow ? 0 : 1, ++seq, ts);
                             itemCount++;
                         }
                         // Only settled orders count toward the day's cash, revenue and order

@@ -142,7 +142,7 @@ namespace GarnoVik.Core.Http
                 JArray arr = doc.Value<JArray>("sessions");
                 if (arr == null) arr = new JArray();
                 long now = _clock();
-                foreach (JObject item in (JArray)arr)
+                foreach (JObject item in arr)
                 {
                     string token = item.Value<string>("token") ?? "";
                     if (token.Length == 0) continue;

@@ -331,13 +331,11 @@ namespace GarnoVik.Core.Pay
             if (message.Length > 0) sb.Append(message);
             else if (code.Length > 0) sb.Append("易宝返回码 ").Append(code);
             else sb.Append("易宝请求失败");
-            string s0 = sb.ToString();
             // subMessage and subCode are appended only when the text so far does not already
             // contain them, so an echoed message is not repeated.
-            if (subMessage.Length > 0 && s0.IndexOf(subMessage, StringComparison.Ordinal) < 0)
+            if (subMessage.Length > 0 && sb.ToString().IndexOf(subMessage, StringComparison.Ordinal) < 0)
                 sb.Append("：").Append(subMessage);
-            string s1 = sb.ToString();
-            if (subCode.Length > 0 && s1.IndexOf(subCode, StringComparison.Ordinal) < 0)
+            if (subCode.Length > 0 && sb.ToString().IndexOf(subCode, StringComparison.Ordinal) < 0)
                 sb.Append("（").Append(subCode).Append("）");
             string hint = HintOf(subCode);
             if (hint.Length > 0) sb.Append("｜").Append(hint);

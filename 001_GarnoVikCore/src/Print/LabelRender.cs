@@ -126,14 +126,14 @@ namespace GarnoVik.Core.Print
         }
 
         static int WidthDotsOf(LabelElem e) =>
-            e.WidthMm > 0 ? (int)Math.Round((double)e.WidthMm * 8) : 0;
+            e.WidthMm > 0 ? (int)Math.Round(e.WidthMm * 8) : 0;
 
         static int BarHeightDotsOf(LabelElem e) =>
-            (int)Math.Round((double)(e.HeightMm > 0 ? e.HeightMm : e.SizeMm) * 8);
+            (int)Math.Round((e.HeightMm > 0 ? e.HeightMm : e.SizeMm) * 8);
 
         /// <summary>文字竖向倍率：设了 HeightMm 时按其换算，否则与横向倍率相同。</summary>
         static int YMulOf(LabelElem e, int xMul) =>
-            e.HeightMm > 0 ? LabelFormat.ScaleOf((int)Math.Round((double)e.HeightMm)) : xMul;
+            e.HeightMm > 0 ? LabelFormat.ScaleOf((int)Math.Round(e.HeightMm)) : xMul;
 
         /// <summary>
         /// 条码窄条（模块）宽度：按内容长度估算（22×字符数+35），使条码大致铺满 widthDots；

@@ -241,7 +241,7 @@ namespace GarnoVik.App.Forms
             JArray items = new JArray();
             // Every row must be object[] holding a string, a boxed double and a boxed int, in that
             // order. Unboxing a boxed int as double throws InvalidCastException.
-            object[][] raw = (object[][])preset.Items;
+            object[][] raw = preset.Items;
             for (int i = 0; i < raw.Length; i++)
             {
                 object[] row = raw[i];

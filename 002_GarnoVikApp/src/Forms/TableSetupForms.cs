@@ -85,8 +85,7 @@ namespace GarnoVik.App.Forms {
                 // Reads disabled as true only when the field is a real JSON boolean; a missing,
                 // null or non-boolean value leaves the box unchecked instead of throwing on the
                 // cast.
-                bool dis = row["disabled"] != null && row["disabled"].Type == JTokenType.Boolean && (bool)row["disabled"];
-                _off.Checked = dis;
+                _off.Checked = row["disabled"] != null && row["disabled"].Type == JTokenType.Boolean && (bool)row["disabled"];
             } else {
                 // New tables start with 4 seats, the same default the batch dialog uses.
                 _seats.Text = "4";

@@ -202,8 +202,7 @@ namespace GarnoVik.App.Forms {
             req.ReadWriteTimeout = 30000;  // 读取 30 秒兜底
             req.KeepAlive = false;
             req.UserAgent = "GarnoVik/2.4.64";
-            bool proxyDirect = direct;
-            if (proxyDirect) req.Proxy = null;   // 直连
+            if (direct) req.Proxy = null;   // 直连
             _req = req;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             using (Stream rs = resp.GetResponseStream())
