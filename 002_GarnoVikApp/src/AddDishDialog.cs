@@ -1240,7 +1240,7 @@ namespace GarnoVik.App
             double auto = AutoPrice();
             // A gap above half a cent marks the price as hand-edited. For example, shown 20.00
             // with a computed 22.50 reads "20.00（按选项 22.50，已手改）".
-            if (Math.Abs(shown - auto) > 0.005)
+            if (Math.Abs(shown - auto) > Biz.Eps)
                 return shown.ToString("0.00") + "（按选项 " + auto.ToString("0.00") + "，已手改）";
             // With no surcharge, only the price itself is shown.
             if (auto - _basePrice <= 0.004) return shown.ToString("0.00");

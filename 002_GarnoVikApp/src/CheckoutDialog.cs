@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using GarnoVik.Core;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Domain;
 using GarnoVik.Core.Pay;
 
 namespace GarnoVik.App {
@@ -874,10 +875,10 @@ namespace GarnoVik.App {
             // Rounding to cents before comparing keeps floating-point noise from showing a change
             // or shortfall of 0.00; the half-cent margins treat anything under 0.005 as exact.
             double diff = Math.Round(received - payableNow, 2);
-            if (diff < -0.005) {
+            if (diff < -Biz.Eps) {
                 _sumInfo.ForeColor = UiKit.Danger;
                 _sumInfo.Text = "已收 " + received.ToString("0.00") + "，还差 " + (-diff).ToString("0.00");
-            } else if (diff > 0.005) {
+            } else if (diff > Biz.Eps) {
                 _sumInfo.ForeColor = UiKit.Warning;
                 _sumInfo.Text = "已收 " + received.ToString("0.00") + "，找零 " + diff.ToString("0.00");
             } else {
@@ -937,7 +938,7 @@ namespace GarnoVik.App {
             JArray payments = new JArray();
             if (_scanPaid) {
                 // 已扫码收款：只提交扫码那笔，收款框必须清成 0，钱不能重复收
-                if (SumBoxes() > 0.005) {
+                if (SumBoxes() > Biz.Eps) {
                     UiKit.Error(this, "这笔单已经扫码收了 ¥" + _scanAmount.ToString("0.00") + "，" + PayNamesText() + "请清成 0 再结账（钱不能重复收）。", "错误");
                     return;
                 }
@@ -962,7 +963,7 @@ namespace GarnoVik.App {
                         UiKit.Error(this, "会员余额支付需要先输入会员手机号", "错误");
                         return;
                     }
-                    if (Num(balBox.Text) > Num(_calc["memberBalance"]) + 0.005) {
+                    if (Num(balBox.Text) > Num(_calc["memberBalance"]) + Biz.Eps) {
                         UiKit.Error(this, "会员余额不足（可用 " + Num(_calc["memberBalance"]).ToString("0.00") + " 元）", "错误");
                         return;
                     }
@@ -974,7 +975,7 @@ namespace GarnoVik.App {
             }
             // Only underpayment blocks settling; overpayment is allowed and becomes change, for
             // example payable 88.50 with 100 received gives 11.50 change.
-            if (rec < payable - 0.005) {
+            if (rec < payable - Biz.Eps) {
                 UiKit.Error(this, "收款合计 " + rec.ToString("0.00") + " 元，少于应收 " + payable.ToString("0.00") + " 元", "错误");
                 return;
             }
@@ -1011,7 +1012,7 @@ namespace GarnoVik.App {
             }
             // Scan collection always takes the full payable, so manual amounts must be zero first,
             // otherwise the total collected would exceed what is owed.
-            if (SumBoxes() > 0.005) {
+            if (SumBoxes() > Biz.Eps) {
                 UiKit.Error(this, "扫码收款按应收全额收：请先把" + PayNamesText() + "清成 0，再扫顾客付款码。", "错误");
                 return;
             }
@@ -1097,7 +1098,7 @@ namespace GarnoVik.App {
             // The success message shows the payable, not the amount received; change is listed
             // separately.
             string msg = "结账成功，实收 ¥" + payable.ToString("0.00");
-            if (change > 0.005) {
+            if (change > Biz.Eps) {
                 msg += "\r\n请找零 ¥" + change.ToString("0.00");
             }
             double earned = Num(_calc["earnPoints"]);

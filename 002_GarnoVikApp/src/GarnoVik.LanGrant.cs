@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Http;
 
 namespace GarnoVik.App
 {
@@ -22,7 +23,7 @@ namespace GarnoVik.App
         public static bool Request(int port)
         {
             var ports = new List<string>();
-            for (int p = 18090; p <= 18099; p++) ports.Add(p.ToString());
+            for (int p = FoodNetPorts.Api; p <= FoodNetPorts.ApiEnd; p++) ports.Add(p.ToString());
             // Adds the configured port only if it falls outside the default range, so it is never
             // listed twice.
             if (port > 0 && !ports.Contains(port.ToString())) ports.Add(port.ToString());
@@ -38,7 +39,7 @@ namespace GarnoVik.App
             lines.Add("netsh advfirewall firewall delete rule name=GarnoVik-ApiTcp");
             lines.Add("netsh advfirewall firewall delete rule name=GarnoVik-Discovery");
             lines.Add("netsh advfirewall firewall add rule name=GarnoVik-ApiTcp dir=in action=allow protocol=TCP localport=" + csv + " profile=any");
-            lines.Add("netsh advfirewall firewall add rule name=GarnoVik-Discovery dir=in action=allow protocol=UDP localport=" + 18091.ToString() + " profile=any");
+            lines.Add("netsh advfirewall firewall add rule name=GarnoVik-Discovery dir=in action=allow protocol=UDP localport=" + FoodNetPorts.Discovery.ToString() + " profile=any");
             string bat = Path.Combine(Path.GetTempPath(), "garnovik_grant.bat");
             File.WriteAllLines(bat, lines.ToArray());
             // Elevation through the runas verb works only with UseShellExecute set to true.

@@ -785,7 +785,7 @@ namespace GarnoVik.App
             menu.Show(_gearBtn, new Point(0, _gearBtn.Height + 2));
         }
 
-        private static string AppVersion() => "2.4.64";
+        private static string AppVersion() => WinVersion.Name;
 
         private void CheckUpgradeSilently()
         {

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using GarnoVik.App.Forms;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Domain;
 
 namespace GarnoVik.App
 {
@@ -322,7 +323,7 @@ namespace GarnoVik.App
             double balance = PageKit.Num(_current["balance"]);
             // A stored balance at or below half a cent counts as empty, so a floating-point
             // remainder such as 0.004 does not open a refund prompt that could only be refused.
-            if (balance <= 0.005) { UiKit.Info(this, "该会员没有余额可退"); return; }
+            if (balance <= Biz.Eps) { UiKit.Info(this, "该会员没有余额可退"); return; }
 
             string raw = MainForm.PromptText("余额退款", "最多可退 ¥" + PageKit.Money(balance), PageKit.Money(balance));
             if (raw == null) return;
@@ -330,7 +331,7 @@ namespace GarnoVik.App
             // The upper bound allows half a cent over the balance so that a typed value equal to
             // the displayed, two-decimal balance is accepted. For example, a balance of 12.344
             // shows as 12.34, and typing 12.345 still passes.
-            if (!double.TryParse(raw, out amount) || amount <= 0 || amount > balance + 0.005)
+            if (!double.TryParse(raw, out amount) || amount <= 0 || amount > balance + Biz.Eps)
             { UiKit.Error(this, "退款金额需在 0 - " + PageKit.Money(balance) + " 之间"); return; }
 
             string reason = MainForm.PromptText("退款原因", "写清原因便于对账", "余额退款");

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using GarnoVik.App.Forms;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Domain;
 
 namespace GarnoVik.App
 {
@@ -507,7 +508,7 @@ namespace GarnoVik.App
             double max = PageKit.Num(_current["payable"]) - refunded;
             // A remainder of half a cent or less counts as fully refunded, which absorbs
             // floating-point error from summing doubles.
-            if (max <= 0.005)
+            if (max <= Biz.Eps)
             {
                 UiKit.Info(this, "这单已经退完了");
                 return;
@@ -517,7 +518,7 @@ namespace GarnoVik.App
             double amount;
             // The same half-cent tolerance lets an entry equal to the displayed, rounded maximum
             // pass. Zero, negative and unparsable entries are rejected.
-            if (!double.TryParse(amountText, out amount) || amount <= 0 || amount > max + 0.005)
+            if (!double.TryParse(amountText, out amount) || amount <= 0 || amount > max + Biz.Eps)
             {
                 UiKit.Error(this, "退款金额需在 0 - " + PageKit.Money(max) + " 之间");
                 return;

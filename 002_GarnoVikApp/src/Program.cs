@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using GarnoVik.Core;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Http;
 using GarnoVik.App.Forms;
 
 namespace GarnoVik.App
@@ -164,7 +165,7 @@ namespace GarnoVik.App
                 var ports = new System.Collections.Generic.List<string>();
                 // Ports 18090–18099 are always granted, plus the host's own port if it falls
                 // outside that range.
-                for (int p = 18090; p <= 18099; p++) ports.Add(p.ToString());
+                for (int p = FoodNetPorts.Api; p <= FoodNetPorts.ApiEnd; p++) ports.Add(p.ToString());
                 if (host.Port > 0 && !ports.Contains(host.Port.ToString())) ports.Add(host.Port.ToString());
                 var portList = string.Join(",", ports);
                 var bat = new System.Collections.Generic.List<string>();

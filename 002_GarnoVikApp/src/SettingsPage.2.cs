@@ -147,7 +147,7 @@ namespace GarnoVik.App
                 {
                     return;
                 }
-                if (UiKit.ConfirmUpgrade(this, res.LatestName, "2.4.64", res.Changelog, res.Force))
+                if (UiKit.ConfirmUpgrade(this, res.LatestName, WinVersion.Name, res.Changelog, res.Force))
                 {
                     UpgradeHelper.RunUpgrade(this, res.DownloadUrl, res.LatestName);
                 }

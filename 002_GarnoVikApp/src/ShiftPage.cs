@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using GarnoVik.App.Forms;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Domain;
 
 namespace GarnoVik.App
 {
@@ -220,8 +221,8 @@ namespace GarnoVik.App
             _kpi[7].Text = (diff > 0 ? "+" : "") + PageKit.Money(diff);
             // A tolerance of half a cent absorbs floating-point residue. For example, -0.004
             // counts as balanced and is coloured Primary, while -0.006 is coloured Danger.
-            _kpi[7].ForeColor = diff < -0.005 ? UiKit.Danger
-                : diff > 0.005 ? UiKit.Warning : UiKit.Primary;
+            _kpi[7].ForeColor = diff < -Biz.Eps ? UiKit.Danger
+                : diff > Biz.Eps ? UiKit.Warning : UiKit.Primary;
 
             _pay.Rows.Clear();
             JArray payRows = sum["payRows"] as JArray;
@@ -287,7 +288,7 @@ namespace GarnoVik.App
                     {
                         PageKit.Tint(row, UiKit.Primary);
                     }
-                    else if (Math.Abs(diff) > 0.005)
+                    else if (Math.Abs(diff) > Biz.Eps)
                     {
                         PageKit.Tint(row, UiKit.Danger);
                     }

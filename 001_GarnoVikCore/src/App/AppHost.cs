@@ -69,7 +69,7 @@ namespace GarnoVik.Core.App
                 // Tries oldPort first and then the following ports, up to 100 attempts, on the
                 // configured listen address.
                 int bound = PortGuard.StartWithFallback(
-                        (ip, p) => Server.Start(ip, p), run.ListenAddress(), oldPort, 100);
+                        (ip, p) => Server.Start(ip, p), run.ListenAddress(), oldPort, PortGuard.DefaultTries);
                 // The new port is written back only when it changed, so the next start binds it
                 // directly; a failed save leaves the old port in config but the server keeps
                 // running.
@@ -262,7 +262,7 @@ namespace GarnoVik.Core.App
                     // back to config.
                     int want = options.Port > 0 ? options.Port : run.Port();
                     serverPort = PortGuard.StartWithFallback(
-                            (ip, p) => server.Start(ip, p), run.ListenAddress(), want, 100);
+                            (ip, p) => server.Start(ip, p), run.ListenAddress(), want, PortGuard.DefaultTries);
                     // 换过端口就落盘，下次直接用它。
                     if (serverPort != want)
                         try { run.SaveRun(run.AppMode(), run.MasterIp(), serverPort); } catch (Exception) { }
@@ -338,7 +338,7 @@ namespace GarnoVik.Core.App
         }
 
         /// <summary>本版版本号，写入 last_run_version 并用于升级前备份的判定。</summary>
-        const string CurrentVersion = "2.4.64";
+        const string CurrentVersion = WinVersion.Name;
 
         void StartDiscovery(int port, string machineCode)
         {

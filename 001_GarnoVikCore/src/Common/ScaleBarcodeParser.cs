@@ -140,7 +140,7 @@ namespace GarnoVik.Core.Common
                 throw new ScaleBarcodeException("称重条码长度不符（应为 " + total + " 位，实际 " + body.Length + " 位）");
             }
             foreach (char c in body) if (c < '0' || c > '9') throw new ScaleBarcodeException("称重条码必须全为数字");
-            int prefix = int.Parse(body.Substring(0, 2), CultureInfo.InvariantCulture);
+            int prefix = int.Parse(body.Substring(0, PrefixLen), CultureInfo.InvariantCulture);
             if (prefix < PrefixMin || prefix > PrefixMax)
                 throw new ScaleBarcodeException("非顶尖秤条码（前缀 " + prefix + " 不在 20-29）");
             string rawPlu = body.Substring(PrefixLen, PluLenOf(f));

@@ -56,7 +56,7 @@ namespace GarnoVik.Core.Db
             return now < todayDue ? todayDue.AddDays(-1) : todayDue;
         }
 
-        public static DateTime DueSince(DateTime now) { return DueSince(now, DefaultHour, 0); }
+        public static DateTime DueSince(DateTime now) { return DueSince(now, DefaultHour, DefaultMinute); }
 
         /// <summary>下一次预定时刻：今天的 <paramref name="hour"/>:<paramref name="minute"/> 还没到就是今天的，过了就是明天的。</summary>
         public static DateTime NextDue(DateTime now, int hour, int minute)
@@ -66,7 +66,7 @@ namespace GarnoVik.Core.Db
             return now < todayDue ? todayDue : todayDue.AddDays(1);
         }
 
-        public static DateTime NextDue(DateTime now) { return NextDue(now, DefaultHour, 0); }
+        public static DateTime NextDue(DateTime now) { return NextDue(now, DefaultHour, DefaultMinute); }
 
         /// <summary>目录下已有的自动备份，按文件名排（时间戳是定宽的，排序就是时间顺序）。</summary>
         public static string[] Files(string dir)
@@ -111,7 +111,7 @@ namespace GarnoVik.Core.Db
             return latest == null || StampOf(latest) < DueSince(now, hour, minute);
         }
 
-        public static bool IsDue(string dir, DateTime now) { return IsDue(dir, now, DefaultHour, 0); }
+        public static bool IsDue(string dir, DateTime now) { return IsDue(dir, now, DefaultHour, DefaultMinute); }
 
         /// <summary>
         /// 写一份。库里完全没有业务数据的时候不写，直接抛异常——

@@ -71,8 +71,8 @@ namespace GarnoVik.Core.Db
 
         private void Schedule(out int hour, out int minute)
         {
-            hour = 19;
-            minute = 0;
+            hour = AutoBackup.DefaultHour;
+            minute = AutoBackup.DefaultMinute;
             object v;
             try { v = _db.Scalar("SELECT value FROM config WHERE key = ?", new object[] { "auto_backup_time" }); }
             catch (Exception) { return; } // 读设置失败：沿用默认 19:00，而不是把这一轮吞掉

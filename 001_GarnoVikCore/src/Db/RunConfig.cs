@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using GarnoVik.Core.Http;
 
 namespace GarnoVik.Core.Db
 {
@@ -40,10 +41,10 @@ namespace GarnoVik.Core.Db
         public int Port()
         {
             string v = Get("api_port");
-            if (string.IsNullOrEmpty(v)) return 18090;
+            if (string.IsNullOrEmpty(v)) return FoodNetPorts.Api;
             int p;
             // Unparseable text falls back to 18090. The 1-65535 range is checked only in SaveRun.
-            return int.TryParse(v.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out p) ? p : 18090;
+            return int.TryParse(v.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out p) ? p : FoodNetPorts.Api;
         }
 
         /// <summary>副机：主机的局域网 IP(老字段,只当IP 线索用)。</summary>

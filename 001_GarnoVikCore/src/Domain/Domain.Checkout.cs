@@ -216,7 +216,7 @@ namespace GarnoVik.Core.Domain
                 paidSum += a;
                 normalized.Add(new Tuple<string, double, string>(m, a, Biz.JStr(p, "refNo", "")));
             }
-            if (paidSum < payable - 0.005)
+            if (paidSum < payable - Biz.Eps)
                 throw ApiException.BadRequest("支付合计 " + Biz.Fmt(paidSum) + " 元，少于应收 " + Biz.Fmt(payable) + " 元");
 
             var memberPhone = Biz.JStr(calc, "memberPhone", "");
@@ -319,7 +319,7 @@ namespace GarnoVik.Core.Domain
             var canRefund = Biz.R2(order.GetDouble("payable") - refunded);
             if (canRefund <= 0) throw ApiException.BadRequest("该单已全额退款");
             var amount = Biz.R2(Biz.D(req, "amount", canRefund));
-            if (amount <= 0 || amount > canRefund + 0.005)
+            if (amount <= 0 || amount > canRefund + Biz.Eps)
                 throw ApiException.BadRequest("退款金额需在 0 - " + Biz.Fmt(canRefund) + " 元之间");
             var reason = Biz.S(req, "reason", "顾客退款");
             var method = Biz.S(req, "method");
@@ -330,7 +330,7 @@ namespace GarnoVik.Core.Domain
             }
             var refundNo = Biz.RefundNo();
             var shiftNo = ShiftService.CurrentNo(ctx);
-            var full = Math.Abs(amount - canRefund) < 0.005;
+            var full = Math.Abs(amount - canRefund) < Biz.Eps;
 
             db.InTransaction(() =>
             {

@@ -334,7 +334,7 @@ namespace GarnoVik.Core.Domain
             var amount = Biz.R2(Biz.D(req, "amount", 0));
             // Refunds are capped by the current balance, with half a cent of tolerance. Zero or
             // negative amounts are rejected.
-            if (amount <= 0 || mb.GetDouble("balance") < amount - 0.005)
+            if (amount <= 0 || mb.GetDouble("balance") < amount - Biz.Eps)
                 throw ApiException.BadRequest("退款金额超出会员余额");
             var op = ApiServer.OperatorOf(req, ctx);
             db.Exec("UPDATE members SET balance = balance - ?, update_time = ? WHERE phone = ?",
@@ -399,7 +399,7 @@ namespace GarnoVik.Core.Domain
             // The same half-cent tolerance as in refunds applies here, so a bill that is at most
             // 0.005 over the balance can still be paid. The balance is then written back rounded
             // by R2.
-            if (mb.GetDouble("balance") < amount - 0.005)
+            if (mb.GetDouble("balance") < amount - Biz.Eps)
                 throw ApiException.BadRequest("会员余额不足（余额 " + Biz.Fmt(mb.GetDouble("balance")) + " 元）");
             db.Exec("UPDATE members SET balance = ?, update_time = ? WHERE phone = ?",
                 Biz.R2(mb.GetDouble("balance") - amount), Biz.Now(), phone);
@@ -513,7 +513,7 @@ namespace GarnoVik.Core.Domain
                 throw ApiException.BadRequest("该券已过期");
             // The 0.005 tolerance absorbs floating-point error around cents. An amount that falls
             // short of the minimum by less than half a cent is still accepted.
-            if (amount < c.GetDouble("min_amount") - 0.005)
+            if (amount < c.GetDouble("min_amount") - Biz.Eps)
                 throw ApiException.BadRequest("未满 " + Biz.Fmt(c.GetDouble("min_amount")) + " 元，不能使用该券");
             double cut;
             if ("discount".Equals(c.GetString("type")))

@@ -278,11 +278,11 @@ namespace GarnoVik.Core.Domain
                     limitQty, limitDate, Biz.Now(), id);
             }
             else if (id > 0) changed = db.Exec("UPDATE dishes SET sold_out = ?, limit_qty = ?, limit_date = ?, update_time = ? WHERE id = ?",
-                soldOut ? 1 : 0, -1d, soldOut ? Biz.Today() : "", Biz.Now(), id);
+                soldOut ? 1 : 0, SoldOutRule.Unlimited, soldOut ? Biz.Today() : "", Biz.Now(), id);
             else if (categoryId > 0) changed = db.Exec("UPDATE dishes SET sold_out = ?, limit_qty = ?, limit_date = ?, update_time = ? WHERE category_id = ?",
-                soldOut ? 1 : 0, -1d, soldOut ? Biz.Today() : "", Biz.Now(), categoryId);
+                soldOut ? 1 : 0, SoldOutRule.Unlimited, soldOut ? Biz.Today() : "", Biz.Now(), categoryId);
             else changed = db.Exec("UPDATE dishes SET sold_out = ?, limit_qty = ?, limit_date = ?, update_time = ? WHERE IFNULL(sold_out,0) = 1",
-                soldOut ? 1 : 0, -1d, soldOut ? Biz.Today() : "", Biz.Now());
+                soldOut ? 1 : 0, SoldOutRule.Unlimited, soldOut ? Biz.Today() : "", Biz.Now());
             Biz.Log(ctx, ApiServer.OperatorOf(req, ctx), limitMode ? "dish.limit" : soldOut ? "dish.soldout" : "dish.restore", id > 0 ? id.ToString() : "批量", limitMode ? limitQty.ToString("0.##") + " 份 / " + limitDate : changed + " 道");
             return new JObject { ["changed"] = changed };
         }
@@ -295,12 +295,12 @@ namespace GarnoVik.Core.Domain
             double limit = row.GetDouble("limit_qty");
             // Any limit of -1 or below means the dish has no limit. The value is not checked
             // against the date.
-            if (limit <= -1) return; // 不限量
+            if (limit <= SoldOutRule.Unlimited) return; // 不限量
             // A limit from an earlier day is dropped to -1 and nothing is deducted. The sold-out
             // flag is left as it is.
             if (SoldOutRule.Expired(row.GetString("limit_date"), DateTime.Now))
             {
-                db.Exec("UPDATE dishes SET limit_qty = ?, update_time = ? WHERE id = ?", -1d, Biz.Now(), dishId);
+                db.Exec("UPDATE dishes SET limit_qty = ?, update_time = ? WHERE id = ?", SoldOutRule.Unlimited, Biz.Now(), dishId);
                 return;
             }
             double remain = SoldOutRule.AfterSale(limit, qty);

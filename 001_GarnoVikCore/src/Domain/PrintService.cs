@@ -498,7 +498,7 @@ public static class PrintService
         string target = printer.GetString("target") ?? "";
         if ("tcp".Equals(channel))
         {
-            return new Tcp9100Channel(target, 9100, 3000);
+            return new Tcp9100Channel(target, KitchenRouter.DefaultPort, 3000);
         }
         if ("port".Equals(channel))
         {
@@ -1475,7 +1475,7 @@ public static class PrintService
             double discount = order.GetDouble("discount");
             double payable = order.GetDouble("payable");
             sb.AppendLine("合计: " + Biz.Fmt(total));
-            if (Biz.CfgSwitch(ctx, "receipt_show_discount", true) && discount > 0.005)
+            if (Biz.CfgSwitch(ctx, "receipt_show_discount", true) && discount > Biz.Eps)
             {
                 sb.AppendLine("优惠: -" + Biz.Fmt(discount));
             }
@@ -1483,7 +1483,7 @@ public static class PrintService
             // = 0.5 prints "-0.50". A negative remainder prints with "+". With total 59, discount
             // 4 and payable 55 it is 0 and the line is omitted.
             double roundCut = Biz.R2(total - discount - payable);
-            if (Biz.CfgSwitch(ctx, "receipt_show_round", true) && Math.Abs(roundCut) > 0.005)
+            if (Biz.CfgSwitch(ctx, "receipt_show_round", true) && Math.Abs(roundCut) > Biz.Eps)
             {
                 sb.AppendLine("抹零: " + (roundCut > 0 ? "-" : "+") + Biz.Fmt(Math.Abs(roundCut)));
             }
@@ -1768,7 +1768,7 @@ public static class PrintService
         // Expected cash is the opening float plus cash sales. Refunds and top-ups are listed below
         // but not subtracted here.
         sb.AppendLine("现金应收: " + Biz.Fmt((s == null ? 0d : s.GetDouble("open_cash")) + Biz.JNum(sum, "cashSales", 0d)) + " 元");
-        if (s != null && Math.Abs(s.GetDouble("diff_cash")) > 0.005)
+        if (s != null && Math.Abs(s.GetDouble("diff_cash")) > Biz.Eps)
         {
             sb.AppendLine("长短款: " + (s.GetDouble("diff_cash") > 0 ? "+" : "") + Biz.Fmt(s.GetDouble("diff_cash")) + " 元");
         }

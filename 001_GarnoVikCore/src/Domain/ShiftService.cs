@@ -123,7 +123,7 @@ namespace GarnoVik.Core.Domain
             double diff = countedCash < 0 ? 0 : Biz.R2(countedCash - (shift.GetDouble("open_cash") + cashSales));
             // Any diff beyond half a cent must be confirmed with confirmDiff, otherwise the close
             // is rejected and nothing is written.
-            if (Math.Abs(diff) > 0.005 && !ConfirmDiff(req))
+            if (Math.Abs(diff) > Biz.Eps && !ConfirmDiff(req))
             {
                 throw ApiException.BadRequest("现金差额 " + ((diff > 0 ? "+" : "") + Biz.Fmt(diff)) + " 元未核对，请点清现金、核对差额后再交班");
             }
@@ -178,7 +178,7 @@ namespace GarnoVik.Core.Domain
             }
             if (t.Type == JTokenType.Integer || t.Type == JTokenType.Float)
             {
-                return Math.Abs(t.Value<double>()) > 0.005;
+                return Math.Abs(t.Value<double>()) > Biz.Eps;
             }
             return "1".Equals(t.ToString().Trim());
         }

@@ -385,7 +385,7 @@ namespace GarnoVik.Core.Domain
                 token = Guid.NewGuid().ToString("N").Substring(0, 12);
                 db.Exec("UPDATE dining_tables SET qr_token = ?, update_time = ? WHERE id = ?", token, Biz.Now(), tableId);
             }
-            int port = Biz.CfgInt(ctx, "api_port", 18090);
+            int port = Biz.CfgInt(ctx, "api_port", FoodNetPorts.Api);
             // The URL uses this machine's LAN IPv4 address, so guests' phones must be on the same
             // network.
             string url = "http://" + NetInfo.LocalIpv4() + ":" + port + "/web/order.html?t=" + token;

@@ -29,7 +29,7 @@ namespace GarnoVik.Core.Http
                 // 系统配置（多店/远程控制，默认单机）
                 ["appMode"] = ApiServer.ConfigGet(ctx, "app_mode", "SINGLE"),
                 ["masterIp"] = ApiServer.ConfigGet(ctx, "master_ip", ""),                // 从机：主机 IP
-                ["apiPort"] = ApiServer.ConfigGetInt(ctx, "api_port", 18090),
+                ["apiPort"] = ApiServer.ConfigGetInt(ctx, "api_port", FoodNetPorts.Api),
                 ["kitchenWaitMinutes"] = Biz.CfgInt(ctx, "kitchen_wait_minutes", 15),    // 催菜提醒时长（分钟）
                 ["holdMax"] = Biz.CfgInt(ctx, "hold_max", 20),                           // 挂单上限
                 // 快餐 / 叫号：按买法加号码前缀

@@ -22,7 +22,7 @@ namespace GarnoVik.Core.Http
             {
                 ["app_mode"] = ApiServer.ConfigGet(ctx, "app_mode", "SINGLE"),
                 ["master_ip"] = ApiServer.ConfigGet(ctx, "master_ip", ""),
-                ["api_port"] = ApiServer.ConfigGetInt(ctx, "api_port", 18090),
+                ["api_port"] = ApiServer.ConfigGetInt(ctx, "api_port", FoodNetPorts.Api),
                 ["upgrade_channel"] = ApiServer.ConfigGet(ctx, "upgrade_channel", "prod"),
                 ["upgrade_test_latest"] = ApiServer.ConfigGet(ctx, "upgrade_test_latest", "0"),
                 ["upgrade_prod_latest"] = ApiServer.ConfigGet(ctx, "upgrade_prod_latest", "0"),
@@ -90,7 +90,7 @@ namespace GarnoVik.Core.Http
                 throw ApiException.BadRequest("非法模式: " + appMode);
             // The port arrives as a JSON number; the cast drops any fraction, so 18090.9 becomes
             // 18090 before the range check.
-            int port = (int)req.BodyDouble("port", 18090);
+            int port = (int)req.BodyDouble("port", FoodNetPorts.Api);
             if (port < 1 || port > 65535) throw ApiException.BadRequest("端口必须在 1-65535 之间");
             // masterIp is stored without format checks and may be empty, for example in SINGLE
             // mode.

@@ -51,9 +51,9 @@ namespace GarnoVik.Core.Http
                 throw new InvalidOperationException(
                     "本地服务监听失败（" + host + " 与 " + alt + " 均不可用）：" + firstFailure.Message + " / " + e2.Message +
                     "。请以管理员身份执行授权命令后重试：\r\n" +
-                    "netsh http add urlacl url=http://+:" + 18090 + "/ user=Everyone\r\n" +
-                    "netsh http add urlacl url=http://127.0.0.1:" + 18090 + "/ user=Everyone\r\n" +
-                    "（端口按实际区间 " + 18090 + "~" + 18099 + " 逐个执行，完成后重启软件；或在设置中更换端口）",
+                    "netsh http add urlacl url=http://+:" + FoodNetPorts.Api + "/ user=Everyone\r\n" +
+                    "netsh http add urlacl url=http://127.0.0.1:" + FoodNetPorts.Api + "/ user=Everyone\r\n" +
+                    "（端口按实际区间 " + FoodNetPorts.Api + "~" + FoodNetPorts.ApiEnd + " 逐个执行，完成后重启软件；或在设置中更换端口）",
                     firstFailure);
             }
         }

@@ -41,7 +41,7 @@ namespace GarnoVik.Core.Http
         /// Must equal MasterResponder.DiscoverPort and use the same query and prefix strings, or
         /// discovery finds nothing.
         /// </summary>
-        public const int DiscoverPort = 18091;
+        public const int DiscoverPort = FoodNetPorts.Discovery;
         public const string Query = "QD-POS-WHOIS/1";
         public const string ReplyPrefix = "QD-POS-MASTER/1 ";      // 旧格式：只带端口
         public const string ReplyPrefixV2 = "QD-POS-MASTER/2 ";   // 新格式：端口 + 机器码

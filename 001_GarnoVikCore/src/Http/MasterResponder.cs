@@ -20,7 +20,7 @@ namespace GarnoVik.Core.Http
         private readonly Thread _thread;
         private volatile bool _running;
 
-        public const int DiscoverPort = 18091;
+        public const int DiscoverPort = FoodNetPorts.Discovery;
         public const string Query = "QD-POS-WHOIS/1";
         public const string ReplyPrefixV1 = "QD-POS-MASTER/1 ";
         public const string ReplyPrefixV2 = "QD-POS-MASTER/2 ";

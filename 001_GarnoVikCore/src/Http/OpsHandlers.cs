@@ -151,7 +151,7 @@ namespace GarnoVik.Core.Http
                 ["ok"] = true,
                 ["time"] = t.HasValue
                     ? AutoBackup.FormatTime(t.Value.Hours, t.Value.Minutes)
-                    : AutoBackup.FormatTime(19, 0)
+                    : AutoBackup.FormatTime(AutoBackup.DefaultHour, AutoBackup.DefaultMinute)
             };
             return ApiResponse.Ok(j);
         }

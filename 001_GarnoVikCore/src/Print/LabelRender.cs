@@ -32,13 +32,13 @@ namespace GarnoVik.Core.Print
             sb.Append("CLS\r\n");
             // TSPL positions are in printer dots, and every mm value is converted at 8 dots per
             // mm. For example, a 40 mm label is 320 dots wide.
-            int wDots = f.WidthMm * 8;
+            int wDots = f.WidthMm * LabelFormat.DotsPerMm;
             // A custom layout ignores the Show* switches and the automatic layout. Only the
             // element list decides what is printed.
             if (f.CustomLayout)
                 ElemsTspl(sb, f, data, wDots);
             else
-                AutoTspl(sb, f, data, wDots, f.HeightMm * 8);
+                AutoTspl(sb, f, data, wDots, f.HeightMm * LabelFormat.DotsPerMm);
             // PRINT must come last because it prints whatever was drawn since CLS. Any command
             // appended after it would land on the next label.
             sb.Append("PRINT 1,1\r\n");
@@ -75,7 +75,7 @@ namespace GarnoVik.Core.Print
             }
             // The extra 30 dots leave room for the human-readable digits under the bars. Without
             // them only a 6-dot gap is added.
-            int barH = showBar ? f.BarcodeHeight * 8 + (f.BarText ? 30 : 6) : 0;
+            int barH = showBar ? f.BarcodeHeight * LabelFormat.DotsPerMm + (f.BarText ? 30 : 6) : 0;
             int priceScale = LabelFormat.ScaleOf(f.PriceSize);
             int priceLineH = showPrice ? 24 * priceScale + 6 : 0;
             int total = (showName ? nameLineH : 0) + barH + (showPrice ? priceLineH : 0);
@@ -83,7 +83,7 @@ namespace GarnoVik.Core.Print
             // held at 4 so the first line is not pushed off the top.
             int y = (hDots - total) / 2; if (y < 4) y = 4;
             if (showName) { TsplTextAt(sb, 8, y, nameFit, nameScale); y += nameLineH; }
-            if (showBar) { TsplBarcode(sb, 8, y, f.BarcodeHeight * 8, f.BarText, f, barcode, 0); y += barH; }
+            if (showBar) { TsplBarcode(sb, 8, y, f.BarcodeHeight * LabelFormat.DotsPerMm, f.BarText, f, barcode, 0); y += barH; }
             if (showPrice) { TsplTextAt(sb, 8, y, "¥" + Money(price), priceScale); }
         }
 
@@ -100,8 +100,8 @@ namespace GarnoVik.Core.Print
                 if (e == null || !e.Visible) continue;
                 // Negative designer positions are clamped to 0 so the printer never receives a
                 // negative coordinate.
-                int x = Math.Max(0, (int)Math.Round(e.XMm * 8));
-                int y = Math.Max(0, (int)Math.Round(e.YMm * 8));
+                int x = Math.Max(0, (int)Math.Round(e.XMm * LabelFormat.DotsPerMm));
+                int y = Math.Max(0, (int)Math.Round(e.YMm * LabelFormat.DotsPerMm));
                 if ("barcode".Equals(e.Key))
                 {
                     // A barcode element with SizeMm 0 is skipped, even if HeightMm is set.
@@ -121,15 +121,15 @@ namespace GarnoVik.Core.Print
                 if (w > 0 && w < availDots) availDots = w;
                 string show = TrimToWidth(text, xMul, availDots);
                 TsplTextAt(sb, x, y, show, xMul, yMul);
-                if (e.Bold) TsplTextAt(sb, x + 2, y, show, xMul, yMul); // 黑体：同行加一遍略右偏
+                if (e.Bold) TsplTextAt(sb, x + BoldOffsetDots, y, show, xMul, yMul); // 黑体：同行加一遍略右偏
             }
         }
 
         static int WidthDotsOf(LabelElem e) =>
-            e.WidthMm > 0 ? (int)Math.Round(e.WidthMm * 8) : 0;
+            e.WidthMm > 0 ? (int)Math.Round(e.WidthMm * LabelFormat.DotsPerMm) : 0;
 
         static int BarHeightDotsOf(LabelElem e) =>
-            (int)Math.Round((e.HeightMm > 0 ? e.HeightMm : e.SizeMm) * 8);
+            (int)Math.Round((e.HeightMm > 0 ? e.HeightMm : e.SizeMm) * LabelFormat.DotsPerMm);
 
         /// <summary>文字竖向倍率：设了 HeightMm 时按其换算，否则与横向倍率相同。</summary>
         static int YMulOf(LabelElem e, int xMul) =>
@@ -199,7 +199,7 @@ namespace GarnoVik.Core.Print
             sb.Append("GAP ").Append(f.GapMm).Append(" mm,0 mm\r\n");
             sb.Append("DIRECTION 1\r\n");
             sb.Append("CLS\r\n");
-            int wDots = f.WidthMm * 8;
+            int wDots = f.WidthMm * LabelFormat.DotsPerMm;
             // The custom layout returns early with its own PRINT, so the fixed rows below never
             // mix with placed elements.
             if (f.CustomLayout)
@@ -224,7 +224,7 @@ namespace GarnoVik.Core.Print
             string barcode = JStr(s, "barcode");
             if (f.ShowBarcode && f.BarcodeHeight > 0 && barcode.Length > 0)
             {
-                int hDots = f.BarcodeHeight * 8;
+                int hDots = f.BarcodeHeight * LabelFormat.DotsPerMm;
                 string barType = BarType(f, barcode);
                 // Unlike the label path, this barcode never prints the readable digits (the 0
                 // flag), and it always uses a 2-dot module.
@@ -245,10 +245,10 @@ namespace GarnoVik.Core.Print
         /// </summary>
         public static string CpclCupSticker(LabelFormat f, JObject s)
         {
-            int wDots = f.WidthMm * 8;
+            int wDots = f.WidthMm * LabelFormat.DotsPerMm;
             var sb = new StringBuilder();
             // The page height is at least 240 dots, even for labels shorter than 30 mm.
-            sb.Append("! 0 200 200 ").Append(Math.Max(240, f.HeightMm * 8)).Append(" 1\r\n");
+            sb.Append("! 0 200 200 ").Append(Math.Max(240, f.HeightMm * LabelFormat.DotsPerMm)).Append(" 1\r\n");
             sb.Append("PW ").Append(wDots).Append("\r\n");
             if (f.CustomLayout)
             {
@@ -296,7 +296,7 @@ namespace GarnoVik.Core.Print
             string barcode = JStr(s, "barcode");
             if (f.ShowBarcode && f.BarcodeHeight > 0 && barcode.Length > 0)
             {
-                int hDots = f.BarcodeHeight * 8;
+                int hDots = f.BarcodeHeight * LabelFormat.DotsPerMm;
                 // The barcode is drawn at x 40 with code 128 only. The EAN13 setting is not
                 // applied in CPCL.
                 sb.Append("B 128 2 1 ").Append(hDots).Append(" 40 ").Append(y).Append(" 90 ").Append(barcode).Append("\r\n");
@@ -315,8 +315,8 @@ namespace GarnoVik.Core.Print
             foreach (LabelElem e in f.Elems)
             {
                 if (e == null || !e.Visible) continue;
-                int x = Math.Max(0, (int)Math.Round(e.XMm * 8));
-                int y = Math.Max(0, (int)Math.Round(e.YMm * 8));
+                int x = Math.Max(0, (int)Math.Round(e.XMm * LabelFormat.DotsPerMm));
+                int y = Math.Max(0, (int)Math.Round(e.YMm * LabelFormat.DotsPerMm));
                 if (CupElemIsBarcode(e))
                 {
                     string bc = JStr(s, "barcode");
@@ -324,7 +324,7 @@ namespace GarnoVik.Core.Print
                     {
                         // The bar height comes from the element's HeightMm, then its SizeMm, then
                         // the format's BarcodeHeight.
-                        int hDots = (int)Math.Round(CupBarHeightMm(e, f) * 8.0);
+                        int hDots = (int)Math.Round(CupBarHeightMm(e, f) * LabelFormat.DotsPerMm);
                         TsplBarcode(sb, x, y, hDots, f.BarText, f, bc, WidthDotsOf(e));
                     }
                     continue;
@@ -345,14 +345,14 @@ namespace GarnoVik.Core.Print
             foreach (LabelElem e in f.Elems)
             {
                 if (e == null || !e.Visible) continue;
-                int x = Math.Max(0, (int)Math.Round(e.XMm * 8));
-                int y = Math.Max(0, (int)Math.Round(e.YMm * 8));
+                int x = Math.Max(0, (int)Math.Round(e.XMm * LabelFormat.DotsPerMm));
+                int y = Math.Max(0, (int)Math.Round(e.YMm * LabelFormat.DotsPerMm));
                 if (CupElemIsBarcode(e))
                 {
                     string bc = JStr(s, "barcode");
                     if (bc.Length > 0)
                     {
-                        int hDots = (int)Math.Round(CupBarHeightMm(e, f) * 8.0);
+                        int hDots = (int)Math.Round(CupBarHeightMm(e, f) * LabelFormat.DotsPerMm);
                         sb.Append("B 128 ").Append(ModuleDots(bc, WidthDotsOf(e))).Append(" 1 ")
                           .Append(hDots).Append(" ").Append(x).Append(" ").Append(y).Append(" 90 ").Append(bc).Append("\r\n");
                     }
@@ -438,9 +438,9 @@ namespace GarnoVik.Core.Print
         public static string CpclLabel(LabelFormat f, JObject data, int paperWidth)
         {
             // paperWidth = 当前真实打印纸宽（点），PW 用它；未给出时按模板 WidthMm 换算。
-            int wDots = paperWidth > 0 ? paperWidth : f.WidthMm * 8;
+            int wDots = paperWidth > 0 ? paperWidth : f.WidthMm * LabelFormat.DotsPerMm;
             var sb = new StringBuilder();
-            sb.Append("! 0 200 200 ").Append(Math.Max(240, f.HeightMm * 8)).Append(" 1\r\n");
+            sb.Append("! 0 200 200 ").Append(Math.Max(240, f.HeightMm * LabelFormat.DotsPerMm)).Append(" 1\r\n");
             sb.Append("PW ").Append(wDots).Append("\r\n");
             string name = JStr(data, "name"), barcode = JStr(data, "barcode"), unit = JStr(data, "unit");
             double price = EscPos.Num(data, "price");
@@ -449,8 +449,8 @@ namespace GarnoVik.Core.Print
                 foreach (LabelElem e in f.Elems)
                 {
                     if (e == null || !e.Visible) continue;
-                    int x = Math.Max(0, (int)Math.Round(e.XMm * 8));
-                    int y = Math.Max(0, (int)Math.Round(e.YMm * 8));
+                    int x = Math.Max(0, (int)Math.Round(e.XMm * LabelFormat.DotsPerMm));
+                    int y = Math.Max(0, (int)Math.Round(e.YMm * LabelFormat.DotsPerMm));
                     if ("barcode".Equals(e.Key))
                     {
                         if (barcode.Length > 0 && e.SizeMm > 0)
@@ -469,7 +469,7 @@ namespace GarnoVik.Core.Print
                     if (widthDots > 0) text = TrimToWidth(text, big ? 4 : 1, widthDots);
                     sb.Append(big ? "T 55" : "T 7").Append(" 0 ").Append(x).Append(" ").Append(y).Append(" ").Append(text).Append("\r\n");
                     if (e.Bold)
-                        sb.Append(big ? "T 55" : "T 7").Append(" 0 ").Append(x + 2).Append(" ").Append(y).Append(" ").Append(text).Append("\r\n");
+                        sb.Append(big ? "T 55" : "T 7").Append(" 0 ").Append(x + BoldOffsetDots).Append(" ").Append(y).Append(" ").Append(text).Append("\r\n");
                 }
             }
             else

@@ -11,7 +11,7 @@ namespace GarnoVik.App.Forms
 {
     public class LoginForm : BrandForm
     {
-        public const string AppVersion = "2.4.64";
+        public const string AppVersion = WinVersion.Name;
 
         private static readonly Font FontBrandName = UiKit.F(20f, FontStyle.Bold);
 

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using GarnoVik.Core.App;
 
 namespace GarnoVik.App.Forms {
     internal sealed class UpgradeProgressDialog : BrandForm {
@@ -20,7 +21,7 @@ namespace GarnoVik.App.Forms {
 
         private readonly string _url;
         private readonly string _latestName;
-        private readonly string _curName = "2.4.64";
+        private readonly string _curName = WinVersion.Name;
         private string _savePath;
         private Phase _phase = Phase.Download;
         private Phase _failPhase = Phase.Download;   // 失败发生在哪一步，卡死的步骤变红
@@ -201,7 +202,7 @@ namespace GarnoVik.App.Forms {
             req.Timeout = 15000;           // 建连 15 秒兜底；防火墙静默吞包时 GetResponse 会在此超时
             req.ReadWriteTimeout = 30000;  // 读取 30 秒兜底
             req.KeepAlive = false;
-            req.UserAgent = "GarnoVik/2.4.64";
+            req.UserAgent = "GarnoVik/" + WinVersion.Name;
             if (direct) req.Proxy = null;   // 直连
             _req = req;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
