@@ -113,7 +113,7 @@ namespace GarnoVik.App {
 
             // 试算走网络 IO，等窗口真正显示出来再发；构造里做的话主线程会卡死。
             // 暗色标题栏也等句柄建好再套。
-            Load += (s, e) => { try { UiKit.DarkTitleBar(this); } catch (Exception) { } LoadPayMethods(); Recalc(true); };
+            Load += (s, e) => { try { UiKit.DarkTitleBar(this); } catch (Exception) { } LoadPayMethods(); Recalc(); };
         }
 
         internal static bool Show(IWin32Window owner, ApiClient api, Session session, string orderNo, string tableName, string orderType = "dinein", JObject directBody = null) {
@@ -221,18 +221,18 @@ namespace GarnoVik.App {
             memberCard.Controls.Add(Cap("折扣率%", 16, 106, 84));
             _rate.Location = new Point(UiKit.Dpi(104), UiKit.Dpi(102)); _rate.Width = UiKit.Dpi(70);
             _rate.Enabled = canDiscount;
-            _rate.Leave += (s, e) => { Recalc(false); };
+            _rate.Leave += (s, e) => { Recalc(); };
             memberCard.Controls.Add(_rate);
             // 优惠券跟折扣率挤一行时输入框压上「查」按钮
             memberCard.Controls.Add(Cap("优惠券", 196, 106, 56));
             _coupon.Location = new Point(UiKit.Dpi(258), UiKit.Dpi(102)); _coupon.Width = UiKit.Dpi(160);
             _coupon.Enabled = canDiscount;
-            _coupon.Leave += (s, e) => { Recalc(false); };
+            _coupon.Leave += (s, e) => { Recalc(); };
             memberCard.Controls.Add(_coupon);
 
             memberCard.Controls.Add(Cap("积分抵现", 16, 140, 84));
             _points.Location = new Point(UiKit.Dpi(104), UiKit.Dpi(136)); _points.Width = UiKit.Dpi(70);
-            _points.Leave += (s, e) => { Recalc(false); };
+            _points.Leave += (s, e) => { Recalc(); };
             memberCard.Controls.Add(_points);
             memberCard.Controls.Add(Cap("抹零", 196, 140, 40));
             _round.Location = new Point(UiKit.Dpi(238), UiKit.Dpi(136)); _round.Width = UiKit.Dpi(120);
@@ -248,7 +248,7 @@ namespace GarnoVik.App {
                     return;
                 }
                 _roundTouched = true;
-                Recalc(false);
+                Recalc();
             };
             memberCard.Controls.Add(_round);
 
@@ -445,10 +445,6 @@ namespace GarnoVik.App {
         private void CashFull() {
             double payable = _calc == null ? 0 : Num(_calc["payable"]);
             FillDefault(payable);
-            // FillDefault sets box text and the TextChanged handler marks the boxes touched, so
-            // the flag is cleared afterwards to let later recalculations refill the full amount
-            // again.
-            _payTouched = false;
             UpdateSum();
         }
 
@@ -459,6 +455,9 @@ namespace GarnoVik.App {
             foreach (PayEntry pe in _payEntries) {
                 pe.Box.Text = pe.Box == cash ? payable.ToString("0.00") : "0";
             }
+            // Setting the text fires HookPay, which marks the boxes touched; an automatic fill is
+            // not the cashier's edit, so the flag is cleared and later recalculations refill again.
+            _payTouched = false;
         }
 
         /// <summary>提示用的收款方式名，如「现金/微信」。</summary>
@@ -657,7 +656,7 @@ namespace GarnoVik.App {
         /// 只读查找，不扣余额、不加积分。</summary>
         private void MemberThenCalc() {
             LookupMember();
-            Recalc(false);
+            Recalc();
         }
 
         private void LookupMember() {
@@ -760,7 +759,7 @@ namespace GarnoVik.App {
             return line1 + "\n" + line2;
         }
 
-        private void Recalc(bool first) {
+        private void Recalc() {
             JObject body = PayBody();
             // 改过抹零以后保留用户选择，不再被后端结果回写覆盖
             if (_roundTouched) {
@@ -782,10 +781,10 @@ namespace GarnoVik.App {
                 UiKit.Error(this, ex.Message, "错误");
                 return;
             }
-            RenderCalc(first);
+            RenderCalc();
         }
 
-        private void RenderCalc(bool first) {
+        private void RenderCalc() {
             // 后端算出来的单子类型（direct-pay 走待下单预览时由前端传入）回填界面
             string ot = (string)_calc["orderType"];
             // Only the three known keys are taken from the server; anything else keeps the current
@@ -820,7 +819,6 @@ namespace GarnoVik.App {
             // afterwards recalculation leaves the entered amounts alone.
             if (!_payTouched) {
                 FillDefault(payable);
-                _payTouched = false;
             }
             // 会员（试算带出来的）
             string phone = (string)_calc["memberPhone"] ?? "";
@@ -860,12 +858,6 @@ namespace GarnoVik.App {
                 }
             }
             UpdateSum();
-            // FillDefault sets box text, which fires HookPay and marks the boxes touched, so the
-            // flag is cleared after each automatic refill.
-            if (!first && !_payTouched) {
-                FillDefault(payable);
-                _payTouched = false;
-            }
         }
 
         private void UpdateSum() {
