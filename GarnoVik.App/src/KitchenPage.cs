@@ -23,7 +23,6 @@ namespace GarnoVik.App
         private readonly CheckBox _auto = new CheckBox();
         private readonly Timer _timer = new Timer();
         private bool _loading;
-        private bool _quietItems; // 静默刷新期间明细加载失败不弹窗
         /// <summary>
         /// Kept as a field so the exact same delegate instance can be removed and added back again.
         /// A new lambda would not unsubscribe.
@@ -208,7 +207,6 @@ namespace GarnoVik.App
             // the grid on top of each other.
             if (_loading) return;
             _loading = true;
-            _quietItems = silent;
             try
             {
                 // 只拿待接单/制作中的，完成态自动降噪
@@ -229,8 +227,7 @@ namespace GarnoVik.App
             // This sits outside the try/finally on purpose: the details reload even when the list
             // call failed or returned early, so the lower grid always matches whatever row is
             // current afterwards.
-            try { LoadItems(); }
-            finally { _quietItems = false; }
+            LoadItems(silent);
         }
 
         /// <summary>
@@ -335,7 +332,7 @@ namespace GarnoVik.App
             return _orders.CurrentRow == null ? null : _orders.CurrentRow.Tag as JToken;
         }
 
-        private void LoadItems()
+        private void LoadItems(bool silent = false)
         {
             _items.Rows.Clear();
             var t = SelectedOrder();
@@ -368,7 +365,7 @@ namespace GarnoVik.App
                     if (status == "served") PageKit.Tint(row, UiKit.TextHint);
                 }
             }
-            catch (ApiClientException ex) { if (!_quietItems) UiKit.Error(this, ex.Message); }
+            catch (ApiClientException ex) { if (!silent) UiKit.Error(this, ex.Message); }
         }
 
         private void StartOrder()
