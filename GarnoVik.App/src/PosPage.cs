@@ -523,7 +523,7 @@ namespace GarnoVik.App
             // against it.
             long keep = _catId;
             _catBar.SuspendLayout();
-            for (int i = _catBar.Controls.Count - 1; i >= 0; i--) _catBar.Controls[i].Dispose();
+            UiKit.DisposeChildren(_catBar);
             _catBar.Controls.Clear();
             _catBtns.Clear();
             _catId = keep;
@@ -666,7 +666,7 @@ namespace GarnoVik.App
         void RenderDishes()
         {
             _grid.SuspendLayout();
-            for (int i = _grid.Controls.Count - 1; i >= 0; i--) _grid.Controls[i].Dispose();
+            UiKit.DisposeChildren(_grid);
             _grid.Controls.Clear();
             JArray cats = _menu == null ? null : _menu["categories"] as JArray;
             if (cats == null) { _grid.ResumeLayout(); return; }

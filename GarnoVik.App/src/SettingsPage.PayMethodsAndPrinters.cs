@@ -18,11 +18,8 @@ namespace GarnoVik.App
         private void RenderPayMethodList(JArray arr)
         {
             // Dispose each old control before clearing, because Clear only detaches them and their
-            // handles would leak on every reload. The array copy is needed since disposing removes
-            // a control from the collection and would break a live enumeration.
-            Control[] old = new Control[_payListHost.Controls.Count];
-            _payListHost.Controls.CopyTo(old, 0);
-            foreach (Control c in old) { c.Dispose(); }
+            // handles would leak on every reload.
+            UiKit.DisposeChildren(_payListHost);
             _payListHost.Controls.Clear();
             // One permission gates both toggle and delete. Without it the rows are still listed,
             // but their buttons are disabled.

@@ -235,10 +235,8 @@ namespace GarnoVik.App
 
             // 为避免画一半时闪烁，先把子控件收好
             _board.SuspendLayout();
-            List<Control> oldCards = new List<Control>();
-            foreach (Control c in _board.Controls) oldCards.Add(c);
+            UiKit.DisposeChildren(_board);
             _board.Controls.Clear();
-            foreach (Control c in oldCards) c.Dispose();
 
             int total = 0, free = 0, seated = 0, awaitingCheckout = 0;
             foreach (JToken t in _rows)
@@ -400,7 +398,7 @@ namespace GarnoVik.App
             // Clears and rebuilds the call list. The title is added after the Fill host so that,
             // in docking order, the Top title takes its strip first.
             _calls.SuspendLayout();
-            for (int i = _calls.Controls.Count - 1; i >= 0; i--) _calls.Controls[i].Dispose();
+            UiKit.DisposeChildren(_calls);
             _calls.Controls.Clear();
             Label title = new Label { Text = "呼叫 / 催菜", Font = UiKit.F(10F, FontStyle.Bold), ForeColor = UiKit.TextMain, AutoSize = false, Dock = DockStyle.Top, Height = UiKit.Dpi(26), TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
             Panel listHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = UiKit.Bg };
