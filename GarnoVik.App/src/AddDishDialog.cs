@@ -1120,26 +1120,6 @@ namespace GarnoVik.App
             UpdateTotal();
         }
 
-        /// <summary>展开之后把行上已经记下的选项填回新面板。</summary>
-        private void RefillPicks()
-        {
-            // Only edit mode has saved picks. A new or seeded dish keeps its defaults after
-            // expanding.
-            if (_editing == null) return;
-            List<string> leftovers = new List<string>();
-            foreach (string part in (_editing.Addons ?? "").Split(','))
-                if (part.Trim().Length > 0) leftovers.Add(part.Trim());
-
-            // Unlike ApplyOptions, leftovers are not turned into temps here. The temps were
-            // already added when the dialog opened, and adding them again would double them.
-            if (_editing.Picks != null && _editing.Picks.Count > 0) ApplyPicks(_editing.Picks, leftovers);
-            else ApplyByNames(_editing, leftovers);
-
-            // Picks applied here change Selected directly, so the chip colors are repainted
-            // afterwards.
-            foreach (OptionGroup g in _groups) ApplyChipLook(g);
-        }
-
         /// <summary>挑一颗单选按钮 —— 重新涂色，单价回到按选项计算。</summary>
         private void PickChip(OptionGroup g, int index)
         {
