@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using GarnoVik.Core.App;
+using GarnoVik.Core.Db;
 using GarnoVik.Core.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,6 +31,26 @@ namespace GarnoVik.Tests
             ApiResult cats = _api.Get("/api/menu/categories");
             Assert.True(cats.Ok, cats.Message);
             Assert.IsType<JArray>(cats.Data);
+        }
+
+        [Fact]
+        public void PasswordsAreStoredSaltedAndAnOldUnsaltedDigestStillSignsIn()
+        {
+            _shop.SignIn();
+            foreach (string name in new[] { "chef1", "chef2" })
+                _shop.Ok("/api/user", new JObject { ["username"] = name, ["password"] = "abcdef", ["role"] = "cashier" });
+            _shop.Ok("/api/user/reset-password", new JObject { ["username"] = "chef2", ["newPassword"] = "ghijkl" });
+            using (var db = SqliteDatabase.Open(_shop.Host.DbPath))
+            {
+                string one = (string)db.Scalar("SELECT password FROM users WHERE username = 'chef1'");
+                Assert.NotEqual(Seeder.Sha256("abcdef"), one);
+                Assert.NotEqual(Seeder.Sha256("ghijkl"), (string)db.Scalar("SELECT password FROM users WHERE username = 'chef2'"));
+                _shop.Ok("/api/user", new JObject { ["username"] = "chef3", ["password"] = "abcdef", ["role"] = "cashier" });
+                Assert.NotEqual(one, (string)db.Scalar("SELECT password FROM users WHERE username = 'chef3'"));
+                db.Exec("UPDATE users SET password = ? WHERE username = 'waiter'", Seeder.Sha256("123456"));
+            }
+            foreach (string[] account in new[] { new[] { "chef1", "abcdef" }, new[] { "chef2", "ghijkl" }, new[] { "waiter", "123456" } })
+                _shop.Ok("/api/auth/login", new JObject { ["username"] = account[0], ["password"] = account[1] });
         }
 
         [Fact]

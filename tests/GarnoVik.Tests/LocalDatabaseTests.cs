@@ -44,8 +44,8 @@ namespace GarnoVik.Tests
             {
                 foreach (string table in DbBackup.Tables)
                     Assert.NotNull(db.Scalar("SELECT name FROM sqlite_master WHERE type='table' AND name = ?", table));
-                // 登录页预填 admin；AuthHandlers.Login 比对 Seeder.Sha256(密码)。
-                Assert.Equal(Seeder.Sha256("123456"), db.Scalar("SELECT password FROM users WHERE username = 'admin' AND status = 1"));
+                // 登录页预填 admin；AuthHandlers.Login 用 Seeder.VerifyPassword 核密码。
+                Assert.True(Seeder.VerifyPassword("123456", (string)db.Scalar("SELECT password FROM users WHERE username = 'admin' AND status = 1")));
                 Assert.Equal((long)PermissionPoints.All.Count, db.Scalar("SELECT COUNT(1) FROM role_permissions WHERE role = 'admin'"));
                 Assert.Equal("SINGLE", db.Scalar("SELECT value FROM config WHERE key = 'app_mode'"));
             }

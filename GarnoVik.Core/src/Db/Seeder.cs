@@ -36,7 +36,7 @@ namespace GarnoVik.Core.Db
                 {
                     foreach (string role in PermissionPoints.BuiltInRoles)
                         db.Exec("INSERT INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                            role, Sha256(DefaultPassword), role, Now());
+                            role, HashPassword(DefaultPassword), role, Now());
                 }
 
                 // 这些键只被 UPDATE 改写，行必须先在。
@@ -65,7 +65,37 @@ namespace GarnoVik.Core.Db
             return DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>口令摘要：UTF-8 字节的 SHA-256，小写十六进制。</summary>
+        /// <summary>存口令：PBKDF2-SHA256，每个口令一份随机盐，记作 pbkdf2$轮数$盐$摘要（Base64）。</summary>
+        public static string HashPassword(string text)
+        {
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            return "pbkdf2$" + PasswordRounds.ToString(CultureInfo.InvariantCulture) + "$" + Convert.ToBase64String(salt)
+                + "$" + Convert.ToBase64String(Pbkdf2(text, salt, PasswordRounds));
+        }
+
+        /// <summary>核口令：认上面的格式，也认旧库里存的无盐 SHA-256（见 Sha256）。</summary>
+        public static bool VerifyPassword(string text, string stored)
+        {
+            string[] parts = (stored ?? "").Split('$');
+            if (parts.Length != 4 || parts[0] != "pbkdf2") return Sha256(text).Equals(stored);
+            byte[] expected = Convert.FromBase64String(parts[3]);
+            byte[] actual = Pbkdf2(text, Convert.FromBase64String(parts[2]), int.Parse(parts[1], CultureInfo.InvariantCulture));
+            int diff = expected.Length ^ actual.Length;
+            for (int i = 0; i < Math.Min(expected.Length, actual.Length); i++) diff |= expected[i] ^ actual[i];
+            return diff == 0;
+        }
+
+        /// <summary>新存口令的 PBKDF2 轮数（NIST SP 800-63B 的下限）；旧口令按自己记下的轮数核。</summary>
+        private const int PasswordRounds = 10000;
+
+        private static byte[] Pbkdf2(string text, byte[] salt, int rounds)
+        {
+            using (var kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(text ?? ""), salt, rounds, HashAlgorithmName.SHA256))
+                return kdf.GetBytes(32);
+        }
+
+        /// <summary>口令摘要：UTF-8 字节的 SHA-256，小写十六进制（旧库存的口令格式）。</summary>
         public static string Sha256(string text)
         {
             using (SHA256 sha = SHA256.Create())

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using GarnoVik.Core.Db;
 using GarnoVik.Core.Http;
@@ -336,7 +337,7 @@ namespace GarnoVik.Core.Domain
             if (reason.Length == 0) throw ApiException.BadRequest("请选择退菜原因");
             // 退菜须管理员密码（任一在用的管理员账号），收银员自己的密码不算
             string pwd = Biz.S(req, "adminPassword");
-            if (pwd.Length == 0 || db.Scalar("SELECT 1 FROM users WHERE role = 'admin' AND status = 1 AND password = ?", Seeder.Sha256(pwd)) == null)
+            if (pwd.Length == 0 || !db.Query("SELECT password FROM users WHERE role = 'admin' AND status = 1").Any(a => Seeder.VerifyPassword(pwd, a.GetString("password"))))
                 throw new ApiException(403, "NO_PERMISSION", "管理员密码不正确");
             var res = new JObject { ["orderNo"] = o.GetString("order_no"), ["itemId"] = itemId, ["cancelled"] = false };
             if ("cancelled".Equals(it.GetString("status"))) return res;

@@ -173,7 +173,7 @@ namespace GarnoVik.Core.Http
                 throw ApiException.Conflict("用户名已存在");
             }
             db.Exec("INSERT INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                username, Seeder.Sha256(password), role, Seeder.Now());
+                username, Seeder.HashPassword(password), role, Seeder.Now());
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "user.save", username, "角色 " + role);
             return ApiResponse.Ok(new JObject());
         }
@@ -221,7 +221,7 @@ namespace GarnoVik.Core.Http
                 throw ApiException.NotFound("用户不存在");
             }
             db.Exec("UPDATE users SET password = ?, fail_count = 0, lock_until = NULL WHERE username = ?",
-                Seeder.Sha256(newPassword), username);
+                Seeder.HashPassword(newPassword), username);
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "user.resetPassword", username, null);
             return ApiResponse.Ok(new JObject());
         }

@@ -196,7 +196,7 @@ namespace GarnoVik.Core.Http
                 throw new ApiException(403, "NO_PERMISSION", "该操作只能在主机本机上进行");
             string pwd = req.BodyString("currentPassword") ?? req.QueryParam("currentPassword");
             var rows = ctx.Db.Db().Query("SELECT password FROM users WHERE username = ?", s.Username);
-            if (string.IsNullOrEmpty(pwd) || rows.IsEmpty() || !Seeder.Sha256(pwd).Equals(rows.First().GetString("password")))
+            if (string.IsNullOrEmpty(pwd) || rows.IsEmpty() || !Seeder.VerifyPassword(pwd, rows.First().GetString("password")))
                 throw ApiException.BadRequest("登录密码不正确");
             return s;
         }

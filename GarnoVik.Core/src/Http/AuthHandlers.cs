@@ -37,7 +37,7 @@ namespace GarnoVik.Core.Http
                 if (lockMs >= 0 && ApiServer.NowMs() < lockMs)
                     throw ApiException.Locked("密码错误次数过多，账号已锁定至 " + lockUntil);
             }
-            if (!Seeder.Sha256(password).Equals(u.GetString("password")))
+            if (!Seeder.VerifyPassword(password, u.GetString("password")))
             {
                 ctx.Tokens.RecordFail(key);
                 int failCount = u.GetInt("fail_count") + 1;
@@ -130,11 +130,11 @@ namespace GarnoVik.Core.Http
             if (string.IsNullOrEmpty(oldPassword)) throw ApiException.BadRequest("请输入原密码");
             if (newPassword == null || newPassword.Length < 6) throw ApiException.BadRequest("新密码至少 6 位");
             var rows = ctx.Db.Db().Query("SELECT password FROM users WHERE username = ?", s.Username);
-            if (rows.IsEmpty() || !Seeder.Sha256(oldPassword).Equals(rows.First().GetString("password")))
+            if (rows.IsEmpty() || !Seeder.VerifyPassword(oldPassword, rows.First().GetString("password")))
                 throw ApiException.BadRequest("原密码不正确");
             ctx.Db.Db().Exec(
                 "UPDATE users SET password = ?, fail_count = 0, lock_until = NULL WHERE username = ?",
-                Seeder.Sha256(newPassword), s.Username);
+                Seeder.HashPassword(newPassword), s.Username);
             // 审计：改密落 audit_log。
             ApiServer.Audit(ctx, s.Username, "auth.changePassword", s.Username, null);
             return ApiResponse.Ok(new JObject());

@@ -340,7 +340,7 @@ namespace GarnoVik.Core.Http
             var cnt = ctx.Db.Db().Query("SELECT username FROM users WHERE username = ?", username);
             if (cnt.IsEmpty()) throw ApiException.NotFound("用户不存在");
             ctx.Db.Db().Exec("UPDATE users SET password = ?, fail_count = 0, lock_until = NULL WHERE username = ?",
-                    Seeder.Sha256(newPwd), username);
+                    Seeder.HashPassword(newPwd), username);
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "user.forceResetPassword", username, null);
             return ApiResponse.Ok(new JObject());
         }
