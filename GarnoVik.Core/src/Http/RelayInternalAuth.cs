@@ -12,8 +12,8 @@ namespace GarnoVik.Core.Http
     // -------------------------------------------------------------
     public static class RelayInternalAuth
     {
-        // 两端共用的密钥
-        public const string Secret = "YOUR_RELAY_INTERNAL_SECRET";
+        // 两端共用的密钥：签名的 RelayClient 与验签的 ApiServer 在同一进程里，每次启动随机生成，不随程序发布
+        public static readonly string Secret = NewSecret();
         /// <summary>
         /// Window of ±300000 ms around the receiver's clock, in both directions.
         /// </summary>
@@ -54,6 +54,13 @@ namespace GarnoVik.Core.Http
             // The trimmed timestamp is what gets signed, so the sender must sign it without
             // surrounding whitespace; the signature's case is ignored.
             return FixedTimeEquals(Sign(method, path, timestamp.Trim(), body ?? ""), signature.Trim().ToLowerInvariant());
+        }
+
+        private static string NewSecret()
+        {
+            byte[] key = new byte[32];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(key);
+            return Convert.ToBase64String(key);
         }
 
         // 常数时间字符串比较
