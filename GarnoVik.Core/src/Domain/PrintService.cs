@@ -834,7 +834,7 @@ public static class PrintService
                 }
                 // Fractional quantities round up to whole cups, and the count is clamped to 1..20.
                 // For example 1.5 gives 2 stickers, 0 gives 1 and 35 gives 20. The per-cup price
-                // divides by the raw qty, not at least 1, so 0.5 keeps the full price.
+                // divides the line amount by the qty, but by at least 1, so 0.5 shows its amount.
                 int qty = (int)Math.Ceiling(it.GetDouble("qty"));
                 if (qty <= 0)
                 {
