@@ -48,7 +48,8 @@ namespace GarnoVik.App
             Controls.Add(_bar);
             AddItemButtons();
 
-            _selChanged = (s, e) => LoadItems();
+            // A grid being disposed with the page clears its selection; the details are not reloaded then.
+            _selChanged = (s, e) => { if (!Disposing) LoadItems(); };
             _orders.SelectionChanged += _selChanged;
             _items.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) ServeItem(_items.Rows[e.RowIndex]); };
             _orders.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) StartOrder(); };
@@ -207,6 +208,8 @@ namespace GarnoVik.App
             // the grid on top of each other.
             if (_loading) return;
             _loading = true;
+            // The dish picked in the details is kept by id, so a refresh does not move the pick.
+            long keepItem = _items.CurrentRow == null ? 0 : PageKit.Lng(((JToken)_items.CurrentRow.Tag)["id"]);
             try
             {
                 // 只拿待接单/制作中的，完成态自动降噪
@@ -227,7 +230,7 @@ namespace GarnoVik.App
             // This sits outside the try/finally on purpose: the details reload even when the list
             // call failed or returned early, so the lower grid always matches whatever row is
             // current afterwards.
-            LoadItems(silent);
+            LoadItems(silent, keepItem);
         }
 
         /// <summary>
@@ -332,7 +335,7 @@ namespace GarnoVik.App
             return _orders.CurrentRow == null ? null : _orders.CurrentRow.Tag as JToken;
         }
 
-        private void LoadItems(bool silent = false)
+        private void LoadItems(bool silent = false, long keepItem = 0)
         {
             _items.Rows.Clear();
             var t = SelectedOrder();
@@ -363,6 +366,7 @@ namespace GarnoVik.App
                         n.ToString(), PageKit.Str(it, "dish_name"), extra,
                         PageKit.Qty(PageKit.Num(it["qty"])), PageKit.Str(it, "statusText"));
                     if (status == "served") PageKit.Tint(row, UiKit.TextHint);
+                    if (keepItem > 0 && PageKit.Lng(it["id"]) == keepItem) _items.CurrentCell = row.Cells[0];
                 }
             }
             catch (ApiClientException ex) { if (!silent) UiKit.Error(this, ex.Message); }

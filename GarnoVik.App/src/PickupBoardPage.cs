@@ -44,7 +44,8 @@ namespace GarnoVik.App
             Controls.Add(_bar);
             BuildActions();
 
-            _waiting.SelectionChanged += (s, e) => LoadItems();
+            // A grid being disposed with the page clears its selection; the details are not reloaded then.
+            _waiting.SelectionChanged += (s, e) => { if (!Disposing) LoadItems(); };
             // The interval must stay in step with the "every 8 seconds" checkbox caption.
             _timer.Interval = 8000;
             // Ticks are skipped while the page is hidden. Auto-refresh runs silently, so errors do
@@ -148,6 +149,8 @@ namespace GarnoVik.App
             _done.Dock = DockStyle.Fill;
             // Header double-clicks report RowIndex -1 and are ignored here.
             _items.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) ServeItem(); };
+            // A click on a done order clears the waiting list's current row, so Back moves that order.
+            _done.CellClick += (s, e) => { if (e.RowIndex >= 0) { _waiting.CurrentCell = null; _waiting.ClearSelection(); } };
             // The same reverse-order rule applies here: t1 docks at the top above _items, t2 at
             // the bottom, and _done fills the gap between them.
             p.Controls.Add(_done);
@@ -202,6 +205,8 @@ namespace GarnoVik.App
             // doing anything.
             if (_loading) return;
             _loading = true;
+            // The dish picked in the details is kept by id, so a refresh does not move the pick.
+            long keepItem = _items.CurrentRow == null ? 0 : PageKit.Lng(((JToken)_items.CurrentRow.Tag)["id"]);
             try
             {
                 ApiResult r = _api.Get("/api/pickup/state");
@@ -223,7 +228,7 @@ namespace GarnoVik.App
             finally { _loading = false; }
             // This runs after the finally block, so the details grid is rebuilt from the cache
             // even when the request failed; in that case it shows the previous snapshot.
-            LoadItems();
+            LoadItems(keepItem);
         }
 
         private string SelectedOrderNo()
@@ -286,7 +291,7 @@ namespace GarnoVik.App
         }
 
         /// <summary>选中单的菜品明细：从缓存的待出餐里按单号取，不再单独请求。</summary>
-        private void LoadItems()
+        private void LoadItems(long keepItem = 0)
         {
             _items.Rows.Clear();
             string orderNo = SelectedOrderNo();
@@ -301,6 +306,7 @@ namespace GarnoVik.App
                     PageKit.Qty(PageKit.Num(it["qty"])),
                     PageKit.Flag(it, "ready") ? "已出" : "未出");
                 if (PageKit.Flag(it, "ready")) PageKit.Tint(r, UiKit.Primary);
+                if (keepItem > 0 && PageKit.Lng(it["id"]) == keepItem) _items.CurrentCell = r.Cells[0];
                 seq++;
             }
         }
