@@ -79,11 +79,8 @@ namespace GarnoVik.Core.Db
         {
             string[] parts = (stored ?? "").Split('$');
             if (parts.Length != 4 || parts[0] != "pbkdf2") return Sha256(text).Equals(stored);
-            byte[] expected = Convert.FromBase64String(parts[3]);
             byte[] actual = Pbkdf2(text, Convert.FromBase64String(parts[2]), int.Parse(parts[1], CultureInfo.InvariantCulture));
-            int diff = expected.Length ^ actual.Length;
-            for (int i = 0; i < Math.Min(expected.Length, actual.Length); i++) diff |= expected[i] ^ actual[i];
-            return diff == 0;
+            return Http.RelayInternalAuth.FixedTimeEquals(Convert.ToBase64String(actual), parts[3]);
         }
 
         /// <summary>新存口令的 PBKDF2 轮数（NIST SP 800-63B 的下限）；旧口令按自己记下的轮数核。</summary>

@@ -64,7 +64,7 @@ namespace GarnoVik.Core.Http
         }
 
         // 常数时间字符串比较
-        private static bool FixedTimeEquals(string a, string b)
+        internal static bool FixedTimeEquals(string a, string b)
         {
             byte[] ab = Encoding.UTF8.GetBytes(a), bb = Encoding.UTF8.GetBytes(b);
             // The early return on length reveals only the length; same-length inputs are compared
